@@ -1,0 +1,5 @@
+namespace IxraLin.Services.Agency;
+
+public partial class AgencyService
+{
+}

@@ -1,0 +1,5 @@
+namespace IxraLin.Services.JobWork;
+
+public partial class JobWorkService
+{
+}

@@ -1,0 +1,26 @@
+using IxraLin.Data;
+using IxraLin.Domain;
+
+namespace IxraLin.Services.Reports;
+
+public sealed record DashMoney(decimal Cash, decimal Bank, decimal ToReceive, decimal ToPay);
+
+/// <summary>
+/// Job-work and agency counts default to zero, so a three-argument construction stays valid.
+/// </summary>
+public sealed record DashPending(
+    int PurchaseWeighments, int Dispatches, int CmrWeighments,
+    int JobWorkWeighments = 0, int UnbilledJobWork = 0, int UnbilledAgency = 0);
+
+public sealed record DashCmr(string Season, decimal DueQtl, decimal DeliveredQtl, decimal BalanceQtl, decimal Percent);
+
+public sealed record DashDay(DateOnly Date, decimal PurchaseQtl, decimal SalesQtl, decimal GinnedQtl = 0);
+
+/// <summary>
+/// Held and Bales default to null, so readers must check them before use.
+/// </summary>
+public sealed record Dashboard(DashToday Today, DashMonth Month,
+    IReadOnlyList<DashStock> Stock, DashMoney Money, DashPending Pending,
+    IReadOnlyList<DashCmr> Cmr, IReadOnlyList<DashDay> Days,
+    IReadOnlyList<DashStock>? Held = null,
+    DashBales? Bales = null);
