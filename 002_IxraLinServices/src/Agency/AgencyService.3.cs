@@ -1,7 +1,5 @@
 using Dapper;
 using IxraLin.Data;
-using IxraLin.Data.Dapper;
-using IxraLin.Data.Repositories;
 using IxraLin.Domain;
 using IxraLin.Services.Core;
 using IxraLin.Services.Ginning;
@@ -270,7 +268,7 @@ public partial class AgencyService
         public AgencyArrival ToArrival() => new(
             Id, ArrivalNo, ArrivalDate, AgencyId, AgencyName, WeighmentId, SlipNo, VehicleNumber, FarmerName, Village, AgencyRef,
             GodownId, GodownName, ItemId, ItemName, VarietyId, VarietyName, (int)Bags, new Weight(QtyG).Kg,
-            MoistureBp is null ? null : new BasisPoints((int)MoistureBp.GetValueOrDefault()).Percent, new Money(RateP).Rupees, AmountP,
+            MoistureBp is null ? null : (int?)MoistureBp.GetValueOrDefault(), new Money(RateP).Rupees, AmountP,
             BatchId, Status, Remarks, CancelReason, RowVersion);
     }
 

@@ -3,7 +3,6 @@ using Dapper;
 using IxraLin.Data;
 using IxraLin.Domain;
 using IxraLin.Services.Accounts;
-using IxraLin.Services.Admin;
 using IxraLin.Services.Core;
 using IxraLin.Services.Infrastructure;
 using IxraLin.Services.JobWork;
@@ -13,7 +12,7 @@ namespace IxraLin.Services.Agency;
 
 public partial class AgencyService
 {
-	public async Task CancelArrivalAsync(SessionInfo s, long id, string reason)
+	public virtual async Task CancelArrivalAsync(SessionInfo s, long id, string reason)
 	{
 		DocHelpers.Require(s, CancelPermission);
 		DocHelpers.RequireReason(reason);
@@ -58,7 +57,7 @@ public partial class AgencyService
 		await uow.CommitAsync();
 	}
 
-	public async Task CancelBillAsync(SessionInfo s, long id, string reason)
+	public virtual async Task CancelBillAsync(SessionInfo s, long id, string reason)
 	{
 		DocHelpers.Require(s, CancelPermission);
 		DocHelpers.RequireReason(reason);

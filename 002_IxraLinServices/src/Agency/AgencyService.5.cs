@@ -9,7 +9,7 @@ namespace IxraLin.Services.Agency;
 
 public partial class AgencyService
 {
-    public async Task CancelDispatchAsync(SessionInfo s, long id, string reason)
+    public virtual async Task CancelDispatchAsync(SessionInfo s, long id, string reason)
     {
         DocHelpers.Require(s, CancelPermission); DocHelpers.RequireReason(reason);
         await using var u = await UnitOfWork.BeginAsync(db, default);
@@ -33,8 +33,8 @@ public partial class AgencyService
 
     // Checks that the weighment is a completed agency weighment of the session's branch and is not already
     // used by another posted arrival/dispatch. Returns the vehicle number and the agency of its gate entry.
-    private async Task<(string Vehicle, long? AgencyId)> ValidateWeighmentAsync(SqliteConnection c,
-        long weighmentId, SqliteTransaction tx, bool inward, SessionInfo s, long exceptDocId = 0)
+    private async Task<(string Vehicle, long? AgencyId)> CheckWeighmentAsync(SqliteConnection c,
+        SqliteTransaction tx, SessionInfo s, long weighmentId, bool inward = false, long exceptDocId = 0)
     {
         var w = await c.QuerySingleOrDefaultAsync<(long BranchId, string Status, string Purpose, string Vehicle, long? AgencyId)>(
             @"SELECT w.branch_id, w.status, g.purpose, g.vehicle_number, g.agency_id FROM weighments w JOIN gate_entries g ON g.id = w.gate_entry_id WHERE w.id = @weighmentId",

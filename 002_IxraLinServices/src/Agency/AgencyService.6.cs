@@ -1,9 +1,6 @@
 using Dapper;
 using IxraLin.Data;
 using IxraLin.Domain;
-using IxraLin.Domain.Documents;
-using IxraLin.Services.Accounting;
-using IxraLin.Services.Audit;
 using IxraLin.Services.Core;
 using IxraLin.Services.Infrastructure;
 
@@ -16,19 +13,8 @@ namespace IxraLin.Services.Agency;
 /// </summary>
 public partial class AgencyService
 {
-    private const string ArrivalDoc = "AGENCY_ARRIVAL";
-
-    private readonly UnitOfWorkFactory _uow;
-    private readonly ClockService _clock;
-    private readonly DocSeriesService _series;
-    private readonly AuditService _audit;
-    private readonly TransactionGuardService _guard;
-
-    public AgencyService(UnitOfWorkFactory uow, ClockService clock, DocSeriesService series, AuditService audit,
-        TransactionGuardService guard) => (_uow, _clock, _series, _audit, _guard) = (uow, clock, series, audit, guard);
-
     /// <summary>Saves an agency arrival (creating its sysalor consignment lot) or, when <c>Id</c> is set, corrects one.</summary>
-    public async Task<AgencyArrival> SaveAsync(AgencyArrivalInput r, UserSession s)
+    public virtual async Task<AgencyArrival> SaveArrivalAsync(SessionInfo s, AgencyArrivalInput r)
     {
         DocHelpers.Require(s, CreatePermission);
         _guard.EnsureTransactionsAllowed();
@@ -62,7 +48,7 @@ public partial class AgencyService
         var vehicle = DocHelpers.Blank(r.VehicleNumber)?.ToUpperInvariant();
         if (r.WeighmentId is { } wid)
         {
-            (vehicle, var wAgency) = await CheckWeighmentAsync(uow.Connection, tx, s, wid, forAgency: true, r.Id).ConfigureAwait(false);
+            (vehicle, var wAgency) = await CheckWeighmentAsync(uow.Connection, tx, s, wid, inward: true, r.Id).ConfigureAwait(false);
             if (wAgency is { } pinned && pinned != r.AgencyId)
                 throw new BusinessRuleException("The weighment is for another agency.");
         }

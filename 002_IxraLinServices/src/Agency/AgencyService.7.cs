@@ -1,10 +1,6 @@
 using IxraLin.Data;
 using IxraLin.Domain;
-using IxraLin.Domain.Entities;
-using IxraLin.Domain.Enums;
-using IxraLin.Domain.ValueObjects;
 using IxraLin.Services.Accounts;
-using IxraLin.Services.Auth;
 using IxraLin.Services.Core;
 using IxraLin.Services.Infrastructure;
 using Dapper;
@@ -15,7 +11,7 @@ namespace IxraLin.Services.Agency;
 
 public partial class AgencyService
 {
-    public async Task<AgencyBill> GenerateBillAsync(Session s, AgencyBillInput r)
+    public virtual async Task<AgencyBill> SaveBillAsync(SessionInfo s, AgencyBillInput r)
     {
         DocHelpers.Require(s, CreatePermission);
         guard.EnsureTransactionsAllowed();
@@ -136,7 +132,7 @@ public partial class AgencyService
         // no stock moved.
         await Accounts.Posting.PostAgencyBillAsync(uow.Connection, uow.Transaction, billId, s.UserId, now);
 
-        await audit.WriteAsync(uow, s.UserId, "agency_bills", billId, "INSERT", after: new { no, r });
+        await audit.WriteAsync(uow, s.UserId, "agency_bills", billId, "INSERT", newValues: new { no, r });
         await uow.CommitAsync();
 
         // The bill is reloaded on a new connection because the unit of work has already committed.

@@ -1,7 +1,6 @@
 using Dapper;
 using IxraLin.Data;
 using IxraLin.Domain;
-using IxraLin.Services.Abstractions;
 using IxraLin.Services.Core;
 using IxraLin.Services.Infrastructure;
 
@@ -9,7 +8,7 @@ namespace IxraLin.Services.Agency;
 
 public partial class AgencyService
 {
-    public async Task<AgencyDispatch> SaveAsync(Session s, AgencyDispatchInput r)
+    public virtual async Task<AgencyDispatch> SaveDispatchAsync(SessionInfo s, AgencyDispatchInput r)
     {
         DocHelpers.Require(s, CreatePermission);
         eae.EnsureTransactionsAllowed();

@@ -4,7 +4,7 @@ public sealed record BalePressing(
     long Id, string PressNo, string PressDate, string? SeasonName,
     long? ShiftId, string? ShiftName, long? MachineId, string? MachineName, string? OperatorName,
     long GodownId, string GodownName,
-    string OwnerKind, string OwnerName,
+    string OwnerKind, string? OwnerName,
     BaleQuality Quality, decimal InputKg, decimal OutputKg,
     string Status, string? Remarks, string? CancelReason, long RowVersion,
     IReadOnlyList<PressingInputRow> Inputs, IReadOnlyList<BaleRow> Bales,

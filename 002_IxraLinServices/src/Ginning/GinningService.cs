@@ -7,42 +7,6 @@ using IxraLin.Services.Infrastructure;
 
 namespace IxraLin.Services.Ginning;
 
-// ==================== gin sysalor ====================
-
-/// <summary>
-/// A sysalor lot with stock left in one godown, offered as input for a gin.
-/// </summary>
-public sealed record AvailableSysalorLot(
-    long BatchId, string BatchNo, long GodownId, string GodownName,
-    long ItemId, string ItemName, long? VarietyId, string? VarietyName,
-    string OwnerKind, long? OwnerPartyId, long? AgencyId, string? OwnerName, int? MoisturePercent,
-    int Bags, decimal AvailableKg);
-
-/// <summary>One output item on the picker: lint, cotton seed, waste, short fibre or droppings.</summary>
-public sealed record GinningOutputItem(long Id, string Name, string Category);
-
-/// <summary>Read-only list/detail rows for the ginning page.</summary>
-public sealed record GinningInputRow(
-    long BatchId, string BatchNo, long GodownId, string GodownName,
-    string ItemName, string? VarietyName,
-    decimal Kg, int Bags);
-
-public sealed record GinningOutputRow(
-    long ItemId, string ItemName, string Category,
-    long GodownId, string GodownName,
-    decimal Kg, int Bags,
-    string? OutputBatchNo, long? OutputBatchId);
-
-public sealed record GinningBatch(
-    long Id, string BatchNo, string BatchDate,
-    string? SeasonName, long? ShiftId, string? ShiftName, long? MachineId, string? MachineName,
-    string? OperatorName,
-    string OwnerKind, string? OwnerName,
-    int? MoisturePercent,
-    decimal InputKg, decimal OutputKg,
-    string Status, string? Remarks, string? CancelReason, long RowVersion,
-    IReadOnlyList<GinningInputRow> Inputs, IReadOnlyList<GinningOutputRow> Outputs);
-
 public class GinningService
 {
     private readonly SqliteConnectionFactory dni;

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using IxraLin.Data;
+using IxraLin.Domain;
 using IxraLin.Services.Core;
 using IxraLin.Services.Infrastructure;
 

@@ -1,7 +1,6 @@
 using Dapper;
 using IxraLin.Data;
 using IxraLin.Domain;
-using IxraLin.Domain.Entities;
 using IxraLin.Services.Core;
 using IxraLin.Services.Infrastructure;
 using Microsoft.Data.Sqlite;
@@ -17,9 +16,9 @@ public partial class JobWorkService
     /// the right side (inward/outward) and in this branch, and not already used on another
     /// posted entry. Returns the gate-linked vehicle number/party to carry forward.
     /// </summary>
-    private static async Task<(string? VehicleNumber, long? PartyId)> ValidateWeighmentForEntryAsync(
-        SqliteConnection c, SqliteTransaction tx, long weighmentId, bool inward,
-        SessionInfo s, long exceptDocId, CancellationToken ct = default)
+    private static async Task<(string? Vehicle, long? PartyId)> CheckWeighmentAsync(
+        SqliteConnection c, SqliteTransaction tx, SessionInfo s, long weighmentId, bool inward = false,
+        long exceptDocId = 0, CancellationToken ct = default)
     {
         var w = await c.QuerySingleOrDefaultAsync<(long BranchId, string Status, string Purpose,
             string? VehicleNumber, long? PartyId)>(
@@ -51,7 +50,7 @@ public partial class JobWorkService
         return (w.VehicleNumber, w.PartyId);
     }
 
-    public async Task CancelReceiptAsync(SessionInfo s, long id, string reason, CancellationToken ct = default)
+    public virtual async Task CancelReceiptAsync(SessionInfo s, long id, string reason, CancellationToken ct = default)
     {
         DocHelpers.Require(s, CancelPermission);
         DocHelpers.RequireReason(reason);

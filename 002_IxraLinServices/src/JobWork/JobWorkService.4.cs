@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
 using IxraLin.Data;
-using IxraLin.Data.Models;
 using IxraLin.Domain;
 using IxraLin.Services.Accounts;
 using IxraLin.Services.Core;
@@ -22,7 +21,7 @@ public partial class JobWorkService : IModuleService
 {
     /// <summary>Creates and posts a job-work bill for the party's selected ginning batches and pressings;
     /// seed bought is taken FIFO from the party's lots into a new own lot.</summary>
-    public async Task<JobBill> CreateAsync(Session session, JobBillInput input)
+    public virtual async Task<JobBill> SaveBillAsync(SessionInfo session, JobBillInput input)
     {
         DocHelpers.Require(session, CreatePermission);
         gate.EnsureTransactionsAllowed();

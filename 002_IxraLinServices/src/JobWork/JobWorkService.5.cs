@@ -11,7 +11,7 @@ public partial class JobWorkService
 {
     /// <summary>Post a jobwork delivery. It sends the party's bales and loose goods back
     /// out of your godown, each line against the party, and records the delivered weight.</summary>
-    public async Task<JobDelivery> PostAsync(AppSession s, JobDeliveryInput r)
+    public virtual async Task<JobDelivery> SaveDeliveryAsync(SessionInfo s, JobDeliveryInput r)
     {
         DocHelpers.Require(s, CreatePermission);
         _access.EnsureTransactionsAllowed();

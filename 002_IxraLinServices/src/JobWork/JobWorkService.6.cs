@@ -12,7 +12,7 @@ namespace IxraLin.Services.JobWork;
 /// </summary>
 public partial class JobWorkService
 {
-    public async Task<JobReceipt> SaveReceiptAsync(Session s, JobReceiptInput r)
+    public virtual async Task<JobReceipt> SaveReceiptAsync(SessionInfo s, JobReceiptInput r)
     {
         DocHelpers.Require(s, CreatePermission);
         guard.EnsureTransactionsAllowed();
@@ -129,24 +129,3 @@ VALUES (@b, @fyId, @date, @GodownId, @ItemId, @VarietyId, @batchId, @g, @Bags, 0
         return (await LoadReceiptAsync(c, null, id))!;
     }
 }
-
-public class JobReceiptInput
-{
-    public long Id { get; set; }
-    public long RowVersion { get; set; }
-    public long PartyId { get; set; }
-    public long? WeighmentId { get; set; }
-    public string? VehicleNumber { get; set; }
-    public long GodownId { get; set; }
-    public long ItemId { get; set; }
-    public long? VarietyId { get; set; }
-    public int Bags { get; set; }
-    public decimal Kg { get; set; }
-    /// <summary>0–50 %; null when not measured.</summary>
-    public decimal? MoisturePercent { get; set; }
-    public string? Remarks { get; set; }
-}
-
-public record JobReceipt(long Id, long BranchId, long FyId, string? ReceiptNo, string ReceiptDate, string? VehicleNumber,
-    long PartyId, string PartyName, long? VarietyId, string? VarietyName, int Bags,
-    string? QtyText, int? MoisturePercentBp, long? SeasonId, string? Status, long? BatchId, long RowVersion);

@@ -13,7 +13,7 @@ public partial class JobWorkService
     /// Cancels a posted job work bill in one transaction: it removes the bill's stock and work
     /// lines, sets the status to CANCELLED, runs the posting and writes an audit entry.
     /// </summary>
-    public async Task ReverseBillAsync(SessionInfo s, long id, string reason)
+    public virtual async Task CancelBillAsync(SessionInfo s, long id, string reason)
     {
         DocHelpers.Require(s, CancelPermission);
         DocHelpers.RequireReason(reason);
@@ -46,7 +46,7 @@ public partial class JobWorkService
         await u.CommitAsync(default);
     }
 
-    public async Task ReverseDeliveryAsync(SessionInfo s, long id, string reason)
+    public virtual async Task CancelDeliveryAsync(SessionInfo s, long id, string reason)
     {
         DocHelpers.Require(s, CancelPermission);
         DocHelpers.RequireReason(reason);

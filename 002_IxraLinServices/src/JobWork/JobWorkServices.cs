@@ -1,7 +1,4 @@
 using IxraLin.Data;
-using IxraLin.Domain.JobWork;
-using IxraLin.Services.Inventory;
-using IxraLin.Services.Parties;
 
 namespace IxraLin.Services.JobWork;
 

@@ -366,7 +366,7 @@ public class SysalorPurchaseService
             }, tx);
 
         // NO-12: a sack can only be issued as much as there is on it.
-        await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, new { batchId });
+        await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, [batchId]);
 
         // Posting is given only the bill id, so it reads the row as written above. It runs inside
         // the same transaction, so a posting failure leaves no bill, lot or movement behind.
@@ -398,7 +398,7 @@ public class SysalorPurchaseService
         // quantity. The lot row itself is kept.
         await conn.ExecuteAsync("DELETE FROM stock_movements WHERE doc_type = 'PURCHASE' AND doc_id = @id", new { id }, tx);
         if (row.BatchId is { } batchId)
-            await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, new { batchId });              // NO-12
+            await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, [batchId]);              // NO-12
         await conn.ExecuteAsync(
             "UPDATE sysalor_purchases SET status = 'CANCELLED', cancel_reason = @reason, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id",
             new { reason, user = s.UserId, now, id }, tx);

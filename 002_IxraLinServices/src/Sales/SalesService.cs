@@ -1,8 +1,5 @@
 using System.Text.Json;
 using Dapper;
-using IxraLin.Data.Sales;
-using IxraLin.Data.Stock;
-using IxraLin.Data.Support;
 
 namespace IxraLin.Services.Sales;
 

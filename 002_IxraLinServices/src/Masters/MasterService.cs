@@ -1,0 +1,4 @@
+namespace IxraLin.Services.Masters;
+
+// Filled by the masters issue.
+public class MasterService;
