@@ -1,5 +1,7 @@
+using IxraLin.Data;
 using IxraLin.Domain;
 using IxraLin.Services.Core;
+using IxraLin.Services.Ginning;
 
 namespace IxraLin.Tests;
 
@@ -21,5 +23,47 @@ public class CoreTests
         var auth = mill.Get<AuthService>();
         Assert.Equal(LoginOutcome.InvalidCredentials, (await auth.LoginAsync("admin", "wrong")).Outcome);
         Assert.Equal(LoginOutcome.InvalidCredentials, (await auth.LoginAsync("nobody", "secret123")).Outcome);
+    }
+
+    [Fact]
+    public async Task A_user_without_the_permission_is_refused()
+    {
+        using var mill = await Mill.StartAsync();
+        var clerk = mill.Session with { Permissions = ["GINNING.VIEW"] };
+        var ex = await Assert.ThrowsAsync<BusinessRuleException>(() => mill.Get<GinningSettingsService>().SaveAsync(clerk, new GinningSettings()));
+        Assert.Contains("permission", ex.Message);
+    }
+
+    [Fact]
+    public async Task Ginning_settings_saved_are_read_back()
+    {
+        using var mill = await Mill.StartAsync();
+        var settings = mill.Get<GinningSettingsService>();
+        await settings.SaveAsync(mill.Session, new GinningSettings(MoistureLimitPercent: 9m, BalePrefix: " ab "));
+        var read = await settings.GetAsync(mill.Session);
+        Assert.Equal(9m, read.MoistureLimitPercent);
+        Assert.Equal("AB", read.BalePrefix);
+    }
+
+    [Fact]
+    public async Task The_printers_read_the_company()
+    {
+        using var mill = await Mill.StartAsync();
+        var company = await mill.Get<CompanyService>().GetCompanyAsync(mill.Session.CompanyId);
+        Assert.Equal("Sri Lakshmi Cotton Mills", company.Name);
+        Assert.Equal("36ABCDE1234F1Z5", company.Gstin);
+    }
+
+    [Fact]
+    public async Task Numbers_drawn_in_a_row_from_one_series_follow_each_other()
+    {
+        using var mill = await Mill.StartAsync();
+        await using var uow = await UnitOfWork.BeginAsync(mill.Get<SqliteConnectionFactory>());
+        var (fyId, label) = await DocHelpers.FyForAsync(uow.Connection, uow.Transaction, mill.Session.CompanyId, new DateOnly(2026, 12, 13));
+        var numbering = mill.Get<NumberingService>();
+        await numbering.EnsureSeriesAsync(uow, mill.Session.BranchId, fyId, "SALES", $"SI/{label}/");
+        await numbering.EnsureSeriesAsync(uow, mill.Session.BranchId, fyId, "SALES", $"SI/{label}/");
+        Assert.Equal("SI/26-27/00001", await numbering.NextAsync(uow, mill.Session.BranchId, fyId, "SALES"));
+        Assert.Equal("SI/26-27/00002", await numbering.NextAsync(uow, mill.Session.BranchId, fyId, "SALES"));
     }
 }
