@@ -32,9 +32,12 @@ if (args.Length > 0 && args[0] is "install" or "uninstall")
     return ServiceSetup.Run(args[0], installerFolder);
 
 var config = AppConfig.TryLoad(installerFolder);
+// A missing (or, in Client mode, empty) data folder logs to the bootstrap folder: the file sink
+// creates its folder, so logging into <DataRoot>/Logs would create the missing data folder and the
+// next start would put a new empty database in it.
 Log.Logger = new LoggerConfiguration()
     .MinimumLevel.Information()
-    .WriteTo.File(Path.Combine(config is null ? installerFolder.BootstrapLogFolder : AppPaths.LogsFolder(config.DataRoot), "DalroVia-.log"),
+    .WriteTo.File(Path.Combine(config is null || !Directory.Exists(config.DataRoot) ? installerFolder.BootstrapLogFolder : AppPaths.LogsFolder(config.DataRoot), "DalroVia-.log"),
         rollingInterval: RollingInterval.Day, retainedFileCountLimit: 60, fileSizeLimitBytes: 1024 * 1024 * 1024,
         outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
     .CreateLogger();
