@@ -51,7 +51,8 @@ public static class InvoicePrinter
         page.Children.Add(content);
 
         // Single-page FixedDocument wrapping the laid-out page.
-        var pc = new PageContent(); pc.AddChild(page);
+        // PageContent implements IAddChild explicitly, so the page is added through the interface.
+        var pc = new PageContent(); ((System.Windows.Markup.IAddChild)pc).AddChild(page);
         var fixedDoc = new FixedDocument();
         // The paginator's page size must match the FixedPage or the printed page is scaled or cut.
         fixedDoc.DocumentPaginator.PageSize = new Size(pageW, pageH);

@@ -9,7 +9,7 @@ public sealed record PendingJobWeighment(
     string VehicleNumber,
     string BusinessDate,
     long?  PartyId,
-    string PartyName,
+    string? PartyName,
     long?  ItemId,
     long?  VarietyId,
     int?   Bags,

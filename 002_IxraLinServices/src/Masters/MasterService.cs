@@ -53,8 +53,9 @@ public class MasterService(SqliteConnectionFactory db, IClock clock)
         {
             var v = Plain(record[f.Column]);
             if (v is string text) v = DocHelpers.Blank(text);
+            // Five digits, the width of the seeded item codes (I00001…), so auto codes sort with them.
             if (f.Column == "code" && v is null && d.AutoCodePrefix is { } prefix)
-                v = prefix + (await c.ExecuteScalarAsync<long>($"SELECT COUNT(*) + 1 FROM {d.Table} WHERE {scope} = @scopeId", new { scopeId }, uow.Transaction)).ToString("0000");
+                v = prefix + (await c.ExecuteScalarAsync<long>($"SELECT COUNT(*) + 1 FROM {d.Table} WHERE {scope} = @scopeId", new { scopeId }, uow.Transaction)).ToString("00000");
             if (v is null || v is string[] { Length: 0 })
             {
                 if (f.Required) throw new BusinessRuleException($"{f.Label} is required.");
@@ -76,6 +77,7 @@ public class MasterService(SqliteConnectionFactory db, IClock clock)
         }
         d.OnSaving?.Invoke(new MasterSavingContext(null, row, clock.UtcNow));
         row[scope] = scopeId;
+        row["created_by"] = s.UserId;
         var id = await c.ExecuteScalarAsync<long>(
             $"INSERT INTO {d.Table} ({string.Join(", ", row.Keys)}) VALUES ({string.Join(", ", row.Keys.Select(k => "@" + k))}) RETURNING id",
             new DynamicParameters(row), uow.Transaction);
@@ -105,8 +107,9 @@ public class MasterService(SqliteConnectionFactory db, IClock clock)
                 _ => (long)n,
             };
         }
-        if (f.Kind == FieldKind.Bool) return v is true or "true" or "1" ? 1 : 0;
         var text = Convert.ToString(v, CultureInfo.InvariantCulture)!;
+        // A checkbox gives true, a typed or wire value "True"/"true"/"1" or the number 1.
+        if (f.Kind == FieldKind.Bool) return text.Equals("true", StringComparison.OrdinalIgnoreCase) || text == "1" ? 1 : 0;
         if (f.MaxLength > 0 && text.Length > f.MaxLength) throw new BusinessRuleException($"{f.Label} can have at most {f.MaxLength} characters.");
         if (f.Kind == FieldKind.Choice && f.Options?.Any(o => o.Code == text) != true)
             throw new BusinessRuleException($"{f.Label}: '{text}' is not one of the choices.");

@@ -17,10 +17,11 @@ public sealed record DashCmr(string Season, decimal DueQtl, decimal DeliveredQtl
 public sealed record DashDay(DateOnly Date, decimal PurchaseQtl, decimal SalesQtl, decimal GinnedQtl = 0);
 
 /// <summary>
-/// Held and Bales default to null, so readers must check them before use.
+/// Month and Money are null when the role may not see them, and Held and Bales default to null,
+/// so readers must check them before use.
 /// </summary>
-public sealed record Dashboard(DashToday Today, DashMonth Month,
-    IReadOnlyList<DashStock> Stock, DashMoney Money, DashPending Pending,
+public sealed record Dashboard(DashToday Today, DashMonth? Month,
+    IReadOnlyList<DashStock> Stock, DashMoney? Money, DashPending Pending,
     IReadOnlyList<DashCmr> Cmr, IReadOnlyList<DashDay> Days,
     IReadOnlyList<DashStock>? Held = null,
     DashBales? Bales = null);

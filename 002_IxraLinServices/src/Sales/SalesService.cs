@@ -28,7 +28,11 @@ public sealed record SalesLineInput(
     decimal RateBasisKg = 100m);
 
 public sealed record EwayInfo(string? BillNo, DateOnly? BillDate, string? TransporterName,
-    string? TransporterId, string? LrNo, int? DistanceKm);
+    string? TransporterId, string? LrNo, int? DistanceKm)
+{
+    /// <summary>Any field but the date is set: the same fields that decide, on loading, whether an invoice has e-way details.</summary>
+    public bool Any => BillNo is not null || TransporterName is not null || TransporterId is not null || LrNo is not null || DistanceKm is not null;
+}
 
 public sealed record SalesInvoiceInput(
     long Id,

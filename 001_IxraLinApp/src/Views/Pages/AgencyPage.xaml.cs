@@ -342,6 +342,41 @@ public partial class AgencyPage : UserControl
         ShowArrival(a);
     }
 
+    private void ShowArrival(AgencyArrival a)
+    {
+        // Filling the boxes must not run the slip handler, which would refill them from a pending
+        // slip.
+        _filling = true;
+        _arrival = a;
+        // A posted arrival opens for editing; any other status is cancelled and stays read-only.
+        var posted = a.Status == "POSTED";
+        RTitle.Text = $"Arrival {a.ArrivalNo}  ·  {Fmt.Date(a.ArrivalDate)}";
+        RPill.Visibility = posted ? Visibility.Collapsed : Visibility.Visible;
+        RCancel.Visibility = posted && CanCancel ? Visibility.Visible : Visibility.Collapsed;
+        RForm.IsEnabled = RSave.IsEnabled = posted && CanCreate;
+        RError.Text = posted ? "" : "Cancelled: " + a.CancelReason;
+        // The saved slip is no longer pending and is kept on save, so the combo shows "without
+        // weighbridge".
+        RWeighment.SelectedIndex = 0;
+        RAgency.SelectedValue = a.AgencyId;
+        RVehicle.Text = a.VehicleNumber ?? "";
+        RFarmer.Text = a.FarmerName ?? "";
+        RVillage.Text = a.Village ?? "";
+        RRef.Text = a.AgencyRef ?? "";
+        RItem.SelectedValue = a.ItemId;
+        RVariety.SelectedValue = a.VarietyId ?? 0L;
+        RGodown.SelectedValue = a.GodownId;
+        RBags.Text = a.Bags != 0 ? a.Bags.ToString(Inv) : "";
+        RKg.Text = N(a.Kg);
+        // A slip's net kg stays locked, as when the arrival was made from it.
+        RKg.IsReadOnly = a.WeighmentId is not null;
+        RMoisture.Text = a.MoistureBp is { } bp ? N(new BasisPoints(bp).Percent) : "";
+        RRate.Text = N(a.RatePerQtl);
+        RRemarks.Text = a.Remarks ?? "";
+        _filling = false;
+        ArrivalAmount();
+    }
+
     // ── G&P dispatch ──────────────────────────────────────────
     private async void NewDispatch()
     {

@@ -260,6 +260,36 @@ public partial class JobWorkPage : UserControl
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
     }
 
+    void ShowReceipt(JobReceipt r)
+    {
+        // Filling the boxes must not run the slip handler, which would refill them from a pending
+        // slip.
+        _filling = true;
+        _receipt = r;
+        // A posted receipt opens for editing; any other status is cancelled and stays read-only.
+        var posted = r.Status == "POSTED";
+        RTitle.Text = $"Receipt {r.ReceiptNo}  ·  {Fmt.Date(r.ReceiptDate)}";
+        RPill.Visibility = posted ? Visibility.Collapsed : Visibility.Visible;
+        RCancel.Visibility = posted && CanCancel ? Visibility.Visible : Visibility.Collapsed;
+        RForm.IsEnabled = RSave.IsEnabled = posted && CanCreate;
+        RError.Text = posted ? "" : "Cancelled: " + r.CancelReason;
+        // The saved slip is no longer pending and is kept on save, so the combo shows "without
+        // weighbridge".
+        RWeighment.SelectedIndex = 0;
+        RParty.SelectedValue = r.PartyId;
+        RVehicle.Text = r.VehicleNumber ?? "";
+        RItem.SelectedValue = r.ItemId;
+        RVariety.SelectedValue = r.VarietyId ?? 0L;
+        RGodown.SelectedValue = r.GodownId;
+        RBags.Text = r.Bags != 0 ? r.Bags.ToString(Inv) : "";
+        RKg.Text = N(r.Kg);
+        // A slip's net kg stays locked, as when the receipt was made from it.
+        RKg.IsReadOnly = r.WeighmentId is not null;
+        RMoisture.Text = r.MoistureBp is { } bp ? N(new BasisPoints(bp).Percent) : "";
+        RRemarks.Text = r.Remarks ?? "";
+        _filling = false;
+    }
+
     #endregion
     #region Delivery
 
@@ -742,6 +772,8 @@ public partial class JobWorkPage : UserControl
         public sealed record DeliveryItem(JobDelivery D)
         {
             public string DateText => Fmt.Date(D.DeliveryDate);
+            // Loose lines are the ones with no bale number, as ShowDelivery splits them.
+            public decimal LooseKg => D.Lines.Where(l => l.BaleNo is null).Sum(l => l.Kg);
             // i18n-exempt: status text
             public string StatusText => D.Status == "POSTED" ? "" : "Cancelled";
         }
