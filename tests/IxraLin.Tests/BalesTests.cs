@@ -145,7 +145,8 @@ public class BalesTests
         await svc.CancelAsync(mill.Session, p.Id, "wrong weights");
         Assert.Empty(await svc.StockAsync(mill.Session));
         Assert.Equal(500m, (await svc.AvailableLintAsync(mill.Session)).Single().Kg);
-        Assert.Equal(("CANCELLED", "wrong weights"), ((await svc.GetAsync(mill.Session, p.Id))!.Status, (await svc.GetAsync(mill.Session, p.Id))!.CancelReason));
+        var c = (await svc.GetAsync(mill.Session, p.Id))!;
+        Assert.Equal(("CANCELLED", "wrong weights", 2), (c.Status, c.CancelReason, c.Bales.Count));
         Assert.Equal(p.Bales[0].BaleNo, (await mill.PressAsync(batch, 2)).Bales[0].BaleNo);
     }
 

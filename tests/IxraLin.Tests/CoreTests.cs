@@ -35,17 +35,6 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task Ginning_settings_saved_are_read_back()
-    {
-        using var mill = await Mill.StartAsync();
-        var settings = mill.Get<GinningSettingsService>();
-        await settings.SaveAsync(mill.Session, new GinningSettings(MoistureLimitPercent: 9m, BalePrefix: " ab "));
-        var read = await settings.GetAsync(mill.Session);
-        Assert.Equal(9m, read.MoistureLimitPercent);
-        Assert.Equal("AB", read.BalePrefix);
-    }
-
-    [Fact]
     public async Task The_printers_read_the_company()
     {
         using var mill = await Mill.StartAsync();

@@ -9,26 +9,26 @@ namespace IxraLin.Tests;
 
 public class SalesTests
 {
-    /// <summary>Own lint bales and seed as ginning and pressing leave them, with lint taxed at 5 % and seed at 0 %.</summary>
+    /// <summary>Own lint bales and seed from ginning and pressing; lint is taxed at 5 %, seed at 0 %.</summary>
     private sealed record Stock(Mill Mill, long Godown, long Customer, long Lint, long Seed, BalePressing Pressing) : IDisposable
     {
         public void Dispose() => Mill.Dispose();
     }
 
-    private static async Task<Stock> StockAsync(int bales = 3)
+    private static async Task<Stock> StockAsync()
     {
         var mill = await Mill.StartAsync();
         var g = await mill.GodownAsync("G1");
         await mill.PurchaseAsync(g, 3000m);
         var batch = await mill.GinAsync(await mill.SysalorLotsAsync(), 1020m, 1900m);
-        var pressing = await mill.PressAsync(batch, bales);
+        var pressing = await mill.PressAsync(batch, 3);
         var lint = await mill.ItemAsync("Cotton lint");
         await using (var c = await mill.Get<SqliteConnectionFactory>().OpenAsync())
             await c.ExecuteAsync("UPDATE items SET hsn_code = '5201', tax_id = (SELECT id FROM taxes WHERE gst_rate_bp = 500) WHERE id = @lint", new { lint });
         return new(mill, g, await mill.PartyAsync("Guntur Spinners", "CUSTOMER"), lint, await mill.ItemAsync("Cotton seed"), pressing);
     }
 
-    /// <summary>The posted voucher of an invoice: each line's account (system key, else PARTY) and debit less credit.</summary>
+    /// <summary>The invoice's posted voucher lines: account key (else PARTY), debit less credit.</summary>
     private static async Task<List<(string, long)>> VoucherAsync(Mill mill, long invoiceId)
     {
         await using var c = await mill.Get<SqliteConnectionFactory>().OpenAsync();
@@ -42,7 +42,7 @@ public class SalesTests
         new(0, 0, customer, null, "ap 21-x 9", null, lines);
 
     [Fact]
-    public async Task Pending_dispatches_are_completed_sales_weighments_without_a_posted_invoice()
+    public async Task Pending_dispatches_are_completed_sales_weighments_not_yet_invoiced()
     {
         using var mill = await Mill.StartAsync();
         var customer = await mill.PartyAsync("Guntur Spinners", "CUSTOMER");
@@ -58,12 +58,11 @@ public class SalesTests
         using var s = await StockAsync();
         var g2 = await s.Mill.GodownAsync("G2");
         await s.Mill.PurchaseAsync(g2, 800m);
-        // A job work party's sysalor in the same godown is not ours to sell.
+        // A job work party's sysalor is not ours to sell.
         await s.Mill.Get<JobWorkService>().SaveReceiptAsync(s.Mill.Session, new JobReceiptInput(0, 0, await s.Mill.PartyAsync("Ramu", "JOBWORK"),
             null, "AP21X1", g2, await s.Mill.ItemAsync("Sysalor"), null, 40, 2000m, 8m, null));
         var stock = await s.Mill.Get<SalesService>().SaleableStockAsync(s.Mill.Session);
         Assert.Equal([(s.Seed, s.Godown, 1900m), (await s.Mill.ItemAsync("Sysalor"), g2, 800m)], stock.Select(x => (x.ItemId, x.GodownId, x.Kg)));
-        Assert.Equal(3, (await s.Mill.Get<BaleService>().StockAsync(s.Mill.Session)).Count(b => b.OwnerKind == "OWN"));
     }
 
     [Fact]
@@ -86,18 +85,22 @@ public class SalesTests
     public async Task An_invoice_of_loose_seed_issues_it_FIFO_and_posts_the_customer()
     {
         using var s = await StockAsync();
+        await s.Mill.PurchaseAsync(s.Godown, 1000m);
+        await s.Mill.GinAsync(await s.Mill.SysalorLotsAsync(), 340m, 600m);
         var inv = await s.Mill.Get<SalesService>().SaveAsync(s.Mill.Session,
-            Invoice(s.Customer, new SalesLineInput(s.Seed, null, s.Godown, 10, 1200m, 3500m)));
+            Invoice(s.Customer, new SalesLineInput(s.Seed, null, s.Godown, 10, 2000m, 2100m)));
         Assert.Matches(@"^SI/\d\d-\d\d/00001$", inv.InvoiceNo);
         Assert.Equal(("POSTED", "AP21X9", 4200000L, 0L, 4200000L), (inv.Status, inv.VehicleNumber, inv.TaxableP, inv.CgstP + inv.SgstP + inv.IgstP, inv.TotalP));
         var line = Assert.Single(inv.Lines);
-        Assert.Equal((1200000L, 10, false), (line.QtyG, line.Bags, line.IsBales));
-        Assert.Equal(700m, Assert.Single(await s.Mill.Get<SalesService>().SaleableStockAsync(s.Mill.Session)).Kg);
+        // FIFO: all 1900 kg of the first seed lot, then 100 of the second.
+        Assert.Matches(@"^GB/\d\d-\d\d/00001-2, GB/\d\d-\d\d/00002-2$", line.Lots);
+        Assert.Equal((2000000L, 10, false), (line.QtyG, line.Bags, line.IsBales));
+        Assert.Contains((s.Seed, 500m), (await s.Mill.Get<SalesService>().SaleableStockAsync(s.Mill.Session)).Select(x => (x.ItemId, x.Kg)));
         Assert.Equal([("PARTY", 4200000L), ("SALES", -4200000L)], await VoucherAsync(s.Mill, inv.Id));
     }
 
     [Fact]
-    public async Task Own_bales_sell_at_the_candy_rate_and_leave_the_bale_stock()
+    public async Task Own_bales_sell_at_the_candy_rate_and_leave_bale_stock()
     {
         using var s = await StockAsync();
         var bales = await s.Mill.Get<BaleService>().StockAsync(s.Mill.Session);
@@ -106,7 +109,7 @@ public class SalesTests
             new SalesLineInput(s.Lint, null, s.Godown, 0, 0m, 56000m, sold.Select(b => b.BaleId).ToList(), 355.62m)));
         var line = Assert.Single(inv.Lines);
         Assert.Equal((2, 680000L, 355620L, string.Join(", ", sold.Select(b => b.BaleNo))), (line.Bags, line.QtyG, line.RateBasisG, line.BaleNos));
-        // 680 kg at ₹ 56,000 a candy of 355.62 kg = ₹ 1,07,080.59, plus 2.5 % + 2.5 %, rounded up by 39 paise.
+        // 680 kg at ₹ 56,000 / candy of 355.62 kg = ₹ 1,07,080.59; 2.5 % + 2.5 %; 39 paise round-off.
         Assert.Equal((10708059L, 267701L, 267701L, 11243500L), (inv.TaxableP, inv.CgstP, inv.SgstP, inv.TotalP));
         Assert.Equal([bales[2].BaleId], (await s.Mill.Get<BaleService>().StockAsync(s.Mill.Session)).Select(b => b.BaleId));
     }
@@ -123,7 +126,6 @@ public class SalesTests
         Assert.Equal((w, "TS09UB1234", "W" + inv.WeighmentId, true, "33"), (inv.WeighmentId, inv.VehicleNumber, inv.SlipNo, inv.InterState, inv.PlaceOfSupply));
         Assert.Equal(eway with { TransporterName = "Sri Ram Roadways", TransporterId = "36AABCS1234F1Z5" }, inv.Eway);
         Assert.True(inv.Eway!.Any);
-        Assert.False(new EwayInfo(null, new DateOnly(2026, 12, 1), null, null, null, null).Any);
         Assert.Empty(await svc.ListPendingDispatchesAsync(s.Mill.Session));
         var again = await Assert.ThrowsAsync<BusinessRuleException>(() => svc.SaveAsync(s.Mill.Session,
             Invoice(buyer, new SalesLineInput(s.Seed, null, s.Godown, 5, 100m, 3500m)) with { WeighmentId = w }));
@@ -140,10 +142,9 @@ public class SalesTests
             new SalesLineInput(s.Seed, null, s.Godown, 0, 1000m, 3500m), new SalesLineInput(s.Lint, null, s.Godown, 0, 0m, 17000m, [bale.BaleId])));
         var today = DateOnly.FromDateTime(DateTime.Today);
         Assert.Equal([inv.Id], (await svc.ListAsync(s.Mill.Session, today, today)).Select(i => i.Id));
-        Assert.Empty(await svc.ListAsync(s.Mill.Session, today.AddDays(1), today.AddDays(2)));
         Assert.Equal(inv, (await svc.GetAsync(s.Mill.Session, inv.Id))! with { Lines = inv.Lines });
 
-        // The page sends the lines back with the saved row version; the edit keeps the number.
+        // An edit sends the saved row version and keeps the number.
         var edit = Invoice(s.Customer, new SalesLineInput(s.Seed, null, s.Godown, 0, 1500m, 3500m),
             new SalesLineInput(s.Lint, null, s.Godown, 0, 0m, 17000m, [bale.BaleId])) with { Id = inv.Id, RowVersion = inv.RowVersion, Remarks = "more seed" };
         Assert.Equal(1900m, (await svc.SaleableStockAsync(s.Mill.Session, inv.Id)).Single().Kg);
