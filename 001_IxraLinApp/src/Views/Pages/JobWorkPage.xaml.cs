@@ -786,6 +786,10 @@ public partial class JobWorkPage : UserControl
             public string NetText => B.Calc.NetP >= 0 ? new Money(B.Calc.NetP).ToString() : $"{new Money(-B.Calc.NetP)} Cr";
             // i18n-exempt: status text
             public string StatusText => B.Status == "POSTED" ? "" : "Cancelled";
+            // The bill keeps paise; the grid's columns are in rupees.
+            public string GinningText => new Money(B.Calc.GinningP).ToString();
+            public string PressingText => new Money(B.Calc.PressingP).ToString();
+            public string SeedText => new Money(B.Calc.SeedP).ToString();
         }
 
         /// <summary>A checkbox row over an entity we need back on save.</summary>

@@ -276,10 +276,11 @@ public partial class SalesPage : UserControl
         EVehicle.Text = inv.VehicleNumber ?? "";
         EVehicle.IsReadOnly = true;
         _lines.Clear();
-        BUnit.SelectedIndex = 0;                   // saved lines are kg + rate/qtl; allocations drop on refresh
+        BUnit.SelectedIndex = 0;
+        // Saved lines keep their rate basis (candy or quintal) and their bales, so re-saving prices them as billed.
         foreach (var l in inv.Lines) _lines.Add(new LineRow(
             new SaleableStock(l.ItemId, l.ItemName, l.VarietyId, l.VarietyName, l.GodownId, l.GodownName, 0, 0),
-            l.Bags, l.QtyG / 1000m, l.RateP / 100m));
+            l.Bags, l.QtyG / 1000m, l.RateP / 100m, l.BaleIds, l.RateBasisKg));
         ERemarks.Text = inv.Remarks ?? "";
         ShowEway(inv.Eway);
         FormScroll.ScrollToTop();
