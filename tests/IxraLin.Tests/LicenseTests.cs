@@ -1,7 +1,6 @@
 using IxraLin.Domain;
 using IxraLin.Services.Infrastructure;
 using IxraLin.Services.Licensing;
-using IxraLin.Services.Purchase;
 
 namespace IxraLin.Tests;
 
@@ -15,9 +14,7 @@ public class LicenseTests
         Assert.Equal(LicenseStatus.NotActivated, check.Status);
         Assert.False(check.AllowsTransactions);
         var godown = await mill.GodownAsync("G1");
-        var supplier = await mill.PartyAsync("Ramaiah", "FARMER");
-        var bill = new SysalorPurchaseInput(0, 0, null, supplier, null, godown, await mill.ItemAsync("Sysalor"), null, null, 10, 1000m, 1m, 8m, 7000m, 0m);
-        var ex = await Assert.ThrowsAsync<BusinessRuleException>(() => mill.Get<SysalorPurchaseService>().SaveAsync(mill.Session, bill));
+        var ex = await Assert.ThrowsAsync<BusinessRuleException>(() => mill.PurchaseAsync(godown, 1000m));
         Assert.Equal(check.Message, ex.Message);
     }
 

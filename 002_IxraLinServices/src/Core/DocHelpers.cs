@@ -1,6 +1,7 @@
 using Dapper;
 using IxraLin.Domain;
 using IxraLin.Services.Infrastructure;
+using IxraLin.Services.Masters;
 using Microsoft.Data.Sqlite;
 
 namespace IxraLin.Services.Core;
@@ -8,10 +9,6 @@ namespace IxraLin.Services.Core;
 /// <summary>Rules that every document service applies the same way.</summary>
 public static class DocHelpers
 {
-    // Godowns, machines and shifts belong to a branch; every other master to the company.
-    private static readonly HashSet<string> BranchTables = ["godowns", "machines", "shifts"];
-    private static readonly HashSet<string> RefTables = ["agencies", "godowns", "grades", "items", "machines", "parties", "shifts", "varieties"];
-
     public static void Require(SessionInfo s, string permission)
     {
         if (!s.Has(permission)) throw new BusinessRuleException($"You do not have permission for this ({permission}).");
@@ -28,11 +25,10 @@ public static class DocHelpers
     public static async Task CheckRefAsync(SqliteConnection c, SqliteTransaction? tx, string table, long? id, SessionInfo s, string label)
     {
         if (id is null) return;
-        // The table name is spliced into the SQL, so only the known master tables are accepted.
-        if (!RefTables.Contains(table)) throw new ArgumentException($"Unknown master table {table}", nameof(table));
-        var scope = BranchTables.Contains(table) ? "branch_id = @scope" : "company_id = @scope";
-        var ok = await c.ExecuteScalarAsync<long>($"SELECT COUNT(*) FROM {table} WHERE id = @id AND {scope} AND is_active = 1",
-            new { id, scope = BranchTables.Contains(table) ? s.BranchId : s.CompanyId }, tx);
+        // Each table is the master of the same key, whose scope says whether it belongs to a branch or the company.
+        var branch = MasterCatalog.Get(table).Scope == MasterScope.Branch;
+        var ok = await c.ExecuteScalarAsync<long>($"SELECT COUNT(*) FROM {table} WHERE id = @id AND {(branch ? "branch_id" : "company_id")} = @scope AND is_active = 1",
+            new { id, scope = branch ? s.BranchId : s.CompanyId }, tx);
         if (ok == 0) throw new BusinessRuleException($"{label}: the selected entry is not found or not active.");
     }
 

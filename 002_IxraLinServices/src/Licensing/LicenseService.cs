@@ -26,7 +26,7 @@ public class LicenseService(AppPaths paths, IMachineFingerprintProvider fingerpr
     // this program, so no licence can be made from it.
     private const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE62lE1NxKr2qMSFKFJj4p99nT6WrE1hQgBO3R/aCB7XbbYsuIhYD1wDd/6Up4RiaGVYAfD1w3s6HtbbQNPXyJfg==";
 
-    public int MaxWeighbridges => Check().License is { } l && Check().AllowsTransactions ? l.MaxWeighbridges : 0;
+    public int MaxWeighbridges => Check() is { AllowsTransactions: true, License: { } l } ? l.MaxWeighbridges : 0;
 
     public void EnsureTransactionsAllowed()
     {

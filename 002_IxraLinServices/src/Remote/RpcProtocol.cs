@@ -20,7 +20,7 @@ public static class RpcJson
 }
 
 /// <summary>The server's secret in &lt;ProgramDataRoot&gt;/server.key, made on first start. The file holds the pairing code
-/// itself, so the administrator can read it there as well as in the server log.</summary>
+/// itself, so the administrator reads it there.</summary>
 public sealed class ServerKey(string pairingCode)
 {
     /// <summary>The text an administrator types into each client PC.</summary>

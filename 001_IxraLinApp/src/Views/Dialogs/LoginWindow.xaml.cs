@@ -23,9 +23,9 @@ public partial class LoginWindow : Window
         try
         {
             var (outcome, session) = await App.Services.GetRequiredService<AuthService>().LoginAsync(UserBox.Text.Trim(), PasswordBox.Password);
+            // A successful login has already put the session in UserSession (on a client, the proxy does it).
             if (outcome == LoginOutcome.Success && session is not null)
             {
-                App.Services.GetRequiredService<UserSession>().Current = session;
                 DialogResult = true;
                 return;
             }
