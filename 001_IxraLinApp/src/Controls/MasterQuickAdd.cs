@@ -10,14 +10,15 @@ using Microsoft.Extensions.DependencyInjection;
 namespace IxraLin.App.Controls;
 
 /// <summary>
-/// F2 on a master combo adds an entry without leaving the page: it asks the name, saves the entry
-/// through MasterService with the page's preset fields, and hands the saved entry to the page.
+/// F2 on a master combo adds an entry without leaving the page: a small form asks the master's
+/// required fields (the page's preset and typed text filled in), the entry is saved through
+/// MasterService, and the saved entry goes back to the page.
 /// </summary>
 public static class MasterQuickAdd
 {
     /// <summary>
     /// Pages name the preset <paramref name="seed"/> or <paramref name="defaults"/>; either one gives
-    /// the fields the new entry starts with (roles, category, machine type…).
+    /// the fields the new entry starts with (name, roles, category, machine type…).
     /// </summary>
     public static void Attach(ComboBox box, string masterKey, Func<MasterRecord, Task> onSaved,
         Func<MasterRecord>? seed = null, Func<MasterRecord>? defaults = null)
@@ -27,14 +28,13 @@ public static class MasterQuickAdd
         {
             if (e.Key != Key.F2) return;
             e.Handled = true;
-            // Text typed into the combo that picked no entry is offered as the name.
-            var name = AskName(box, MasterCatalog.Get(masterKey).Title, box.SelectedItem is null ? box.Text?.Trim() ?? "" : "");
-            if (name is null) return;
-            var record = preset?.Invoke() ?? new MasterRecord();
-            record["name"] = name;
             try
             {
                 var session = App.Services.GetRequiredService<UserSession>().Require();
+                var record = preset?.Invoke() ?? new MasterRecord();
+                // Text typed into the combo that picked no entry is offered as the name.
+                if (record["name"] is null && box.SelectedItem is null && box.Text?.Trim() is { Length: > 0 } typed) record["name"] = typed;
+                if (!await AskAsync(box, MasterCatalog.Get(masterKey), record, session)) return;
                 var saved = await App.Services.GetRequiredService<MasterService>().SaveAsync(masterKey, record, session);
                 await onSaved(saved);
             }
@@ -42,24 +42,53 @@ public static class MasterQuickAdd
         };
     }
 
-    /// <summary>The name typed, or null when the window is closed.</summary>
-    private static string? AskName(ComboBox box, string title, string typed)
+    /// <summary>
+    /// Asks the name and every required field the preset leaves open; false when the window is closed.
+    /// MasterService checks what is entered.
+    /// </summary>
+    private static async Task<bool> AskAsync(ComboBox box, MasterDefinition d, MasterRecord record, SessionInfo session)
     {
-        var text = new TextBox { Text = typed, Margin = new Thickness(0, 4, 0, 12) };
-        var add = new Button { Content = "Add", IsDefault = true, Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Right };
         var panel = new StackPanel { Margin = new Thickness(16) };
-        panel.Children.Add(new TextBlock { Text = "Name" });
-        panel.Children.Add(text);
+        var reads = new List<Action>();
+        foreach (var f in d.Fields.Where(f => f.Column == "name" || (f.Required && record[f.Column] is null)))
+        {
+            panel.Children.Add(new TextBlock { Text = f.Label });
+            FrameworkElement input;
+            if (f.Options is not null || f.LookupMaster is not null)
+            {
+                // Choices show their labels; lookups show the other master's entries.
+                var items = f.Options?.Select(o => new LookupItem(0, o.Label)).ToList()
+                    ?? (await App.Services.GetRequiredService<MasterService>().LookupAsync(f.LookupMaster!, session)).Where(i => i.IsActive).ToList();
+                var combo = new ComboBox { ItemsSource = items, DisplayMemberPath = nameof(LookupItem.Display), SelectedIndex = 0 };
+                reads.Add(() =>
+                {
+                    if (combo.SelectedIndex < 0) return;
+                    object value = f.Options is { } o ? o[combo.SelectedIndex].Code : items[combo.SelectedIndex].Id;
+                    record[f.Column] = f.Kind == FieldKind.MultiChoice ? new[] { (string)value } : value;
+                });
+                input = combo;
+            }
+            else
+            {
+                var text = new TextBox { Text = record[f.Column]?.ToString() ?? "" };
+                reads.Add(() => record[f.Column] = text.Text.Trim());
+                input = text;
+            }
+            input.Margin = new Thickness(0, 4, 0, 10);
+            panel.Children.Add(input);
+        }
+        var add = new Button { Content = "Add", IsDefault = true, Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Right };
         panel.Children.Add(add);
         var window = new Window
         {
-            Title = "New entry — " + title, Content = panel, Width = 380, SizeToContent = SizeToContent.Height,
+            Title = "New entry — " + d.Title, Content = panel, Width = 380, SizeToContent = SizeToContent.Height,
             ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ShowInTaskbar = false, Owner = Window.GetWindow(box),
         };
-        // An empty name keeps the window open.
-        add.Click += (_, _) => { if (text.Text.Trim().Length > 0) window.DialogResult = true; };
-        window.Loaded += (_, _) => text.Focus();
-        return window.ShowDialog() == true ? text.Text.Trim() : null;
+        add.Click += (_, _) => window.DialogResult = true;
+        window.Loaded += (_, _) => panel.Children.OfType<Control>().FirstOrDefault()?.Focus();
+        if (window.ShowDialog() != true) return false;
+        foreach (var read in reads) read();
+        return true;
     }
 }
