@@ -62,8 +62,6 @@ public partial class App : Application
                 try { await Services.GetRequiredService<AccountsService>().SyncAsync(); }
                 catch (Exception ex) { Log.Error(ex, "Accounts sync failed"); }
             }
-            // Saved only now, so a set-up that failed is asked again at the next start.
-            firstRun?.Config.Save(paths);
         }
         catch (Exception ex)
         {
@@ -74,6 +72,9 @@ public partial class App : Application
         }
 
         if (new LoginWindow().ShowDialog() != true) { Shutdown(); return; }
+        // Saved only after the first login, so a set-up or pairing (a mistyped server or code) that never
+        // reached a login is asked again at the next start.
+        firstRun?.Config.Save(paths);
         // Pages read the session as they are made, so the main window comes only after login.
         var main = new MainWindow();
         MainWindow = main;

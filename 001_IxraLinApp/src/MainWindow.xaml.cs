@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         ["ginningsettings"] = () => new GinningSettingsPage(),
     };
 
-    /// <summary>A page is made on its first visit and kept, so a half-filled form survives a look elsewhere.</summary>
+    /// <summary>A page is made on its first visit and kept; its Loaded start runs again on every visit and clears its form.</summary>
     private readonly Dictionary<string, UserControl> _open = [];
 
     public MainWindow()

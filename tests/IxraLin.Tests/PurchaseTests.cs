@@ -161,6 +161,23 @@ public class PurchaseTests
     }
 
     [Fact]
+    public async Task An_edit_moving_a_partly_ginned_lot_to_another_godown_is_refused()
+    {
+        using var mill = await Mill.StartAsync();
+        var svc = mill.Get<SysalorPurchaseService>();
+        var input = Bill(await mill.PartyAsync("Ramaiah", "FARMER"), await mill.GodownAsync("MAIN"), await mill.ItemAsync("Sysalor"));
+        var bill = await svc.SaveAsync(mill.Session, input);
+        var lot = Assert.Single(await mill.SysalorLotsAsync());
+        await mill.Get<GinningService>().SaveAsync(mill.Session, new GinningInput(0, 0, null, null, null, null, null,
+            [new(lot.BatchId, lot.GodownId, 1_000m, 0)], [new(await mill.ItemAsync("Cotton lint"), lot.GodownId, 340m, 0)]));
+
+        var yard = await mill.GodownAsync("YARD");
+        var ex = await Assert.ThrowsAsync<BusinessRuleException>(() =>
+            svc.SaveAsync(mill.Session, input with { Id = bill.Id, RowVersion = bill.RowVersion, GodownId = yard }));
+        Assert.Equal($"Lot {bill.BillNo} would go below zero by {Weight.FromKg(1_000m)}.", ex.Message);
+    }
+
+    [Fact]
     public async Task A_bill_is_refused_on_the_rules_the_service_checks()
     {
         using var mill = await Mill.StartAsync();

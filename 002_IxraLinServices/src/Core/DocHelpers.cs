@@ -16,7 +16,7 @@ public static class DocHelpers
 
     public static void RequireReason(string? reason)
     {
-        if (string.IsNullOrWhiteSpace(reason)) throw new BusinessRuleException("Enter a reason for the cancellation.");
+        if (string.IsNullOrWhiteSpace(reason)) throw new BusinessRuleException("Enter a reason.");
     }
 
     public static string? Blank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
@@ -68,13 +68,15 @@ public static class DocHelpers
         return parts;
     }
 
-    /// <summary>Fails when any of the lots holds less than nothing after the movements written so far.</summary>
+    /// <summary>Fails when any of the lots holds less than nothing in any godown after the movements written so far.</summary>
     public static async Task EnsureLotsNotNegativeAsync(SqliteConnection c, SqliteTransaction tx, IEnumerable<long> batchIds)
     {
         foreach (var batchId in batchIds.Distinct())
         {
+            // Per godown, so stock taken from one godown is not covered by the lot's stock in another.
             var (no, bal) = await c.QuerySingleAsync<(string No, long Bal)>(
-                "SELECT b.batch_no, COALESCE((SELECT SUM(qty_in_g - qty_out_g) FROM stock_movements WHERE batch_id = b.id), 0) FROM stock_batches b WHERE b.id = @batchId",
+                "SELECT b.batch_no, COALESCE((SELECT MIN(bal) FROM (SELECT SUM(qty_in_g - qty_out_g) AS bal FROM stock_movements WHERE batch_id = b.id GROUP BY godown_id)), 0)\n" +
+                "FROM stock_batches b WHERE b.id = @batchId",
                 new { batchId }, tx);
             if (bal < 0) throw new BusinessRuleException($"Lot {no} would go below zero by {new Weight(-bal)}.");
         }

@@ -13,6 +13,7 @@ public partial class ActivationWindow : Window
     public ActivationWindow(LicenseCheck state)
     {
         InitializeComponent();
+        MachineIdBox.Text = App.Services.GetRequiredService<IMachineFingerprintProvider>().GetFingerprint().Hash;
         ShowState(state);
     }
 

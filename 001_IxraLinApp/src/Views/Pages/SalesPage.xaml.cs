@@ -338,7 +338,8 @@ public partial class SalesPage : UserControl
             if (kg <= 0) throw new BusinessRuleException("Enter the kg.");
             if (rate <= 0) throw new BusinessRuleException("Enter the rate per quintal.");
             // The combo's own list says what's free — total what the grid already holds from the same row.
-            decimal queued = _lines.Where(l => l.Stock.ItemId == stock.ItemId && l.Stock.VarietyId == stock.VarietyId
+            // Bale lines are not in the loose stock row, so only loose lines count.
+            decimal queued = _lines.Where(l => l.BaleIds == null && l.Stock.ItemId == stock.ItemId && l.Stock.VarietyId == stock.VarietyId
                                                && l.Stock.GodownId == stock.GodownId).Sum(l => l.Kg);
             // E.g. 1,000 kg free, 600 kg already queued and 500 kg entered gives 1,100 > 1,000, so
             // the line is rejected.
