@@ -10,8 +10,12 @@ public class AgencyTests
 {
     private static DateOnly Today => DateOnly.FromDateTime(DateTime.Today);
 
-    private static async Task<long> AgencyAsync(Mill mill, string code, long? partyId = null) =>
-        await mill.MasterAsync("agencies", ("code", code), ("name", "CCI " + code), ("agency_type", "CCI"), ("party_id", partyId));
+    // Added with the fields quick-add asks; the billing party is given afterwards on the Masters page.
+    private static async Task<long> AgencyAsync(Mill mill, string code, long? partyId = null)
+    {
+        var id = await mill.MasterAsync("agencies", ("code", code), ("name", "CCI " + code), ("agency_type", "CCI"));
+        return partyId is null ? id : await mill.EditAsync("agencies", id, ("party_id", partyId));
+    }
 
     private static async Task<AgencyArrivalInput> InputAsync(Mill mill, long agency, long godown, decimal kg, long? weighment = null) =>
         new(0, 0, agency, weighment, "ts09 ab 1234", "Ramaiah", "Adoni", "CCI/17", godown, await mill.ItemAsync("Sysalor"), null, 40, kg, null, 7000m, null);

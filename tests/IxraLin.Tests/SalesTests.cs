@@ -3,6 +3,7 @@ using IxraLin.Data;
 using IxraLin.Domain;
 using IxraLin.Services.Ginning;
 using IxraLin.Services.JobWork;
+using IxraLin.Services.Masters;
 using IxraLin.Services.Sales;
 
 namespace IxraLin.Tests;
@@ -23,8 +24,8 @@ public class SalesTests
         var batch = await mill.GinAsync(await mill.SysalorLotsAsync(), 1020m, 1900m);
         var pressing = await mill.PressAsync(batch, 3);
         var lint = await mill.ItemAsync("Cotton lint");
-        await using (var c = await mill.Get<SqliteConnectionFactory>().OpenAsync())
-            await c.ExecuteAsync("UPDATE items SET hsn_code = '5201', tax_id = (SELECT id FROM taxes WHERE gst_rate_bp = 500) WHERE id = @lint", new { lint });
+        var gst5 = (await mill.Get<MasterService>().LookupAsync("taxes", mill.Session)).Single(t => t.Display == "GST 5%").Id;
+        await mill.EditAsync("items", lint, ("hsn_code", "5201"), ("tax_id", gst5));
         return new(mill, g, await mill.PartyAsync("Guntur Spinners", "CUSTOMER"), lint, await mill.ItemAsync("Cotton seed"), pressing);
     }
 
@@ -75,8 +76,9 @@ public class SalesTests
         var (inter, state, tax) = await svc.QuoteAsync(s.Mill.Session, s.Customer, lines);
         Assert.Equal((false, "36"), (inter, state));
         Assert.Equal((5666661L, 141667L, 141667L, 0L, 5L, 5950000L), (tax.TaxableP, tax.CgstP, tax.SgstP, tax.IgstP, tax.RoundOffP, tax.TotalP));
-        var other = await s.Mill.PartyAsync("Salem Mills", "CUSTOMER", "33");
-        (inter, state, tax) = await svc.QuoteAsync(s.Mill.Session, other, lines);
+        // The customer's GSTIN and state code corrected to another state's on the Masters page.
+        await s.Mill.EditAsync("parties", s.Customer, ("state_code", "33"), ("gstin", "33AABCS1234F1Z5"));
+        (inter, state, tax) = await svc.QuoteAsync(s.Mill.Session, s.Customer, lines);
         Assert.Equal((true, "33"), (inter, state));
         Assert.Equal((5666661L, 0L, 0L, 283333L, 6L, 5950000L), (tax.TaxableP, tax.CgstP, tax.SgstP, tax.IgstP, tax.RoundOffP, tax.TotalP));
     }
@@ -108,7 +110,7 @@ public class SalesTests
         var inv = await s.Mill.Get<SalesService>().SaveAsync(s.Mill.Session, Invoice(s.Customer,
             new SalesLineInput(s.Lint, null, s.Godown, 0, 0m, 56000m, sold.Select(b => b.BaleId).ToList(), 355.62m)));
         var line = Assert.Single(inv.Lines);
-        Assert.Equal((2, 680000L, 355620L, string.Join(", ", sold.Select(b => b.BaleNo))), (line.Bags, line.QtyG, line.RateBasisG, line.BaleNos));
+        Assert.Equal((2, 680000L, 355620L, string.Join(", ", sold.Select(b => b.BaleNo)), "5201"), (line.Bags, line.QtyG, line.RateBasisG, line.BaleNos, line.HsnCode));
         // 680 kg at ₹ 56,000 / candy of 355.62 kg = ₹ 1,07,080.59; 2.5 % + 2.5 %; 39 paise round-off.
         Assert.Equal((10708059L, 267701L, 267701L, 11243500L), (inv.TaxableP, inv.CgstP, inv.SgstP, inv.TotalP));
         Assert.Equal([bales[2].BaleId], (await s.Mill.Get<BaleService>().StockAsync(s.Mill.Session)).Select(b => b.BaleId));

@@ -7,9 +7,15 @@ namespace IxraLin.Tests;
 /// <summary>Masters through the program's MasterService, and weighbridge slips as the gate would leave them.</summary>
 public static class Seed
 {
-    public static async Task<long> MasterAsync(this Mill mill, string key, params (string Column, object? Value)[] values)
+    public static Task<long> MasterAsync(this Mill mill, string key, params (string Column, object? Value)[] values) =>
+        mill.SaveAsync(key, new MasterRecord(), values);
+
+    /// <summary>An entry changed as the Masters page changes it: read, the values set, saved.</summary>
+    public static async Task<long> EditAsync(this Mill mill, string key, long id, params (string Column, object? Value)[] values) =>
+        await mill.SaveAsync(key, await mill.Get<MasterService>().GetAsync(key, id, mill.Session), values);
+
+    private static async Task<long> SaveAsync(this Mill mill, string key, MasterRecord record, (string Column, object? Value)[] values)
     {
-        var record = new MasterRecord();
         foreach (var (column, value) in values) record[column] = value;
         return (await mill.Get<MasterService>().SaveAsync(key, record, mill.Session)).Id;
     }

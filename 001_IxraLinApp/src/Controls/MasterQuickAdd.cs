@@ -51,32 +51,7 @@ public static class MasterQuickAdd
         var panel = new StackPanel { Margin = new Thickness(16) };
         var reads = new List<Action>();
         foreach (var f in d.Fields.Where(f => f.Column == "name" || (f.Required && record[f.Column] is null)))
-        {
-            panel.Children.Add(new TextBlock { Text = f.Label });
-            FrameworkElement input;
-            if (f.Options is not null || f.LookupMaster is not null)
-            {
-                // Choices show their labels; lookups show the other master's entries.
-                var items = f.Options?.Select(o => new LookupItem(0, o.Label)).ToList()
-                    ?? (await App.Services.GetRequiredService<MasterService>().LookupAsync(f.LookupMaster!, session)).Where(i => i.IsActive).ToList();
-                var combo = new ComboBox { ItemsSource = items, DisplayMemberPath = nameof(LookupItem.Display), SelectedIndex = 0 };
-                reads.Add(() =>
-                {
-                    if (combo.SelectedIndex < 0) return;
-                    object value = f.Options is { } o ? o[combo.SelectedIndex].Code : items[combo.SelectedIndex].Id;
-                    record[f.Column] = f.Kind == FieldKind.MultiChoice ? new[] { (string)value } : value;
-                });
-                input = combo;
-            }
-            else
-            {
-                var text = new TextBox { Text = record[f.Column]?.ToString() ?? "" };
-                reads.Add(() => record[f.Column] = text.Text.Trim());
-                input = text;
-            }
-            input.Margin = new Thickness(0, 4, 0, 10);
-            panel.Children.Add(input);
-        }
+            reads.Add(await MasterFieldInput.AddAsync(panel, f, record, session));
         var add = new Button { Content = "Add", IsDefault = true, Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Right };
         panel.Children.Add(add);
         var window = new Window
