@@ -17,6 +17,7 @@ public partial class MainWindow : Window
         ["agency"] = () => new AgencyPage(),
         ["sales"] = () => new SalesPage(),
         ["ginningsettings"] = () => new GinningSettingsPage(),
+        ["masters"] = () => new MastersPage(),
     };
 
     /// <summary>A page is made on its first visit and kept; its Loaded start runs again on every visit and clears its form.</summary>
