@@ -6,7 +6,7 @@ namespace IxraLin.App;
 
 public partial class MainWindow : Window
 {
-    /// <summary>The pages by navigation key. Gate, accounts, stock and reports have no page in this app.</summary>
+    /// <summary>The pages by navigation key. Home's gate, accounts and stock cards open the reports of their group.</summary>
     private static readonly Dictionary<string, Func<UserControl>> Pages = new()
     {
         ["home"] = () => new HomePage(),
@@ -17,6 +17,10 @@ public partial class MainWindow : Window
         ["agency"] = () => new AgencyPage(),
         ["sales"] = () => new SalesPage(),
         ["ginningsettings"] = () => new GinningSettingsPage(),
+        ["reports"] = () => new ReportsPage(),
+        ["accounts"] = () => new ReportsPage("Accounts"),
+        ["stock"] = () => new ReportsPage("Stock"),
+        ["gate"] = () => new ReportsPage("Gate & weighbridge"),
         ["masters"] = () => new MastersPage(),
     };
 
