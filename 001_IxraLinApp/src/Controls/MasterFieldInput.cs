@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using IxraLin.Services.Core;
 using IxraLin.Services.Masters;
+using IxraLin.Services.Remote;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace IxraLin.App.Controls;
@@ -20,7 +21,7 @@ public static class MasterFieldInput
     public static async Task<Action> AddAsync(Panel panel, MasterField f, MasterRecord record, SessionInfo session)
     {
         // A record read over /rpc holds JSON values.
-        var value = MasterService.Plain(record[f.Column]);
+        var value = RpcJson.Plain(record[f.Column]);
         var text = Convert.ToString(value, CultureInfo.InvariantCulture);
         panel.Children.Add(new TextBlock { Text = f.Label });
         FrameworkElement input;

@@ -1,11 +1,11 @@
 using System.Data;
 using System.Globalization;
-using System.Text.Json;
 using Dapper;
 using IxraLin.Data;
 using IxraLin.Domain;
 using IxraLin.Services.Core;
 using IxraLin.Services.Infrastructure;
+using IxraLin.Services.Remote;
 
 namespace IxraLin.Services.Masters;
 
@@ -99,7 +99,7 @@ public class MasterService(SqliteConnectionFactory db, IClock clock)
         MasterField? multi = null;
         foreach (var f in d.Fields)
         {
-            var v = Plain(record[f.Column]);
+            var v = RpcJson.Plain(record[f.Column]);
             if (v is string text) v = DocHelpers.Blank(text);
             // Five digits, the width of the seeded item codes (I00001…), so auto codes sort with them.
             if (f.Column == "code" && v is null && d.AutoCodePrefix is { } prefix)
@@ -203,16 +203,5 @@ public class MasterService(SqliteConnectionFactory db, IClock clock)
         FieldKind.Bool => (long)v == 1,
         FieldKind.MultiChoice => ((string)v).Split(','),
         _ => v,
-    };
-
-    /// <summary>Values that came over the wire arrive as JSON elements; the app reads a record's values through this too.</summary>
-    public static object? Plain(object? v) => v is not JsonElement e ? v : e.ValueKind switch
-    {
-        JsonValueKind.String => e.GetString(),
-        JsonValueKind.Number => e.GetDecimal(),
-        JsonValueKind.True => true,
-        JsonValueKind.False => false,
-        JsonValueKind.Array => e.EnumerateArray().Select(x => x.ToString()).ToArray(),
-        _ => null,
     };
 }

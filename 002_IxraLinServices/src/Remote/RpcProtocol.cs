@@ -17,6 +17,17 @@ public static class RpcJson
 {
     // Fields are included so that named value tuples (SalesService.QuoteAsync) survive the trip.
     public static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
+
+    /// <summary>Values that came over the wire arrive as JSON elements; a master record's values and a report's cells among them.</summary>
+    public static object? Plain(object? v) => v is not JsonElement e ? v : e.ValueKind switch
+    {
+        JsonValueKind.String => e.GetString(),
+        JsonValueKind.Number => e.GetDecimal(),
+        JsonValueKind.True => true,
+        JsonValueKind.False => false,
+        JsonValueKind.Array => e.EnumerateArray().Select(x => x.ToString()).ToArray(),
+        _ => null,
+    };
 }
 
 /// <summary>The server's secret in &lt;ProgramDataRoot&gt;/server.key, made on first start. The file holds the pairing code

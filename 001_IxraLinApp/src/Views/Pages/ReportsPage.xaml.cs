@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -8,6 +7,7 @@ using IxraLin.Domain;
 using IxraLin.Services.Accounts;
 using IxraLin.Services.Core;
 using IxraLin.Services.Masters;
+using IxraLin.Services.Remote;
 using IxraLin.Services.Reports;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -124,13 +124,11 @@ public partial class ReportsPage : UserControl
     private static string Cell(ColKind kind, object? v)
     {
         // In Client mode the rows come over /rpc as JSON, so each cell is a JsonElement number or string.
-        if (v is JsonElement j)
-            v = j.ValueKind switch { JsonValueKind.Number => j.GetDecimal(), JsonValueKind.String => j.GetString(), _ => null };
-        return v switch
+        return RpcJson.Plain(v) switch
         {
             decimal d => d.ToString(kind switch { ColKind.Int => "#,##0", ColKind.Kg => "#,##0.###", _ => "#,##0.00" }, Indian),
             string s when kind == ColKind.Date => Fmt.Date(s),
-            _ => Convert.ToString(v, CultureInfo.InvariantCulture) ?? "",
+            var plain => Convert.ToString(plain, CultureInfo.InvariantCulture) ?? "",
         };
     }
 
