@@ -190,6 +190,12 @@ public class AgencyTests
         var saved = (await svc.SaveBillAsync(s, bill)).Calc;
         Assert.Equal((0L, 277_000L), (saved.CgstP, saved.IgstP));
         await Refused("already billed", () => svc.SaveBillAsync(s, bill));
+        // Without the view right no slip or preview is given; another branch's preview counts none of this work.
+        var clerk = s with { Permissions = ["AGENCY.CREATE"] };
+        await Refused("permission", () => svc.PendingWeighmentsAsync(clerk, true));
+        await Refused("permission", () => svc.PreviewBillAsync(clerk, bill));
+        var far = await svc.PreviewBillAsync(s with { BranchId = s.BranchId + 1 }, bill);
+        Assert.Equal((0L, 0), (far.SysalorG, far.Bales));
     }
 
     private static async Task<List<(string, long, long)>> VoucherAsync(Mill mill, long billId, string status)

@@ -188,5 +188,8 @@ public class JobWorkTests
         Assert.Contains("Select the ginning batches", await Refused(Bill(party, [], [])));
         Assert.Contains("selected twice", await Refused(Bill(party, [batch.Id, batch.Id], [])));
         Assert.Contains("is not Ramaiah's job work", await Refused(Bill(party, [otherBatch.Id], [])));
+        // The preview needs the view right, and another branch's preview counts none of this work.
+        Assert.Contains("permission", (await Assert.ThrowsAsync<BusinessRuleException>(() => jw.PreviewBillAsync(mill.Session with { Permissions = ["JOBWORK.CREATE"] }, Bill(party, [batch.Id], [])))).Message);
+        Assert.Equal(0L, (await jw.PreviewBillAsync(mill.Session with { BranchId = mill.Session.BranchId + 1 }, Bill(party, [batch.Id], []))).SysalorG);
     }
 }

@@ -43,6 +43,7 @@ public partial class AgencyService(SqliteConnectionFactory db, NumberingService 
 
     public virtual async Task<IReadOnlyList<PendingAgencyWeighment>> PendingWeighmentsAsync(SessionInfo s, bool inward)
     {
+        DocHelpers.Require(s, ViewPermission);
         await using var conn = await db.OpenAsync();
         var rows = await conn.QueryAsync<(long Wid, string Slip, string Vehicle, string Date, long? AgencyId, string? Agency, long? ItemId, long? VarietyId, long? Bags, long Net, string? Ref)>(
             "SELECT w.id, w.slip_no, g.vehicle_number, w.business_date, g.agency_id, a.name, g.item_id, g.variety_id, g.bags, w.net_g, g.reference_no\n" +

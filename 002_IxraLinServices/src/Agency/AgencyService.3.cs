@@ -131,16 +131,16 @@ public partial class AgencyService
         if (r.Deduction > 0m && string.IsNullOrWhiteSpace(r.DeductionNote)) throw new BusinessRuleException("Say what the deduction is for (e.g. outturn shortfall).");
     }
 
-    private static async Task<(long SysalorG, long LintG, long Bales)> WorkTotalsAsync(SqliteConnection c, SqliteTransaction? tx, AgencyBillInput r)
+    private static async Task<(long SysalorG, long LintG, long Bales)> WorkTotalsAsync(SqliteConnection c, SqliteTransaction? tx, long branchId, AgencyBillInput r)
     {
         // With nothing selected the totals are zero and no query runs. IN treats a repeated id as
-        // one, so a duplicate id is counted once. The inner COALESCE covers a batch with no lint
+        // one, so a duplicate id is counted once, and another branch's id is not counted. The inner COALESCE covers a batch with no lint
         // output, and the outer one covers ids that match no batch.
         var (sysalorG, lintG) = r.GinningBatchIds.Count == 0 ? (0L, 0L)
-            : await c.QuerySingleAsync<(long, long)>("SELECT COALESCE(SUM(gb.input_g), 0), COALESCE(SUM(COALESCE((SELECT SUM(o.qty_g) FROM ginning_outputs o JOIN items i ON i.id = o.item_id WHERE o.ginning_batch_id = gb.id AND i.category = 'LINT'), 0)), 0) FROM ginning_batches gb WHERE gb.id IN @ids", new { ids = r.GinningBatchIds }, tx);
+            : await c.QuerySingleAsync<(long, long)>("SELECT COALESCE(SUM(gb.input_g), 0), COALESCE(SUM(COALESCE((SELECT SUM(o.qty_g) FROM ginning_outputs o JOIN items i ON i.id = o.item_id WHERE o.ginning_batch_id = gb.id AND i.category = 'LINT'), 0)), 0) FROM ginning_batches gb WHERE gb.id IN @ids AND gb.branch_id = @branchId", new { ids = r.GinningBatchIds, branchId }, tx);
         // As with batches, no selected pressings means zero bales, and a repeated id is counted
         // once.
-        long bales = r.PressingIds.Count == 0 ? 0L : await c.ExecuteScalarAsync<long>("SELECT COALESCE(SUM(bale_count), 0) FROM bale_pressings WHERE id IN @ids", new { ids = r.PressingIds }, tx);
+        long bales = r.PressingIds.Count == 0 ? 0L : await c.ExecuteScalarAsync<long>("SELECT COALESCE(SUM(bale_count), 0) FROM bale_pressings WHERE id IN @ids AND branch_id = @branchId", new { ids = r.PressingIds, branchId }, tx);
         return (sysalorG, lintG, bales);
     }
 
@@ -150,9 +150,10 @@ public partial class AgencyService
     {
         // Input is validated before a connection is opened, so bad rates fail without touching the
         // database.
+        DocHelpers.Require(s, ViewPermission);
         CheckBill(r);
         await using var c = await dzz.OpenAsync();
-        var (sysalorG, lintG, bales) = await WorkTotalsAsync(c, null, r);
+        var (sysalorG, lintG, bales) = await WorkTotalsAsync(c, null, s.BranchId, r);
         // The state test uses the agency's current billing party.
         return Calc(r, sysalorG, lintG, (int)bales, await InterStateAsync(c, null, s.CompanyId, await BillingPartyAsync(c, null, r.AgencyId)));
     }

@@ -60,7 +60,7 @@ public partial class AgencyService
                 throw new BusinessRuleException($"Pressing {pressing.No} is already billed.");
         }
 
-        var (sysalorG, lintG, bales) = await WorkTotalsAsync(uow.Connection, uow.Transaction, r);
+        var (sysalorG, lintG, bales) = await WorkTotalsAsync(uow.Connection, uow.Transaction, s.BranchId, r);
         // The bale total is narrowed to int for the calculation.
         var calc = Calc(r, sysalorG, lintG, (int)bales, await InterStateAsync(uow.Connection, uow.Transaction, s.CompanyId, party));
         var today = clock.Today;
