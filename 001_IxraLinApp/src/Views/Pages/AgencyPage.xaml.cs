@@ -333,6 +333,7 @@ public partial class AgencyPage : UserControl
             NewArrival();
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     private void RGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -567,6 +568,7 @@ public partial class AgencyPage : UserControl
             NewDispatch();
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     private async void DPrint_Click(object sender, RoutedEventArgs e)
@@ -838,6 +840,7 @@ public partial class AgencyPage : UserControl
             NewBill();
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     private async void BPrint_Click(object sender, RoutedEventArgs e)

@@ -249,7 +249,7 @@ public partial class BalesPage : UserControl
 
     // ================================================================== form: new pressing
 
-    private void NewPressing()
+    private async void NewPressing()
     {
         // _filling makes Recalculate return early while the collections are refilled. The totals
         // are worked out once at the end.
@@ -280,10 +280,10 @@ public partial class BalesPage : UserControl
         _filling = false;
         Recalculate();
         FormScroll.ScrollToTop();
-        // These run without being awaited; the form is usable before the lot list and the
-        // numbering arrive.
-        _ = ReloadLotsAsync();
-        _ = LoadNumberingAsync();
+        // The form is usable before the lot list and the numbering arrive; a failure of either is
+        // shown.
+        try { await Task.WhenAll(ReloadLotsAsync(), LoadNumberingAsync()); }
+        catch (Exception ex) { Serilog.Log.Error(ex, "New pressing"); Notify.Error(ex.Message, "Please check"); }
     }
 
     private static string Num(decimal? v) => v?.ToString("0.##", Inv) ?? "";
@@ -649,6 +649,7 @@ public partial class BalesPage : UserControl
             NewPressing();
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Serilog.Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     // ================================================================== labels

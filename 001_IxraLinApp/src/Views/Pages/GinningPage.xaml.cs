@@ -489,6 +489,7 @@ public partial class GinningPage : UserControl
             NewBatch();
         }
         catch (BusinessRuleException ex) { Ui.Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Serilog.Log.Error(ex, "Cancel failed"); Ui.Notify.Error(ex.Message, "Please check"); }
     }
 
     private void Page_PreviewKeyDown(object sender, KeyEventArgs e)

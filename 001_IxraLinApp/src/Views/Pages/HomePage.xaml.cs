@@ -257,9 +257,9 @@ public partial class HomePage : UserControl
     private void DrawChart()
     {
         Chart.Children.Clear();
-        // Before layout ActualWidth is 0. Below 50 the 52 px label column leaves no room, and
+        // Before layout ActualWidth is 0. Up to 52 the 52 px label column leaves no room, and
         // SizeChanged redraws once there is space.
-        if (_days.Count == 0 || Chart.ActualWidth < 50) return;
+        if (_days.Count == 0 || Chart.ActualWidth <= 52) return;
 
         var s = _session.Require();
         bool showBought = s.Has("PURCHASE.VIEW");
@@ -313,9 +313,10 @@ public partial class HomePage : UserControl
         if (showGinned) series.Add((GinnedBrush, "Ginned", x => x.GinnedQtl));
 
         double slot = width / _days.Count;
-        // Bars share 60 % of the slot after 2 px gaps, capped at 22 px. With width 600, 7 days and
-        // 3 series, slot ≈ 85.7 and bar ≈ (51.4 − 4) / 3 ≈ 15.8.
-        double barWidth = Math.Min(22, (slot * 0.6 - 2 * (series.Count - 1)) / series.Count);
+        // Bars share 60 % of the slot after 2 px gaps, capped at 22 px and never below 0 (a narrow
+        // slot leaves no room for the gaps). With width 600, 7 days and 3 series, slot ≈ 85.7 and
+        // bar ≈ (51.4 − 4) / 3 ≈ 15.8.
+        double barWidth = Math.Max(0, Math.Min(22, (slot * 0.6 - 2 * (series.Count - 1)) / series.Count));
 
         for (int i = 0; i < _days.Count; i++)
         {
@@ -433,15 +434,21 @@ public partial class HomePage : UserControl
             && config.DeploymentMode != DeploymentMode.Client
             ? Visibility.Visible : Visibility.Collapsed;
 
-        var systemInfo = await App.Services.GetRequiredService<SystemInfoService>().GetAsync();
         bool client = config.DeploymentMode == DeploymentMode.Client;
+        // An unreachable server or database leaves the system lines as they are; the backup card below is
+        // still set.
+        try
+        {
+            var systemInfo = await App.Services.GetRequiredService<SystemInfoService>().GetAsync();
 
-        SysMode.Text = client
-            ? "Client of " + systemInfo.MachineName
-            : $"{config.DeploymentMode} mode";
-        // ToString(3) shows major.minor.build.
-        SysDb.Text = $"Database v{systemInfo.SchemaVersion}  ·  app v{typeof(App).Assembly.GetName().Version!.ToString(3)}";
-        SysFolder.Text = client ? $"Server {config.ServerAddress} · data {systemInfo.DataRoot}" : config.DataRoot;
+            SysMode.Text = client
+                ? "Client of " + systemInfo.MachineName
+                : $"{config.DeploymentMode} mode";
+            // ToString(3) shows major.minor.build.
+            SysDb.Text = $"Database v{systemInfo.SchemaVersion}  ·  app v{typeof(App).Assembly.GetName().Version!.ToString(3)}";
+            SysFolder.Text = client ? $"Server {config.ServerAddress} · data {systemInfo.DataRoot}" : config.DataRoot;
+        }
+        catch (Exception ex) { Log.Error(ex, "System info"); }
 
         BackupButton.Visibility = client ? Visibility.Collapsed : Visibility.Visible;
         // Other modes keep whatever text is already shown, which is the XAML default or the last

@@ -258,6 +258,7 @@ public partial class JobWorkPage : UserControl
             NewReceipt();
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     void ShowReceipt(JobReceipt r)
@@ -482,6 +483,7 @@ public partial class JobWorkPage : UserControl
             NewDelivery();
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     async void DPrint_Click(object s, RoutedEventArgs e)
@@ -684,6 +686,7 @@ public partial class JobWorkPage : UserControl
             NewBill();
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     async void BPrint_Click(object s, RoutedEventArgs e)

@@ -359,13 +359,13 @@ public partial class SalesPage : UserControl
         catch (BusinessRuleException ex) { ErrorText.Text = ex.Message; }
     }
 
-    private void RemoveLine_Click(object sender, RoutedEventArgs e)
+    private async void RemoveLine_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: LineRow row } || !Form.IsEnabled) return;
         _lines.Remove(row);
-        // Only a bale line needs the reload that puts its bales back in the picker; the task is
-        // not awaited.
-        if (row.BaleIds != null) _ = ReloadStockAsync();   // its bales are pickable again
+        // Only a bale line needs the reload that puts its bales back in the picker.
+        try { if (row.BaleIds != null) await ReloadStockAsync(); }   // its bales are pickable again
+        catch (Exception ex) { Serilog.Log.Error(ex, "Sales stock reload"); Notify.Error(ex.Message, "Please check"); }
     }
 
     private List<SalesLineInput> Lines() => _lines.Select(l =>
@@ -526,7 +526,8 @@ public partial class SalesPage : UserControl
         }
         finally
         {
-            SaveButton.IsEnabled = _session.Has("SALES.CREATE") && (_editing == null || _editing.Status == "POSTED");
+            // The same rule as NewInvoice and ShowInvoice: a new invoice needs the create right, a posted one the edit right.
+            SaveButton.IsEnabled = _editing == null ? _session.Has("SALES.CREATE") : _editing.Status == "POSTED" && _session.Has("SALES.EDIT");
         }
     }
 
@@ -547,6 +548,7 @@ public partial class SalesPage : UserControl
             NewInvoice(null);
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Serilog.Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     private async void Print_Click(object sender, RoutedEventArgs e)

@@ -549,6 +549,7 @@ public partial class SysalorPurchasePage
             NewBill(null);
         }
         catch (BusinessRuleException ex) { Notify.Error(ex.Message, "Not cancelled"); }
+        catch (Exception ex) { Log.Error(ex, "Cancel failed"); Notify.Error(ex.Message, "Please check"); }
     }
 
     private async void Print_Click(object sender, System.Windows.RoutedEventArgs e)
