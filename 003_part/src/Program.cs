@@ -152,7 +152,8 @@ static class ServiceSetup
         var port = AppConfig.TryLoad(paths)?.ServerPort ?? 47610;
         if (action == "install")
         {
-            Exec("sc.exe", $"create {ServiceName} binPath= \"\\\"{exe}\\\"\" start= delayed-auto DisplayName= \"IxraLin Server\"");
+            // The service is given this folder, so it reads the config the port came from.
+            Exec("sc.exe", $"create {ServiceName} binPath= \"\\\"{exe}\\\" --programdata \\\"{paths.ProgramDataRoot}\\\"\" start= delayed-auto DisplayName= \"IxraLin Server\"");
             Exec("sc.exe", $"description {ServiceName} \"Answers IxraLin client PCs on the mill network. Brightfield Systems.\"");
             // Restarts come after 5 s, 5 s and 30 s, and the failure count resets after 86400 s
             // (one day).
