@@ -2,6 +2,7 @@ using Dapper;
 using IxraLin.Data;
 using IxraLin.Domain;
 using IxraLin.Services.Agency;
+using IxraLin.Services.Ginning;
 using IxraLin.Services.JobWork;
 
 namespace IxraLin.Tests;
@@ -135,6 +136,10 @@ public class AgencyTests
         Assert.Equal("CANCELLED", Assert.Single(await svc.ListDispatchesAsync(s, Today, Today)).Status);
         Assert.Equal([(false, 0, 6500m), (true, 18, 3150m)], await StockAsync(mill, agency));
         Assert.Single(await svc.PendingWeighmentsAsync(s, false)); // the slip is free again
+
+        // A bale moved to another godown counts there only.
+        await mill.Get<BaleService>().TransferAsync(s, [bales[0].BaleId], await mill.GodownAsync("G2"), null);
+        Assert.Equal([(false, 0, 6500m), (true, 17, 2975m), (true, 1, 175m)], await StockAsync(mill, agency));
     }
 
     [Fact]

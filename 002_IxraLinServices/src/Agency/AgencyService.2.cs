@@ -120,8 +120,8 @@ public partial class AgencyService(SqliteConnectionFactory db, NumberingService 
     {
         DocHelpers.Require(s, ViewPermission);
         await using var conn = await db.OpenAsync();
-        // Pressed (bale) batches are shown as baled. They are kept only when the batch's net
-        // movement balance is positive. HAVING bal > 0 drops groups with zero or negative balance.
+        // Pressed (bale) batches are shown as baled. They are kept only in a godown where the batch's
+        // net movement balance is positive, so a moved bale counts in its new godown alone. HAVING bal > 0 drops groups with zero or negative balance.
         var rows = await conn.QueryAsync<(long AgencyId, string Agency, long ItemId, string Item, string Category, long? Variety, string? VarietyName, long GodownId, string Godown, long Baled, long Batches, long Bags, long Qty)>(
             "SELECT b.agency_id, a.name, m.item_id, i.name, i.category, m.variety_id, v.name, m.godown_id, g.name,\n" +
             "       CASE WHEN b.origin_doc_type = 'PRESSING' THEN 1 ELSE 0 END AS baled,\n" +
@@ -129,7 +129,7 @@ public partial class AgencyService(SqliteConnectionFactory db, NumberingService 
             "FROM stock_movements m JOIN stock_batches b ON b.id = m.batch_id JOIN agencies a ON a.id = b.agency_id JOIN items i ON i.id = m.item_id\n" +
             "JOIN godowns g ON g.id = m.godown_id LEFT JOIN varieties v ON v.id = m.variety_id\n" +
             "WHERE m.branch_id = @b AND b.owner_kind = 'AGENCY' AND (@agencyId IS NULL OR b.agency_id = @agencyId)\n" +
-            "  AND (b.origin_doc_type <> 'PRESSING' OR m.batch_id IN (SELECT batch_id FROM stock_movements GROUP BY batch_id HAVING SUM(qty_in_g - qty_out_g) > 0))\n" +
+            "  AND (b.origin_doc_type <> 'PRESSING' OR (m.batch_id, m.godown_id) IN (SELECT batch_id, godown_id FROM stock_movements GROUP BY batch_id, godown_id HAVING SUM(qty_in_g - qty_out_g) > 0))\n" +
             "GROUP BY b.agency_id, m.item_id, m.variety_id, m.godown_id, baled HAVING bal > 0\n" +
             "ORDER BY a.name, i.category, i.name, baled, g.name",
             new { b = s.BranchId, agencyId });
