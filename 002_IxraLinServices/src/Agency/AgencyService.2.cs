@@ -121,7 +121,8 @@ public partial class AgencyService(SqliteConnectionFactory db, NumberingService 
         DocHelpers.Require(s, ViewPermission);
         await using var conn = await db.OpenAsync();
         // Pressed (bale) batches are shown as baled. They are kept only in a godown where the batch's
-        // net movement balance is positive, so a moved bale counts in its new godown alone. HAVING bal > 0 drops groups with zero or negative balance.
+        // net movement balance is positive, so a moved bale counts in its new godown alone. HAVING
+        // bal > 0 drops groups with zero or negative balance.
         var rows = await conn.QueryAsync<(long AgencyId, string Agency, long ItemId, string Item, string Category, long? Variety, string? VarietyName, long GodownId, string Godown, long Baled, long Batches, long Bags, long Qty)>(
             "SELECT b.agency_id, a.name, m.item_id, i.name, i.category, m.variety_id, v.name, m.godown_id, g.name,\n" +
             "       CASE WHEN b.origin_doc_type = 'PRESSING' THEN 1 ELSE 0 END AS baled,\n" +

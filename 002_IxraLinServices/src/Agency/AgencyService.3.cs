@@ -134,8 +134,9 @@ public partial class AgencyService
     private static async Task<(long SysalorG, long LintG, long Bales)> WorkTotalsAsync(SqliteConnection c, SqliteTransaction? tx, long branchId, AgencyBillInput r)
     {
         // With nothing selected the totals are zero and no query runs. IN treats a repeated id as
-        // one, so a duplicate id is counted once, and another branch's id is not counted. The inner COALESCE covers a batch with no lint
-        // output, and the outer one covers ids that match no batch.
+        // one, so a duplicate id is counted once, and another branch's id is not counted. The inner
+        // COALESCE covers a batch with no lint output, and the outer one covers ids that match no
+        // batch.
         var (sysalorG, lintG) = r.GinningBatchIds.Count == 0 ? (0L, 0L)
             : await c.QuerySingleAsync<(long, long)>("SELECT COALESCE(SUM(gb.input_g), 0), COALESCE(SUM(COALESCE((SELECT SUM(o.qty_g) FROM ginning_outputs o JOIN items i ON i.id = o.item_id WHERE o.ginning_batch_id = gb.id AND i.category = 'LINT'), 0)), 0) FROM ginning_batches gb WHERE gb.id IN @ids AND gb.branch_id = @branchId", new { ids = r.GinningBatchIds, branchId }, tx);
         // As with batches, no selected pressings means zero bales, and a repeated id is counted
@@ -148,9 +149,9 @@ public partial class AgencyService
     /// Grams out of the batches; paise throughout.</summary>
     public virtual async Task<AgencyBillCalcResult> PreviewBillAsync(SessionInfo s, AgencyBillInput r)
     {
+        DocHelpers.Require(s, ViewPermission);
         // Input is validated before a connection is opened, so bad rates fail without touching the
         // database.
-        DocHelpers.Require(s, ViewPermission);
         CheckBill(r);
         await using var c = await dzz.OpenAsync();
         var (sysalorG, lintG, bales) = await WorkTotalsAsync(c, null, s.BranchId, r);

@@ -82,7 +82,8 @@ WHERE m.branch_id = @branchId AND i.category = 'COTTON_SEED' AND b.owner_kind = 
         CheckBill(r);
         await using var c = await dfb.OpenAsync();
         // An empty id list skips the query and gives zero, so no IN clause is built over nothing.
-        // SUM over no matching rows, or over another branch's ids, also comes back as 0 through COALESCE.
+        // SUM over no matching rows, or over another branch's ids, also comes back as 0 through
+        // COALESCE.
         var sysalorG = r.GinningBatchIds.Count == 0 ? 0 : await c.ExecuteScalarAsync<long>("SELECT COALESCE(SUM(input_g), 0) FROM ginning_batches WHERE id IN @ids AND branch_id = @b", new { ids = r.GinningBatchIds, b = s.BranchId });
         var bales = r.PressingIds.Count == 0 ? 0 : await c.ExecuteScalarAsync<long>("SELECT COALESCE(SUM(bale_count), 0) FROM bale_pressings WHERE id IN @ids AND branch_id = @b", new { ids = r.PressingIds, b = s.BranchId });
         // The preview runs the same Calc as a saved bill, so the form shows the figures the

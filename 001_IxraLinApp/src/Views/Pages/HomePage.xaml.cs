@@ -435,8 +435,8 @@ public partial class HomePage : UserControl
             ? Visibility.Visible : Visibility.Collapsed;
 
         bool client = config.DeploymentMode == DeploymentMode.Client;
-        // An unreachable server or database leaves the system lines as they are; the backup card below is
-        // still set.
+        // An unreachable server or database leaves the system lines as they are; the backup card
+        // below is still set.
         try
         {
             var systemInfo = await App.Services.GetRequiredService<SystemInfoService>().GetAsync();

@@ -526,7 +526,8 @@ public partial class SalesPage : UserControl
         }
         finally
         {
-            // The same rule as NewInvoice and ShowInvoice: a new invoice needs the create right, a posted one the edit right.
+            // The same rule as NewInvoice and ShowInvoice: a new invoice needs the create right, a
+            // posted one the edit right.
             SaveButton.IsEnabled = _editing == null ? _session.Has("SALES.CREATE") : _editing.Status == "POSTED" && _session.Has("SALES.EDIT");
         }
     }
