@@ -18,26 +18,26 @@ using Serilog;
 
 // The folder comes from the value after --programdata. If the flag is the last argument, the
 // default AppPaths is used.
-var installerPaths = Array.IndexOf(args, "--programdata");
-var installerFolder = installerPaths >= 0 && installerPaths + 1 < args.Length
-    ? new AppPaths(args[installerPaths + 1])
+var programDataArg = Array.IndexOf(args, "--programdata");
+var paths = programDataArg >= 0 && programDataArg + 1 < args.Length
+    ? new AppPaths(args[programDataArg + 1])
     : new AppPaths();
 // This folder is created first so that a missing or unreadable config still has a log folder to
 // write to.
-Directory.CreateDirectory(installerFolder.BootstrapLogFolder);
+Directory.CreateDirectory(paths.BootstrapLogFolder);
 
 // The "install" and "uninstall" commands run before logging is set up and return the exit code of
 // the last sc.exe call. The pattern binds as args[0] is ("install" or "uninstall").
 if (args.Length > 0 && args[0] is "install" or "uninstall")
-    return ServiceSetup.Run(args[0], installerFolder);
+    return ServiceSetup.Run(args[0], paths);
 
-var config = AppConfig.TryLoad(installerFolder);
+var config = AppConfig.TryLoad(paths);
 // A missing (or, in Client mode, empty) data folder logs to the bootstrap folder: the file sink
 // creates its folder, so logging into <DataRoot>/Logs would create the missing data folder and the
 // next start would put a new empty database in it.
 Log.Logger = new LoggerConfiguration()
     .MinimumLevel.Information()
-    .WriteTo.File(Path.Combine(config is null || !Directory.Exists(config.DataRoot) ? installerFolder.BootstrapLogFolder : AppPaths.LogsFolder(config.DataRoot), "DalroVia-.log"),
+    .WriteTo.File(Path.Combine(config is null || !Directory.Exists(config.DataRoot) ? paths.BootstrapLogFolder : AppPaths.LogsFolder(config.DataRoot), "DalroVia-.log"),
         rollingInterval: RollingInterval.Day, retainedFileCountLimit: 60, fileSizeLimitBytes: 1024 * 1024 * 1024,
         outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
     .CreateLogger();
@@ -46,7 +46,7 @@ try
 {
     if (config is null || config.DeploymentMode != DeploymentMode.Server)
     {
-        Log.Fatal("This PC is not set up as a IxraLin server (config {File}). Choose Server mode in IxraLin first.", installerFolder.ConfigFile);
+        Log.Fatal("This PC is not set up as a IxraLin server (config {File}). Choose Server mode in IxraLin first.", paths.ConfigFile);
         return 1;
     }
     if (!Directory.Exists(config.DataRoot))
@@ -68,10 +68,10 @@ try
         k.Limits.MaxRequestBodySize = 20 * 1024 * 1024;
     });
 
-    builder.Services.AddIxraLinLocal(installerFolder, config, new WmiFingerprintProvider());
+    builder.Services.AddIxraLinLocal(paths, config, new WmiFingerprintProvider());
     builder.Services.AddSingleton<SessionStore>();
     builder.Services.AddSingleton<RpcDispatcher>();
-    builder.Services.AddSingleton(new RpcCrypto(ServerKey.LoadOrCreate(installerFolder)));
+    builder.Services.AddSingleton(new RpcCrypto(ServerKey.LoadOrCreate(paths)));
     builder.Services.AddSingleton<RpcEndpoint>();
     builder.Services.AddHostedService<DailyBackup>();
 
