@@ -26,12 +26,12 @@ public partial class AgencyService
     public virtual async Task<IReadOnlyList<OutturnRow>> OutturnAsync(SessionInfo s, DateOnly from, DateOnly to, long? agencyId = null)
     {
         DocHelpers.Require(s, ViewPermission);
-        var t = await ead.GetAsync(s);
+        var t = await settings.GetAsync(s);
         // The same expected percentage is passed on every row. It is not used here to compute
         // anything.
         decimal standard = t.AgencyOutturnPercent;
         // The date range includes both ends. InvoiceNo is null for batches not yet on any bill.
-        await using var conn = await dzz.OpenAsync();
+        await using var conn = await db.OpenAsync();
         // Lint out is the ginning_outputs in LINT-category items; sysalor in is the batch input.
         var rows = await conn.QueryAsync<(long Id, string No, string Date, long AgencyId, string AgencyName, long SysalorG, long LintG, long SeedG, string? InvoiceNo)>(
             """
@@ -54,7 +54,7 @@ public partial class AgencyService
     public virtual async Task<AgencyUnbilled> UnbilledAsync(SessionInfo s, long agencyId)
     {
         DocHelpers.Require(s, ViewPermission);
-        await using var conn = await dzz.OpenAsync();
+        await using var conn = await db.OpenAsync();
         // A batch linked to any bill, whatever that bill's status, counts as billed and is left
         // out.
         var gin = await conn.QueryAsync<(long Id, string No, string Date, long Sysalor, long Lint)>(
@@ -153,7 +153,7 @@ public partial class AgencyService
         // Input is validated before a connection is opened, so bad rates fail without touching the
         // database.
         CheckBill(r);
-        await using var c = await dzz.OpenAsync();
+        await using var c = await db.OpenAsync();
         var (sysalorG, lintG, bales) = await WorkTotalsAsync(c, null, s.BranchId, r);
         // The state test uses the agency's current billing party.
         return Calc(r, sysalorG, lintG, (int)bales, await InterStateAsync(c, null, s.CompanyId, await BillingPartyAsync(c, null, r.AgencyId)));
@@ -171,7 +171,7 @@ public partial class AgencyService
     public virtual async Task<IReadOnlyList<AgencyBill>> ListBillsAsync(SessionInfo s, DateOnly from, DateOnly to)
     {
         DocHelpers.Require(s, ViewPermission);
-        await using var conn = await dzz.OpenAsync();
+        await using var conn = await db.OpenAsync();
         // Bills are listed newest first, for all agencies of the branch.
         var ids = await conn.QueryAsync<long>("SELECT id FROM agency_bills WHERE branch_id = @b AND bill_date BETWEEN @from AND @to ORDER BY id DESC",
             new { b = s.BranchId, from = DbFormat.Date(from), to = DbFormat.Date(to) });
@@ -185,7 +185,7 @@ public partial class AgencyService
     public virtual async Task<AgencyBill?> GetBillAsync(SessionInfo s, long id)
     {
         DocHelpers.Require(s, ViewPermission);
-        await using var conn = await dzz.OpenAsync();
+        await using var conn = await db.OpenAsync();
         var branch = await conn.ExecuteScalarAsync<long?>("SELECT branch_id FROM agency_bills WHERE id = @id", new { id });
         // A bill of another branch, or an id with no bill (branch is null), gives null rather than
         // an error. A caller cannot tell the two apart.

@@ -42,9 +42,9 @@ public partial class AgencyService
 			new { doc = ArrivalDoc, id }, trn);
 		await conn.ExecuteAsync(
 			"UPDATE agency_arrivals SET status = 'CANCELLED', cancel_reason = @reason, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id",
-			new { reason, user = s.UserId, now = DbFormat.Utc(time.UtcNow), id }, trn);
+			new { reason, user = s.UserId, now = DbFormat.Utc(clock.UtcNow), id }, trn);
 
-		await events.WriteAsync(
+		await audit.WriteAsync(
 			uow,
 			s.UserId,
 			"agency_arrivals",
@@ -98,7 +98,7 @@ public partial class AgencyService
 			new { doc = BillDoc, id }, trn);
 		await conn.ExecuteAsync("DELETE FROM agency_bill_work WHERE bill_id = @id", new { id }, trn);
 		// One timestamp is shared by the status update and the account posting.
-		var now = DbFormat.Utc(time.UtcNow);
+		var now = DbFormat.Utc(clock.UtcNow);
 		await conn.ExecuteAsync(
 			"UPDATE agency_bills SET status = 'CANCELLED', cancel_reason = @reason, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id",
 			new { reason, user = s.UserId, now, id }, trn);
@@ -106,7 +106,7 @@ public partial class AgencyService
 		// bill.
 		await Posting.PostAgencyBillAsync(conn, trn, id, s.UserId, now);
 
-		await events.WriteAsync(
+		await audit.WriteAsync(
 			uow,
 			s.UserId,
 			"agency_bills",

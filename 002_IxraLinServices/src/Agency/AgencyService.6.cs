@@ -31,7 +31,7 @@ public partial class AgencyService
         if (DocHelpers.Blank(r.FarmerName) is not { } farmer)
             throw new BusinessRuleException("Enter the farmer's name.");
 
-        await using var uow = await UnitOfWork.BeginAsync(_uow).ConfigureAwait(false);
+        await using var uow = await UnitOfWork.BeginAsync(db).ConfigureAwait(false);
         var tx = uow.Transaction;
 
         var agencyName = await AgencyNameAsync(uow.Connection, tx, s, r.AgencyId).ConfigureAwait(false);
@@ -62,7 +62,7 @@ public partial class AgencyService
         // Amount is weight in quintals times the rate. For example, 2,500 kg at ₹7,000/qtl is 25 ×
         // 7,000 = ₹1,75,000, or 17,500,000 paise.
         var amountP = w.AmountAtRatePerQuintal(new Money(rateP)).Paise;
-        var now = DbFormat.Utc(_clock.UtcNow);
+        var now = DbFormat.Utc(clock.UtcNow);
         var row = new { r.AgencyId, r.WeighmentId, vehicle, farmer, village = DocHelpers.Blank(r.Village), agencyRef = DocHelpers.Blank(r.AgencyRef), r.GodownId, r.ItemId, r.VarietyId, r.Bags, qtyG, moisture, rateP, amountP, remarks = DocHelpers.Blank(r.Remarks) };
 
         long rowId;
@@ -74,12 +74,12 @@ public partial class AgencyService
         {
             // New arrivals always take today's date and financial year; the caller cannot supply a
             // date.
-            var today = _clock.Today;
+            var today = clock.Today;
             (fyId, var fy) = await DocHelpers.FyForAsync(uow.Connection, tx, s.CompanyId, today).ConfigureAwait(false);
             // The series is created on first use for this branch and year before a number is
             // drawn.
-            await _series.EnsureSeriesAsync(uow, s.BranchId, fyId, ArrivalDoc, $"CA/{fy}/", 5).ConfigureAwait(false);
-            no = await _series.NextAsync(uow, s.BranchId, fyId, ArrivalDoc).ConfigureAwait(false);
+            await numbering.EnsureSeriesAsync(uow, s.BranchId, fyId, ArrivalDoc, $"CA/{fy}/", 5).ConfigureAwait(false);
+            no = await numbering.NextAsync(uow, s.BranchId, fyId, ArrivalDoc).ConfigureAwait(false);
             date = DbFormat.Date(today);
             // The crop season at the moment of buying — stamped once, so a later season-date edit
             // never silently reassigns an old purchase.
@@ -101,7 +101,7 @@ VALUES (@b, @no, @ItemId, @VarietyId, @doc, @id, 'AGENCY', @AgencyId, @season, @
             // This back-link closes the loop, so the arrival and its lot point at each other.
             await uow.Connection.ExecuteAsync(new CommandDefinition(
                 "UPDATE agency_arrivals SET batch_id = @batchId WHERE id = @id", new { batchId, id = rowId }, tx)).ConfigureAwait(false);
-            await _audit.WriteAsync(uow, s.UserId, "agency_arrivals", rowId, "INSERT", null, new { doc = no, r }).ConfigureAwait(false);
+            await audit.WriteAsync(uow, s.UserId, "agency_arrivals", rowId, "INSERT", null, new { doc = no, r }).ConfigureAwait(false);
         }
         else
         {
@@ -142,7 +142,7 @@ VALUES (@b, @no, @ItemId, @VarietyId, @doc, @id, 'AGENCY', @AgencyId, @season, @
             // this delete would leave a duplicate IN alongside the one inserted below.
             await uow.Connection.ExecuteAsync(new CommandDefinition(
                 "DELETE FROM stock_movements WHERE doc_type = @doc AND doc_id = @id", new { doc = ArrivalDoc, id = rowId }, tx)).ConfigureAwait(false);
-            await _audit.WriteAsync(uow, s.UserId, "agency_arrivals", rowId, "UPDATE", before, r).ConfigureAwait(false);
+            await audit.WriteAsync(uow, s.UserId, "agency_arrivals", rowId, "UPDATE", before, r).ConfigureAwait(false);
         }
 
         await uow.Connection.ExecuteAsync(new CommandDefinition(
@@ -154,7 +154,7 @@ VALUES (@b, @fyId, @date, @GodownId, @ItemId, @VarietyId, @batchId, @g, @Bags, 0
 
         // The result is read after commit on a fresh connection, so it shows the committed row,
         // including its new row_version.
-        await using var conn = await _uow.OpenAsync().ConfigureAwait(false);
+        await using var conn = await db.OpenAsync().ConfigureAwait(false);
         return (await LoadArrivalAsync(conn, null, rowId).ConfigureAwait(false))!;
     }
 }

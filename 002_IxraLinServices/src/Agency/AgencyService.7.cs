@@ -67,8 +67,8 @@ public partial class AgencyService
         var (fyId, fyLabel) = await DocHelpers.FyForAsync(uow.Connection, uow.Transaction, s.CompanyId, today);
         // The series must exist before NextAsync so that the first bill of a financial year can
         // get a number under the prefix CB/{fyLabel}/.
-        await docs.EnsureSeriesAsync(uow, s.BranchId, fyId, BillDoc, $"CB/{fyLabel}/");
-        var no = await docs.NextAsync(uow, s.BranchId, fyId, BillDoc);
+        await numbering.EnsureSeriesAsync(uow, s.BranchId, fyId, BillDoc, $"CB/{fyLabel}/");
+        var no = await numbering.NextAsync(uow, s.BranchId, fyId, BillDoc);
         var date = DbFormat.Date(today);
         var now = DbFormat.Utc(clock.UtcNow);
 

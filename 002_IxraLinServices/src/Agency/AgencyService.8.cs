@@ -26,7 +26,7 @@ public partial class AgencyService
         if (r.Loose.GroupBy(l => new { l.ItemId, l.VarietyId, l.GodownId }).Any(g => g.Count() > 1))
             throw new BusinessRuleException("The same item and godown is entered twice. Enter it once with the total.");
 
-        await using var uow = await UnitOfWork.BeginAsync(dzz);
+        await using var uow = await UnitOfWork.BeginAsync(db);
         var c = uow.Connection; var tx = uow.Transaction;
 
         var agency = await AgencyNameAsync(c, tx, s, r.AgencyId);
@@ -43,13 +43,13 @@ public partial class AgencyService
         }
 
         // Today is read once so the dispatch date and the financial year of its number agree.
-        var today = eaf.Today;
+        var today = clock.Today;
         var (fyId, fy) = await DocHelpers.FyForAsync(c, tx, s.CompanyId, today);
 
-        await eaa.EnsureSeriesAsync(uow, s.BranchId, fyId, DispatchDoc, $"CD/{fy}/", 5);
-        var no = await eaa.NextAsync(uow, s.BranchId, fyId, DispatchDoc);
+        await numbering.EnsureSeriesAsync(uow, s.BranchId, fyId, DispatchDoc, $"CD/{fy}/", 5);
+        var no = await numbering.NextAsync(uow, s.BranchId, fyId, DispatchDoc);
         var date = DbFormat.Date(today);
-        var now = DbFormat.Utc(eaf.UtcNow);
+        var now = DbFormat.Utc(clock.UtcNow);
 
         // The total quantity is known only after the lines are counted, so it is added as an
         // UPDATE once the FIFO takes have run.
@@ -111,12 +111,12 @@ FROM bales bl JOIN stock_batches b ON b.id = bl.batch_id WHERE bl.id = @baleId A
         // This runs once, after both bale and loose takes, so it covers lots touched more than
         // once in this dispatch; failing it throws before commit.
         await DocHelpers.EnsureLotsNotNegativeAsync(c, tx, lots);
-        await eab.WriteAsync(uow, s.UserId, "agency_dispatches", id, "INSERT", null, new { no, r });
+        await audit.WriteAsync(uow, s.UserId, "agency_dispatches", id, "INSERT", null, new { no, r });
         await uow.CommitAsync();
 
         // The committed dispatch is re-read on a new connection because the unit of work's
         // transaction has ended.
-        await using var rc = await dzz.OpenAsync();
+        await using var rc = await db.OpenAsync();
         return await AgencyService.LoadDispatchAsync(rc, null, id)!;
     }
 }

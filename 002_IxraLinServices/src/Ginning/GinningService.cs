@@ -9,11 +9,11 @@ namespace IxraLin.Services.Ginning;
 
 public class GinningService
 {
-    private readonly SqliteConnectionFactory dni;
-    private readonly NumberingService dnj;
-    private readonly AuditService dnk;
+    private readonly SqliteConnectionFactory _db;
+    private readonly NumberingService _numbering;
+    private readonly AuditService _audit;
     private readonly ILicenseGuard dnl;
-    private readonly Infrastructure.IClock dnm;
+    private readonly Infrastructure.IClock _clock;
 
     public const string ViewPermission = "GINNING.VIEW";
     public const string CreatePermission = "GINNING.CREATE";
@@ -23,7 +23,7 @@ public class GinningService
     public GinningService(SqliteConnectionFactory db, NumberingService numbering, AuditService audit,
         ILicenseGuard license, Infrastructure.IClock clock)
     {
-        dni = db; dnj = numbering; dnk = audit; dnl = license; dnm = clock;
+        _db = db; _numbering = numbering; _audit = audit; dnl = license; _clock = clock;
     }
 
     /// <summary>
@@ -33,7 +33,7 @@ public class GinningService
     /// </summary>
     public virtual async Task<IReadOnlyList<AvailableSysalorLot>> AvailableLotsAsync(SessionInfo s, long editingId = 0)
     {
-        await using var conn = await dni.OpenAsync();
+        await using var conn = await _db.OpenAsync();
         // Grouped per lot and godown, so one lot held in two godowns appears twice. The gin being
         // edited has its own movements left out, so the lots it consumed show their balance before
         // that gin.
@@ -71,7 +71,7 @@ public class GinningService
     /// </summary>
     public virtual async Task<IReadOnlyList<GinningOutputItem>> OutputItemsAsync(SessionInfo s)
     {
-        await using var conn = await dni.OpenAsync();
+        await using var conn = await _db.OpenAsync();
         const string sql =
             "SELECT id, name, category FROM items WHERE company_id = @cid AND is_active = 1 "
             + "AND category IN ('LINT','COTTON_SEED','WASTE','SHORT_FIBRE','DROPPINGS') ORDER BY id";
@@ -84,7 +84,7 @@ public class GinningService
     public virtual async Task<IReadOnlyList<GinningBatch>> ListAsync(SessionInfo s, DateOnly from, DateOnly to)
     {
         DocHelpers.Require(s, ViewPermission);
-        await using var conn = await dni.OpenAsync();
+        await using var conn = await _db.OpenAsync();
         var ids = await conn.QueryAsync<long>(
             "SELECT id FROM ginning_batches WHERE branch_id = @b AND batch_date BETWEEN @from AND @to ORDER BY id DESC",
             new { b = s.BranchId, from = DbFormat.Date(from), to = DbFormat.Date(to) });
@@ -97,7 +97,7 @@ public class GinningService
     public virtual async Task<GinningBatch?> GetAsync(SessionInfo s, long id)
     {
         DocHelpers.Require(s, ViewPermission);
-        await using var conn = await dni.OpenAsync();
+        await using var conn = await _db.OpenAsync();
         var batch = await LoadAsync(conn, null, id);
         if (batch is null) return null;
         // A batch from another branch is reported as not found rather than returned.
@@ -191,7 +191,7 @@ public class GinningService
         if (outBy.Sum() > consumedG.Sum())
             throw new BusinessRuleException($"Output ({new Weight(outBy.Sum())}) is more than the sysalor ginned ({new Weight(consumedG.Sum())}). Check the quantities.");
 
-        var uow = await UnitOfWork.BeginAsync(dni);
+        var uow = await UnitOfWork.BeginAsync(_db);
         try
         {
             var conn = uow.Connection; var tx = uow.Transaction;
@@ -265,7 +265,7 @@ public class GinningService
             if (r.Outputs.GroupBy(o => (o.ItemId, o.GodownId)).Any(g => g.Count() > 1))
                 throw new BusinessRuleException("The same output is entered twice. Enter it once with the total quantity.");
 
-            var now = DbFormat.Utc(dnm.UtcNow);
+            var now = DbFormat.Utc(_clock.UtcNow);
             // Stored as basis points on the batch. Output lots are created with moisture NULL.
             int? moistureBp = r.MoisturePercent is { } mPct ? BasisPoints.FromPercent(mPct).Value : null;
 
@@ -277,10 +277,10 @@ public class GinningService
             // original date, number and financial year.
             if (r.Id == 0)
             {
-                var today = dnm.Today;
+                var today = _clock.Today;
                 (fyId, var fyCode) = await DocHelpers.FyForAsync(conn, tx, s.CompanyId, today);
-                await dnj.EnsureSeriesAsync(uow, s.BranchId, fyId, DocType, $"GB/{fyCode}/", 5);
-                batchNo = await dnj.NextAsync(uow, s.BranchId, fyId, DocType);
+                await _numbering.EnsureSeriesAsync(uow, s.BranchId, fyId, DocType, $"GB/{fyCode}/", 5);
+                batchNo = await _numbering.NextAsync(uow, s.BranchId, fyId, DocType);
                 batchDate = DbFormat.Date(today);
                 // Picks the active season covering the date. If seasons overlap, the latest start
                 // wins. If none covers it, the value is null.
@@ -298,7 +298,7 @@ public class GinningService
                         op = DocHelpers.Blank(r.OperatorName), ownerKind, ownerParty, ownerAgency, moistureBp,
                         inSum = consumedG.Sum(), outSum = outBy.Sum(), remarks = DocHelpers.Blank(r.Remarks), user = s.UserId, now
                     }, tx);
-                await dnk.WriteAsync(uow, s.UserId, "ginning_batches", id, "INSERT", null, new { no = batchNo, r });
+                await _audit.WriteAsync(uow, s.UserId, "ginning_batches", id, "INSERT", null, new { no = batchNo, r });
             }
             else
             {
@@ -337,7 +337,7 @@ public class GinningService
                         r.ShiftId, r.MachineId, op = DocHelpers.Blank(r.OperatorName), ownerKind, ownerParty, ownerAgency, moistureBp,
                         inSum = consumedG.Sum(), outSum = outBy.Sum(), remarks = DocHelpers.Blank(r.Remarks), user = s.UserId, now, id
                     }, tx);
-                await dnk.WriteAsync(uow, s.UserId, "ginning_batches", id, "UPDATE", before, r);
+                await _audit.WriteAsync(uow, s.UserId, "ginning_batches", id, "UPDATE", before, r);
             }
 
             // stock: consume each input lot
@@ -419,7 +419,7 @@ public class GinningService
             await uow.CommitAsync();
 
             // The result is read on a fresh connection after commit, so it shows the stored state.
-            await using var readConn = await dni.OpenAsync();
+            await using var readConn = await _db.OpenAsync();
             return (await LoadAsync(readConn, null, id))!;
         }
         finally { await uow.DisposeAsync(); }
@@ -432,7 +432,7 @@ public class GinningService
         DocHelpers.Require(s, CancelPermission);
         DocHelpers.RequireReason(reason);
 
-        var uow = await UnitOfWork.BeginAsync(dni);
+        var uow = await UnitOfWork.BeginAsync(_db);
         try
         {
             var conn = uow.Connection; var tx = uow.Transaction;
@@ -449,8 +449,8 @@ public class GinningService
 
             await conn.ExecuteAsync(
                 "UPDATE ginning_batches SET status = 'CANCELLED', cancel_reason = @reason, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id",
-                new { reason, user = s.UserId, now = DbFormat.Utc(dnm.UtcNow), id }, tx);
-            await dnk.WriteAsync(uow, s.UserId, "ginning_batches", id, "CANCEL", null, null, reason);
+                new { reason, user = s.UserId, now = DbFormat.Utc(_clock.UtcNow), id }, tx);
+            await _audit.WriteAsync(uow, s.UserId, "ginning_batches", id, "CANCEL", null, null, reason);
             await uow.CommitAsync();
         }
         finally { await uow.DisposeAsync(); }

@@ -15,7 +15,7 @@ public partial class JobWorkService
     public virtual async Task<UnbilledWork> UnbilledAsync(SessionInfo s, long partyId)
     {
         DocHelpers.Require(s, ViewPermission);
-        await using var conn = await dfb.OpenAsync();
+        await using var conn = await _db.OpenAsync();
 
         // Only posted ginning batches owned by this job-work client count. A batch linked in
         // jobwork_bill_work to any bill, whatever that bill's status, stays out of the list.
@@ -80,7 +80,7 @@ WHERE m.branch_id = @branchId AND i.category = 'COTTON_SEED' AND b.owner_kind = 
     {
         DocHelpers.Require(s, ViewPermission);
         CheckBill(r);
-        await using var c = await dfb.OpenAsync();
+        await using var c = await _db.OpenAsync();
         // An empty id list skips the query and gives zero, so no IN clause is built over nothing.
         // SUM over no matching rows, or over another branch's ids, also comes back as 0 through
         // COALESCE.
@@ -102,7 +102,7 @@ WHERE m.branch_id = @branchId AND i.category = 'COTTON_SEED' AND b.owner_kind = 
     public virtual async Task<IReadOnlyList<JobBill>> ListBillsAsync(SessionInfo s, DateOnly from, DateOnly to)
     {
         DocHelpers.Require(s, ViewPermission);
-        await using var conn = await dfb.OpenAsync();
+        await using var conn = await _db.OpenAsync();
         // BETWEEN includes both end dates, and the newest bills come first. Each bill is loaded in
         // full on the same connection.
         var ids = await conn.QueryAsync<long>("SELECT id FROM jobwork_bills WHERE branch_id = @b AND bill_date BETWEEN @from AND @to ORDER BY id DESC",
@@ -115,7 +115,7 @@ WHERE m.branch_id = @branchId AND i.category = 'COTTON_SEED' AND b.owner_kind = 
     public virtual async Task<JobBill?> GetBillAsync(SessionInfo s, long id)
     {
         DocHelpers.Require(s, ViewPermission);
-        await using var conn = await dfb.OpenAsync();
+        await using var conn = await _db.OpenAsync();
         // A missing id and a bill from another branch both return null, so callers cannot tell the
         // two apart.
         var branch = await conn.ExecuteScalarAsync<long?>("SELECT branch_id FROM jobwork_bills WHERE id = @id", new { id });

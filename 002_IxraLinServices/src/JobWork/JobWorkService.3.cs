@@ -54,7 +54,7 @@ public partial class JobWorkService
     {
         DocHelpers.Require(s, CancelPermission);
         DocHelpers.RequireReason(reason);
-        await using var uow = await UnitOfWork.BeginAsync(_connections, default);
+        await using var uow = await UnitOfWork.BeginAsync(_db, default);
         var c = uow.Connection; var tx = uow.Transaction;
 
         var row = await c.QuerySingleOrDefaultAsync<(string Status, long BranchId, long BatchId)>(
@@ -84,7 +84,7 @@ public partial class JobWorkService
 
         // Written in the same unit of work, so the audit entry commits or rolls back with the
         // cancellation.
-        await _auditor.WriteAsync(uow, s.UserId, "jobwork_receipts", id, "CANCEL", null, null, reason);
+        await _audit.WriteAsync(uow, s.UserId, "jobwork_receipts", id, "CANCEL", null, null, reason);
         await uow.CommitAsync(default);
     }
 }

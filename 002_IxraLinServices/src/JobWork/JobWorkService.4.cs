@@ -36,7 +36,7 @@ public partial class JobWorkService : IModuleService
             input.PressingIds.Distinct().Count() != input.PressingIds.Count)
             throw new BusinessRuleException("A batch or pressing is selected twice.");
 
-        await using var uow = await UnitOfWork.BeginAsync(db);
+        await using var uow = await UnitOfWork.BeginAsync(_db);
         var conn = uow.Connection;
         var tx = uow.Transaction;
         var partyName = await PartyNameAsync(conn, tx, session, input.PartyId);
@@ -78,14 +78,14 @@ public partial class JobWorkService : IModuleService
         // The inter-state flag decides whether GST is split into CGST and SGST or charged as IGST.
         var inter = await InterStateAsync(conn, tx, session.CompanyId, input.PartyId);
         var calc = Calc(input, sysalorG, (int)bales, inter);
-        var today = clock.Today;
+        var today = _clock.Today;
         // The bill is always dated today. Its financial year, and so its number series, follow
         // from that date.
         var (fyId, fyCode) = await FyForAsync(conn, tx, session.CompanyId, today);
-        await sequences.EnsureSeriesAsync(uow, session.BranchId, fyId, BillDoc, "JB/" + fyCode + "/", 5);
-        var no = await sequences.NextAsync(uow, session.BranchId, fyId, BillDoc);
+        await _numbering.EnsureSeriesAsync(uow, session.BranchId, fyId, BillDoc, "JB/" + fyCode + "/", 5);
+        var no = await _numbering.NextAsync(uow, session.BranchId, fyId, BillDoc);
         var date = DbFormat.Date(today);
-        var now = DbFormat.Utc(clock.UtcNow);
+        var now = DbFormat.Utc(_clock.UtcNow);
 
         var id = await conn.ExecuteScalarAsync<long>(
             """
@@ -175,11 +175,11 @@ GROUP BY m.item_id HAVING SUM(m.qty_in_g - m.qty_out_g) > 0 ORDER BY m.item_id L
 
         // Posting runs after the bill, links and seed movements are all written.
         await Posting.PostJobWorkBillAsync(conn, tx, id, session.UserId, now);
-        await audit.WriteAsync(uow, session.UserId, "jobwork_bills", id, "INSERT", null, new { no, input });
+        await _audit.WriteAsync(uow, session.UserId, "jobwork_bills", id, "INSERT", null, new { no, input });
         await uow.CommitAsync();
 
         // The result is read on a fresh connection after commit, outside the finished transaction.
-        await using var conn2 = await db.OpenAsync();
+        await using var conn2 = await _db.OpenAsync();
         return await LoadBillAsync(conn2, null, id);
     }
 }

@@ -41,8 +41,8 @@ public partial class JobWorkService
 
         var date = _clock.Today;
         var (fy, fyCode) = await DocHelpers.FyForAsync(cn, tx, s.CompanyId, date);
-        await _numbers.EnsureSeriesAsync(uow, s.BranchId, fy, DeliveryDoc, $"JD/{fyCode}/", 5);
-        var no = await _numbers.NextAsync(uow, s.BranchId, fy, DeliveryDoc);
+        await _numbering.EnsureSeriesAsync(uow, s.BranchId, fy, DeliveryDoc, $"JD/{fyCode}/", 5);
+        var no = await _numbering.NextAsync(uow, s.BranchId, fy, DeliveryDoc);
         var date8 = DbFormat.Date(date);
         var now = DbFormat.Utc(_clock.UtcNow);
 

@@ -21,7 +21,7 @@ public partial class JobWorkService
         if (r.Bags < 0) throw new BusinessRuleException("Bags cannot be negative.");
         if (r.MoisturePercent is < 0 or > 50) throw new BusinessRuleException("Moisture must be between 0 and 50 %.");
 
-        await using var uow = await UnitOfWork.BeginAsync(db);
+        await using var uow = await UnitOfWork.BeginAsync(_db);
         var conn = uow.Connection;
         var tx = uow.Transaction;
         await PartyNameAsync(conn, tx, s, r.PartyId);
@@ -47,19 +47,19 @@ public partial class JobWorkService
         var qty = Weight.FromKg(r.Kg);
         // Stored as basis points, so 12.5 % becomes 1250.
         var moisture = r.MoisturePercent is { } p ? BasisPoints.FromPercent(p).Value : (int?)null;
-        var now = DbFormat.Utc(clock.UtcNow);
+        var now = DbFormat.Utc(_clock.UtcNow);
 
         long id, fyId, batchId;
         string no, date;
         if (r.Id == 0)
         {
             // New receipts are always dated today.
-            var days = clock.Today;
+            var days = _clock.Today;
             (fyId, var fyCode) = await DocHelpers.FyForAsync(conn, tx, s.CompanyId, days);
             // The series is ensured before drawing so that the first receipt of a financial year
             // still gets a number.
-            await numbers.EnsureSeriesAsync(uow, s.BranchId, fyId, ReceiptDoc, $"JR/{fyCode}/", 5);
-            no = await numbers.NextAsync(uow, s.BranchId, fyId, ReceiptDoc);
+            await _numbering.EnsureSeriesAsync(uow, s.BranchId, fyId, ReceiptDoc, $"JR/{fyCode}/", 5);
+            no = await _numbering.NextAsync(uow, s.BranchId, fyId, ReceiptDoc);
             date = DbFormat.Date(days);
             // A null season is allowed. If active seasons overlap the date, the one starting
             // latest wins.
@@ -80,7 +80,7 @@ VALUES (@b, @no, @ItemId, @VarietyId, @doc, @id, 'JOBWORK', @PartyId, @season, @
             // The receipt row is written first because the lot needs its id as origin_doc_id; this
             // back-link then completes the pair.
             await conn.ExecuteAsync("UPDATE jobwork_receipts SET batch_id = @batchId WHERE id = @id", new { batchId, id }, tx);
-            await audit.WriteAsync(uow, s.UserId, "jobwork_receipts", id, "INSERT", null, new { no, r }, null);
+            await _audit.WriteAsync(uow, s.UserId, "jobwork_receipts", id, "INSERT", null, new { no, r }, null);
         }
         else
         {
@@ -113,7 +113,7 @@ VALUES (@b, @no, @ItemId, @VarietyId, @doc, @id, 'JOBWORK', @PartyId, @season, @
             // Clears the old stock movement so the single insert below replaces it instead of
             // adding a second inward for the same receipt.
             await conn.ExecuteAsync("DELETE FROM stock_movements WHERE doc_type = @doc AND doc_id = @id", new { doc = ReceiptDoc, id }, tx);
-            await audit.WriteAsync(uow, s.UserId, "jobwork_receipts", id, "UPDATE", before, r, null);
+            await _audit.WriteAsync(uow, s.UserId, "jobwork_receipts", id, "UPDATE", before, r, null);
         }
 
         // Inward is quantity only; value is recorded as zero.
@@ -125,7 +125,7 @@ VALUES (@b, @fyId, @date, @GodownId, @ItemId, @VarietyId, @batchId, @g, @Bags, 0
         await uow.CommitAsync();
 
         // Reads back on a fresh connection after commit.
-        await using var c = await db.OpenAsync();
+        await using var c = await _db.OpenAsync();
         return (await LoadReceiptAsync(c, null, id))!;
     }
 }

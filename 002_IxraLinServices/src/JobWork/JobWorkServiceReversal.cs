@@ -17,7 +17,7 @@ public partial class JobWorkService
     {
         DocHelpers.Require(s, CancelPermission);
         DocHelpers.RequireReason(reason);
-        await using var u = await UnitOfWork.BeginAsync(_factory, default);
+        await using var u = await UnitOfWork.BeginAsync(_db, default);
         var (status, branchId, lot) = await u.Connection.QuerySingleOrDefaultAsync<(string?, long, long?)>(
             new CommandDefinition("SELECT status, branch_id, seed_batch_id FROM jobwork_bills WHERE id = @id", new { id }, transaction: u.Transaction));
         // With no matching row, the tuple comes back as all defaults, so that pattern means not
@@ -50,7 +50,7 @@ public partial class JobWorkService
     {
         DocHelpers.Require(s, CancelPermission);
         DocHelpers.RequireReason(reason);
-        await using var u = await UnitOfWork.BeginAsync(_factory, default);
+        await using var u = await UnitOfWork.BeginAsync(_db, default);
         var (status, branchId) = await u.Connection.QuerySingleOrDefaultAsync<(string?, long)>(
             new CommandDefinition("SELECT status, branch_id FROM jobwork_deliveries WHERE id = @id", new { id }, transaction: u.Transaction));
         // This uses the same default-tuple and branch check as for bills. Deliveries have no seed
