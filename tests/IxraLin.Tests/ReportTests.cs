@@ -74,7 +74,7 @@ public class ReportTests
         Assert.Equal([new("Lint", 6.8m, 2), new("Cotton seed", 7m, 0)], d.Stock);
         Assert.Equal([new("Job work parties", 14.6m, 0), new("CCI / agency", 24.5m, 0)], d.Held!);
         Assert.Equal(new DashBales(3, 10.2m, 2, 6.8m, 0, 0), d.Bales);
-        Assert.Equal([new("CCI Adoni", 25m, 25m, 0m, 100m)], d.Cmr);
+        Assert.Equal([new("CCI Adoni", 25m, 25m, 0m, 100m)], d.Agencies);
         Assert.Equal(Enumerable.Range(-6, 7).Select(i => new DashDay(Today.AddDays(i), 0m, 0m, 0m)).SkipLast(1)
             .Append(new DashDay(Today, 30m, 15.4m, 70m)), d.Days);
     }

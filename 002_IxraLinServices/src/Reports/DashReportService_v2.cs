@@ -5,7 +5,7 @@ public sealed record DashToday(
     int VehiclesInside, int Weighments, decimal WeighedQtl,
     int PurchaseBills, decimal PurchaseQtl, decimal PurchaseAmount,
     int SalesInvoices, decimal SalesQtl, decimal SalesAmount,
-    decimal MilledQtl, decimal RiceQtl, decimal SeedQtl = 0);
+    decimal MilledQtl, decimal LintQtl, decimal SeedQtl = 0);
 
 // ---------- This month ----------
 public sealed record DashMonth(

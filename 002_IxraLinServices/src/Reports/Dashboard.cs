@@ -9,10 +9,10 @@ public sealed record DashMoney(decimal Cash, decimal Bank, decimal ToReceive, de
 /// Job-work and agency counts default to zero, so a three-argument construction stays valid.
 /// </summary>
 public sealed record DashPending(
-    int PurchaseWeighments, int Dispatches, int CmrWeighments,
+    int PurchaseWeighments, int Dispatches, int AgencyWeighments,
     int JobWorkWeighments = 0, int UnbilledJobWork = 0, int UnbilledAgency = 0);
 
-public sealed record DashCmr(string Season, decimal DueQtl, decimal DeliveredQtl, decimal BalanceQtl, decimal Percent);
+public sealed record DashAgency(string Agency, decimal TakenQtl, decimal GinnedQtl, decimal BalanceQtl, decimal Percent);
 
 public sealed record DashDay(DateOnly Date, decimal PurchaseQtl, decimal SalesQtl, decimal GinnedQtl = 0);
 
@@ -22,6 +22,6 @@ public sealed record DashDay(DateOnly Date, decimal PurchaseQtl, decimal SalesQt
 /// </summary>
 public sealed record Dashboard(DashToday Today, DashMonth? Month,
     IReadOnlyList<DashStock> Stock, DashMoney? Money, DashPending Pending,
-    IReadOnlyList<DashCmr> Cmr, IReadOnlyList<DashDay> Days,
+    IReadOnlyList<DashAgency> Agencies, IReadOnlyList<DashDay> Days,
     IReadOnlyList<DashStock>? Held = null,
     DashBales? Bales = null);

@@ -81,7 +81,7 @@ public class DashboardService
 
         // ---- stock on hand by stream ----
         var stock = new List<DashStock>();
-        var mkt = new List<DashStock>();
+        var held = new List<DashStock>();
         if (s.Has("STOCK.VIEW"))
         {
             var rows = (await c.QueryAsync<(string o, string cat, long q, long b)>(
@@ -98,7 +98,7 @@ public class DashboardService
             {
                 var g = rows.Where(r => r.o == owner).Sum(r => r.q);
                 // An owner stream is listed only when its net weight is not zero.
-                if (g != 0) mkt.Add(new DashStock(label, Qtl(g), (int)rows.Where(r => r.o == owner).Sum(r => r.b)));
+                if (g != 0) held.Add(new DashStock(label, Qtl(g), (int)rows.Where(r => r.o == owner).Sum(r => r.b)));
             }
 
             // Unknown categories merge into "Other". Zero-weight groups are dropped, and the rest
@@ -158,7 +158,7 @@ public class DashboardService
         }
 
         // ---- agency sysalor this season: taken vs ginned ----
-        var cmr = new List<DashCmr>();
+        var agencies = new List<DashAgency>();
         if (canCci)
         {
             // Null when no active season covers today. The queries below then use IS, which in
@@ -178,7 +178,7 @@ public class DashboardService
                 // Balance to gin never goes below zero, and progress is capped at 100. An agency
                 // with nothing taken but something ginned shows 100. For example, 120 qtl taken
                 // and 90 ginned gives 30 pending and 75.
-                cmr.Add(new DashCmr(r.name, taken, ginned, Math.Max(0, taken - ginned),
+                agencies.Add(new DashAgency(r.name, taken, ginned, Math.Max(0, taken - ginned),
                     taken == 0 ? 100 : Math.Min(100, Math.Round(ginned * 100m / taken, 0))));
             }
         }
@@ -203,7 +203,7 @@ public class DashboardService
             }
         }
 
-        return new Dashboard(today0, month, stock, money, pending, cmr, days, mkt, bales);
+        return new Dashboard(today0, month, stock, money, pending, agencies, days, held, bales);
     }
 
     private static async Task<(long c, long g, long a)> PurchaseBills(SqliteConnection c, long b, string from, string to, bool allowed)

@@ -107,7 +107,7 @@ public partial class HomePage : UserControl
         // Guarded by MilledQtl > 0 to avoid dividing by zero; 100 qtl ginned with 34 qtl lint
         // shows "34.00 %".
         VMillingSub.Text = t.MilledQtl > 0
-            ? $"Lint {Q(t.RiceQtl)} ({t.RiceQtl / t.MilledQtl * 100:0.00} %) · seed {t.SeedQtl / t.MilledQtl * 100:0.00} %"
+            ? $"Lint {Q(t.LintQtl)} ({t.LintQtl / t.MilledQtl * 100:0.00} %) · seed {t.SeedQtl / t.MilledQtl * 100:0.00} %"
             : "No ginning yet today";
 
         // This tile depends on whether the service returned bale figures, not on a permission.
@@ -128,7 +128,7 @@ public partial class HomePage : UserControl
         // text below appears.
         Row(d.Pending.PurchaseWeighments, "sysalor vehicle(s) to bill", "purchase");
         Row(d.Pending.Dispatches, "dispatch(es) to invoice", "sales");
-        Row(d.Pending.CmrWeighments, "CCI / agency truck(s) to enter", "agency");
+        Row(d.Pending.AgencyWeighments, "CCI / agency truck(s) to enter", "agency");
         Row(d.Pending.JobWorkWeighments, "job work truck(s) to receive", "jobwork");
         Row(d.Pending.UnbilledJobWork, "job work batch(es) not billed", "jobwork");
         Row(d.Pending.UnbilledAgency, "CCI / agency batch(es) not billed", "agency");
@@ -165,8 +165,8 @@ public partial class HomePage : UserControl
 
         // ---- CMR ---------------------------------------------------------
         CmrCard.Visibility = Show(s.Has("AGENCY.VIEW"));
-        CmrList.ItemsSource = d.Cmr;
-        CmrEmpty.Visibility = Show(d.Cmr.Count == 0);
+        CmrList.ItemsSource = d.Agencies;
+        CmrEmpty.Visibility = Show(d.Agencies.Count == 0);
 
         // ---- month -------------------------------------------------------
         MonthCard.Visibility = Show(d.Month is not null);
