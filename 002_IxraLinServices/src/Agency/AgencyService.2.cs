@@ -70,33 +70,17 @@ public partial class AgencyService(SqliteConnectionFactory db, NumberingService 
     {
         DocHelpers.Require(s, ViewPermission);
         await using var conn = await db.OpenAsync();
-        const string sql =
-            "SELECT r.id AS Id, r.arrival_no AS ArrivalNo, r.arrival_date AS ArrivalDate, r.agency_id AS AgencyId, a.name AS AgencyName, r.weighment_id AS WeighmentId,\n" +
-            "       w.slip_no AS SlipNo, r.vehicle_number AS VehicleNumber, r.farmer_name AS FarmerName, r.village AS Village, r.agency_ref AS AgencyRef,\n" +
-            "       r.godown_id AS GodownId, g.name AS GodownName, r.item_id AS ItemId, i.name AS ItemName, r.variety_id AS VarietyId, v.name AS VarietyName,\n" +
-            "       r.bags AS Bags, r.qty_g AS QtyG, r.moisture_bp AS MoistureBp, r.rate_p AS RateP, r.amount_p AS AmountP, r.batch_id AS BatchId,\n" +
-            "       r.status AS Status, r.remarks AS Remarks, r.cancel_reason AS CancelReason, r.row_version AS RowVersion\n" +
-            "FROM agency_arrivals r JOIN agencies a ON a.id = r.agency_id JOIN godowns g ON g.id = r.godown_id JOIN items i ON i.id = r.item_id\n" +
-            "LEFT JOIN varieties v ON v.id = r.variety_id LEFT JOIN weighments w ON w.id = r.weighment_id";
         // BETWEEN includes both ends. Dates go through DbFormat.Date so they compare as stored
         // text. Newest arrivals come first.
-        var rows = await conn.QueryAsync<ArrivalRow>(sql + " WHERE r.branch_id = @b AND r.arrival_date BETWEEN @from AND @to ORDER BY r.id DESC",
+        var rows = await conn.QueryAsync<ArrivalRow>(ArrivalSelect + " WHERE r.branch_id = @b AND r.arrival_date BETWEEN @from AND @to ORDER BY r.id DESC",
             new { b = s.BranchId, from = DbFormat.Date(from), to = DbFormat.Date(to) });
         return rows.Select(r => r.ToArrival()).ToList();
     }
 
     private static async Task<AgencyArrival> LoadArrivalAsync(Microsoft.Data.Sqlite.SqliteConnection c, Microsoft.Data.Sqlite.SqliteTransaction tx, long id)
     {
-        const string sql =
-            "SELECT r.id AS Id, r.arrival_no AS ArrivalNo, r.arrival_date AS ArrivalDate, r.agency_id AS AgencyId, a.name AS AgencyName, r.weighment_id AS WeighmentId,\n" +
-            "       w.slip_no AS SlipNo, r.vehicle_number AS VehicleNumber, r.farmer_name AS FarmerName, r.village AS Village, r.agency_ref AS AgencyRef,\n" +
-            "       r.godown_id AS GodownId, g.name AS GodownName, r.item_id AS ItemId, i.name AS ItemName, r.variety_id AS VarietyId, v.name AS VarietyName,\n" +
-            "       r.bags AS Bags, r.qty_g AS QtyG, r.moisture_bp AS MoistureBp, r.rate_p AS RateP, r.amount_p AS AmountP, r.batch_id AS BatchId,\n" +
-            "       r.status AS Status, r.remarks AS Remarks, r.cancel_reason AS CancelReason, r.row_version AS RowVersion\n" +
-            "FROM agency_arrivals r JOIN agencies a ON a.id = r.agency_id JOIN godowns g ON g.id = r.godown_id JOIN items i ON i.id = r.item_id\n" +
-            "LEFT JOIN varieties v ON v.id = r.variety_id LEFT JOIN weighments w ON w.id = r.weighment_id WHERE r.id = @id";
         // QuerySingleAsync throws if the id matches no row.
-        return (await c.QuerySingleAsync<ArrivalRow>(sql, new { id }, tx)).ToArrival();
+        return (await c.QuerySingleAsync<ArrivalRow>(ArrivalSelect + " WHERE r.id = @id", new { id }, tx)).ToArrival();
     }
 
     /// <summary>

@@ -26,14 +26,13 @@ public partial class AgencyService
     public virtual async Task<IReadOnlyList<OutturnRow>> OutturnAsync(SessionInfo s, DateOnly from, DateOnly to, long? agencyId = null)
     {
         DocHelpers.Require(s, ViewPermission);
-        var t = await settings.GetAsync(s);
         // The same expected percentage is passed on every row. It is not used here to compute
         // anything.
-        decimal standard = t.AgencyOutturnPercent;
-        // The date range includes both ends. InvoiceNo is null for batches not yet on any bill.
+        decimal standard = (await settings.GetAsync(s)).AgencyOutturnPercent;
+        // The date range includes both ends. BillNo is null for batches not yet on any bill.
         await using var conn = await db.OpenAsync();
         // Lint out is the ginning_outputs in LINT-category items; sysalor in is the batch input.
-        var rows = await conn.QueryAsync<(long Id, string No, string Date, long AgencyId, string AgencyName, long SysalorG, long LintG, long SeedG, string? InvoiceNo)>(
+        var rows = await conn.QueryAsync<(long Id, string No, string Date, long AgencyId, string AgencyName, long SysalorG, long LintG, long SeedG, string? BillNo)>(
             """
             SELECT gb.id, gb.batch_no, gb.batch_date, gb.agency_id, a.name, gb.input_g,
                    COALESCE((SELECT SUM(o.qty_g) FROM ginning_outputs o JOIN items i ON i.id = o.item_id WHERE o.ginning_batch_id = gb.id AND i.category = 'LINT'), 0),
@@ -46,7 +45,7 @@ public partial class AgencyService
             """,
             new { b = s.BranchId, from = DbFormat.Date(from), to = DbFormat.Date(to), agencyId });
         return rows.Select(r => new OutturnRow(r.Id, r.No, r.Date, r.AgencyId, r.AgencyName, new Weight(r.SysalorG).Kg, new Weight(r.LintG).Kg,
-            new Weight(r.SeedG).Kg, standard, r.InvoiceNo)).ToList();
+            new Weight(r.SeedG).Kg, standard, r.BillNo)).ToList();
     }
 
     /// <summary>Posted agency ginning batches not yet on any agency bill, and posted agency
@@ -222,7 +221,7 @@ public partial class AgencyService
         var calc = new AgencyBillCalcResult(h.SysalorG, h.LintG, (int)h.BaleCount, h.GinningP, h.PressingP, h.OtherP, h.TaxableP,
             h.InterState == 1, h.CgstP, h.SgstP, h.IgstP, h.DeductionP, h.SeedG, h.SeedP, h.RoundOffP, h.NetP);
         return new AgencyBill(h.Id, h.BillNo, h.BillDate, h.AgencyId, h.AgencyName, h.PartyName, h.PartyGstin,
-            new Money(h.GinningRateP).Rupees, new Money(h.PressingRateP).Rupees, (decimal)h.GstBp / 100m, h.OtherNote, h.DeductionNote,
+            new Money(h.GinningRateP).Rupees, new Money(h.PressingRateP).Rupees, h.GstBp / 100m, h.OtherNote, h.DeductionNote,
             new Money(h.SeedRateP).Rupees, h.SeedLotNo, calc, h.Status, h.Remarks, h.CancelReason,
             gin.Select(g => new UnbilledAgencyGinning(g.Id, g.No, g.Date, new Weight(g.Sysalor).Kg, new Weight(g.Lint).Kg)).ToList(),
             press.Select(p => new UnbilledPressing(p.Id, p.No, p.Date, (int)p.Bales)).ToList());

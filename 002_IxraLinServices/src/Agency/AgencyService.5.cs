@@ -13,7 +13,7 @@ public partial class AgencyService
     {
         DocHelpers.Require(s, CancelPermission); DocHelpers.RequireReason(reason);
         await using var u = await UnitOfWork.BeginAsync(db, default);
-        var cn = u.Connection!; var tx = u.Transaction;
+        var cn = u.Connection; var tx = u.Transaction;
         var row = await cn.QuerySingleOrDefaultAsync<(string? Status, long BranchId)>("SELECT status, branch_id FROM agency_dispatches WHERE id = @id", new { id }, tx);
         // A missing row comes back as the default tuple (null status, branch 0). A dispatch of
         // another branch gets the same "not found" message, so its existence is not shown across

@@ -155,6 +155,6 @@ VALUES (@b, @fyId, @date, @GodownId, @ItemId, @VarietyId, @batchId, @g, @Bags, 0
         // The result is read after commit on a fresh connection, so it shows the committed row,
         // including its new row_version.
         await using var conn = await db.OpenAsync().ConfigureAwait(false);
-        return (await LoadArrivalAsync(conn, null, rowId).ConfigureAwait(false))!;
+        return await LoadArrivalAsync(conn, null, rowId).ConfigureAwait(false);
     }
 }

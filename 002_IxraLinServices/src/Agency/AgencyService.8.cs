@@ -36,8 +36,7 @@ public partial class AgencyService
         {
             // The weighment's vehicle replaces any vehicle number typed in, and a weighment with
             // no agency is accepted.
-            var (wVehicle, wAgency) = await CheckWeighmentAsync(c, tx, s, w);
-            vehicle = wVehicle;
+            (vehicle, var wAgency) = await CheckWeighmentAsync(c, tx, s, w);
             if (wAgency is { } weighed && weighed != r.AgencyId)
                 throw new BusinessRuleException("The weighment is for another agency.");
         }
@@ -117,6 +116,6 @@ FROM bales bl JOIN stock_batches b ON b.id = bl.batch_id WHERE bl.id = @baleId A
         // The committed dispatch is re-read on a new connection because the unit of work's
         // transaction has ended.
         await using var rc = await db.OpenAsync();
-        return await AgencyService.LoadDispatchAsync(rc, null, id)!;
+        return await AgencyService.LoadDispatchAsync(rc, null, id);
     }
 }

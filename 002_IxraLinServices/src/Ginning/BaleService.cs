@@ -139,7 +139,7 @@ public class BaleService(SqliteConnectionFactory db, NumberingService numbering,
     /// <summary>
     /// Stored points back to decimals, e.g. 2845 becomes 28.45. Null stays null.
     /// </summary>
-    private static decimal? X100(long? v) => v is null ? null : v.Value / 100m;
+    private static decimal? FromX100(long? v) => v is null ? null : v.Value / 100m;
 
     /// <summary>Quality ranges checked before storing as integer points (×100 / % basis points).</summary>
     private static void CheckQuality(BalePressingInput r)
@@ -258,8 +258,8 @@ public class BaleService(SqliteConnectionFactory db, NumberingService numbering,
         }
         // Never null here, because Inputs is non-empty and every input either sets partner or
         // matches it.
-        var owningDoc = partner!.Value;
-        var ownerKind = owningDoc.Kind; var ownerParty = owningDoc.PartyId; var ownerAgency = owningDoc.AgencyId;
+        var pressingOwner = partner!.Value;
+        var ownerKind = pressingOwner.Kind; var ownerParty = pressingOwner.PartyId; var ownerAgency = pressingOwner.AgencyId;
         var now = DbFormat.Utc(clock.UtcNow);
         // Quality units: staple, micronaire and strength scaled x100; trash and moisture in basis points.
         var quality = new
@@ -385,9 +385,9 @@ public class BaleService(SqliteConnectionFactory db, NumberingService numbering,
         // Every number, whether kept, typed or stamped, is checked again against other posted
         // pressings. Numbers are unique per branch and season even when serials do not reset each
         // season, and bales without a season form one group.
-        foreach (var (no2, _) in numbered)
-            if (await BaleNoUsedAsync(conn, tx, s.BranchId, seasonId, no2, id) is { } used)
-                throw new BusinessRuleException($"Bale number {no2} is already used in pressing {used}" +
+        foreach (var (baleNo, _) in numbered)
+            if (await BaleNoUsedAsync(conn, tx, s.BranchId, seasonId, baleNo, id) is { } used)
+                throw new BusinessRuleException($"Bale number {baleNo} is already used in pressing {used}" +
                     (seasonName is null ? "." : $" (season {seasonName})."));
         var itemId = inputRows[0].ItemId;
         // Bales keep a variety only when every input lot has the same one; mixed varieties give
@@ -431,10 +431,10 @@ public class BaleService(SqliteConnectionFactory db, NumberingService numbering,
             // Each bale records every parent lot with that lot's full pressed quantity, not the
             // bale's share. The same lot may be pressed from two godowns, so its lines are summed
             // per lot first.
-            foreach (var doc in inputRows.GroupBy(l => l.BatchId))
+            foreach (var parentLot in inputRows.GroupBy(l => l.BatchId))
                 await conn.ExecuteAsync(
                     "INSERT INTO batch_lineage (child_batch_id, parent_batch_id, parent_qty_g) VALUES (@batchId, @parent, @g)",
-                    new { batchId, parent = doc.Key, g = doc.Sum(l => l.G) }, tx);
+                    new { batchId, parent = parentLot.Key, g = parentLot.Sum(l => l.G) }, tx);
         }
         // Runs after all withdrawals are posted, so it sees this pressing's own outgoing
         // movements.
@@ -499,7 +499,7 @@ public class BaleService(SqliteConnectionFactory db, NumberingService numbering,
         }
         var qtys = r.Bales.Select(b => Weight.FromKg(b.Kg).Grams).ToList();
         var ownerKind = r.JobWorkPartyId is null ? "OWN" : "JOBWORK";
-        var party = r.JobWorkPartyId is null ? null : (long?)r.JobWorkPartyId;
+        var party = r.JobWorkPartyId;
         var rateP = r.JobWorkPartyId is null ? Money.FromRupees(r.RatePerQtl).Paise : 0;
         var now = DbFormat.Utc(clock.UtcNow);
         // Nothing is consumed, so input and output weights are both the bale total.
@@ -658,7 +658,7 @@ public class BaleService(SqliteConnectionFactory db, NumberingService numbering,
         return new BalePressing(
             head.Id, head.PressNo, head.PressDate, head.SeasonName, head.ShiftId, head.ShiftName, head.MachineId, head.MachineName, head.OperatorName,
             head.GodownId, head.GodownName, head.OwnerKind, head.OwnerName is { Length: > 0 } ? head.OwnerName : null,
-            new BaleQuality(X100(head.Staple), X100(head.Mic), X100(head.Strength), X100(head.Trash), X100(head.Moisture)),
+            new BaleQuality(FromX100(head.Staple), FromX100(head.Mic), FromX100(head.Strength), FromX100(head.Trash), FromX100(head.Moisture)),
             new Weight(head.InputG).Kg, new Weight(head.OutputG).Kg,
             head.Status, head.Remarks, head.CancelReason, head.RowVersion,
             [.. inputs.Select(i => new PressingInputRow(i.BatchId, i.BatchNo, i.GodownId, i.GodownName, i.ItemName, i.VarietyName, new Weight(i.G).Kg))],
@@ -826,7 +826,7 @@ public class BaleService(SqliteConnectionFactory db, NumberingService numbering,
         public BaleInfo ToInfo() => new(BaleId, BaleNo, PressingId, PressNo, PressDate, SeasonName, ItemName, VarietyName,
             GradeId, GradeName, OwnerKind, OwnerPartyId, OwnerName is { Length: > 0 } ? OwnerName : null, GodownId, GodownName,
             new Weight(PressedG).Kg, new Weight(BalG).Kg,
-            new BaleQuality(X100(Staple), X100(Mic), X100(Strength), X100(Trash), X100(Moisture)),
+            new BaleQuality(FromX100(Staple), FromX100(Mic), FromX100(Strength), FromX100(Trash), FromX100(Moisture)),
             ItemId, VarietyId, AgencyId);
     }
 }

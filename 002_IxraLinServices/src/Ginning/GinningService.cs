@@ -51,7 +51,7 @@ public class GinningService
 
         var rows = await conn.QueryAsync<(long BatchId, string BatchNo, long GodownId, string GodownName,
             long ItemId, string ItemName, long? VarietyId, string? VarietyName,
-            string OwnerKind, long? OwnerPartyId, long? AgencyId, string? OwnerName, long? MoisturePercent,
+            string OwnerKind, long? OwnerPartyId, long? AgencyId, string? OwnerName, long? MoistureBp,
             long Bags, long Balance)>(sql, new { b = s.BranchId, editingId });
 
         // The bag balance can go below zero while kg stays positive, so it is shown as 0 instead
@@ -60,7 +60,7 @@ public class GinningService
             r.ItemId, r.ItemName, r.VarietyId, r.VarietyName,
             r.OwnerKind, r.OwnerPartyId, r.AgencyId,
             string.IsNullOrEmpty(r.OwnerName) ? null : r.OwnerName,
-            r.MoisturePercent is { } mp ? (int)mp : null,
+            r.MoistureBp is { } mp ? (int)mp : null,
             (int)Math.Max(0L, r.Bags),
             new Weight(r.Balance).Kg)).ToList();
     }
@@ -111,7 +111,7 @@ public class GinningService
         var h = await c.QuerySingleOrDefaultAsync<(long Id, string BatchNo, string BatchDate, string? SeasonName,
             long? ShiftId, string? ShiftName, long? MachineId, string? MachineName, string? OperatorName,
             string OwnerKind, string? OwnerName,
-            long? MoisturePercent, long InputG, long OutputG, string Status, string? Remarks,
+            long? MoistureBp, long InputG, long OutputG, string Status, string? Remarks,
             string? CancelReason, long RowVersion)>(
             """
             SELECT gb.id, gb.batch_no, gb.batch_date, se.name, gb.shift_id, sh.name, gb.machine_id, mc.name, gb.operator_name,
@@ -144,7 +144,7 @@ public class GinningService
             h.SeasonName, h.ShiftId, h.ShiftName, h.MachineId, h.MachineName,
             h.OperatorName,
             h.OwnerKind, string.IsNullOrEmpty(h.OwnerName) ? null : h.OwnerName,
-            h.MoisturePercent is { } mp ? (int)mp : null,
+            h.MoistureBp is { } mp ? (int)mp : null,
             new Weight(h.InputG).Kg, new Weight(h.OutputG).Kg, h.Status,
             h.Remarks, h.CancelReason, h.RowVersion,
             inputs.Select(i => new GinningInputRow(i.BatchId, i.BatchNo, i.GodownId, i.GodownName,
@@ -182,14 +182,14 @@ public class GinningService
         if (r.Inputs.GroupBy(i => (i.BatchId, i.GodownId)).Any(g => g.Count() > 1))
             throw new BusinessRuleException("The same lot is added twice. Enter it once with the total quantity.");
 
-        // Converted to grams once. consumedG[i] lines up with r.Inputs[i], and outBy[i] with
+        // Converted to grams once. consumedG[i] lines up with r.Inputs[i], and outputG[i] with
         // r.Outputs[i].
         var consumedG = r.Inputs.Select(i => Weight.FromKg(i.Kg).Grams).ToList();
-        var outBy = r.Outputs.Select(o => Weight.FromKg(o.Kg).Grams).ToList();
+        var outputG = r.Outputs.Select(o => Weight.FromKg(o.Kg).Grams).ToList();
         // Output may be less than the sysalor ginned, with the difference being loss, but never
         // more.
-        if (outBy.Sum() > consumedG.Sum())
-            throw new BusinessRuleException($"Output ({new Weight(outBy.Sum())}) is more than the sysalor ginned ({new Weight(consumedG.Sum())}). Check the quantities.");
+        if (outputG.Sum() > consumedG.Sum())
+            throw new BusinessRuleException($"Output ({new Weight(outputG.Sum())}) is more than the sysalor ginned ({new Weight(consumedG.Sum())}). Check the quantities.");
 
         var uow = await UnitOfWork.BeginAsync(_db);
         try
@@ -296,7 +296,7 @@ public class GinningService
                     """, new {
                         b = s.BranchId, fyId, seasonId, no = batchNo, date = batchDate, r.ShiftId, r.MachineId,
                         op = DocHelpers.Blank(r.OperatorName), ownerKind, ownerParty, ownerAgency, moistureBp,
-                        inSum = consumedG.Sum(), outSum = outBy.Sum(), remarks = DocHelpers.Blank(r.Remarks), user = s.UserId, now
+                        inSum = consumedG.Sum(), outSum = outputG.Sum(), remarks = DocHelpers.Blank(r.Remarks), user = s.UserId, now
                     }, tx);
                 await _audit.WriteAsync(uow, s.UserId, "ginning_batches", id, "INSERT", null, new { no = batchNo, r });
             }
@@ -335,7 +335,7 @@ public class GinningService
                         modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id
                     """, new {
                         r.ShiftId, r.MachineId, op = DocHelpers.Blank(r.OperatorName), ownerKind, ownerParty, ownerAgency, moistureBp,
-                        inSum = consumedG.Sum(), outSum = outBy.Sum(), remarks = DocHelpers.Blank(r.Remarks), user = s.UserId, now, id
+                        inSum = consumedG.Sum(), outSum = outputG.Sum(), remarks = DocHelpers.Blank(r.Remarks), user = s.UserId, now, id
                     }, tx);
                 await _audit.WriteAsync(uow, s.UserId, "ginning_batches", id, "UPDATE", before, r);
             }
@@ -369,7 +369,7 @@ public class GinningService
             long? singleInputVariety = inputs.Select(l => l.VarietyId).Distinct().Count() == 1 ? inputs[0].VarietyId : null;
             // The consumed sysalor value moves to the outputs by weight. Any ginning loss (output
             // below input) carries no value of its own.
-            var outputValues = DocHelpers.SplitByWeight(inputs.Sum(l => l.Value), outBy);
+            var outputValues = DocHelpers.SplitByWeight(inputs.Sum(l => l.Value), outputG);
 
             // Each output gets its own new lot, its output line, its receipt movement and lineage
             // rows. Lineage is grouped by lot because one lot taken from two godowns gives two
@@ -393,7 +393,7 @@ public class GinningService
 
                 await conn.ExecuteAsync(
                     "INSERT INTO ginning_outputs (ginning_batch_id, item_id, variety_id, godown_id, qty_g, bags, output_batch_id) VALUES (@id, @ItemId, @variety, @GodownId, @g, @Bags, @batchId)",
-                    new { id, o.ItemId, variety = singleInputVariety, o.GodownId, g = outBy[i], o.Bags, batchId }, tx);
+                    new { id, o.ItemId, variety = singleInputVariety, o.GodownId, g = outputG[i], o.Bags, batchId }, tx);
 
                 await conn.ExecuteAsync(
                     """
@@ -402,7 +402,7 @@ public class GinningService
                     VALUES (@b, @fyId, @date, @GodownId, @ItemId, @variety, @batchId, @g, @Bags, @value, 'GINNING', @id, @no, @user, @now)
                     """, new {
                         b = s.BranchId, fyId, date = batchDate, o.GodownId, o.ItemId,
-                        variety = singleInputVariety, batchId, g = outBy[i], o.Bags,
+                        variety = singleInputVariety, batchId, g = outputG[i], o.Bags,
                         value = outputValues[i], id, no = batchNo, user = s.UserId, now
                     }, tx);
 

@@ -22,7 +22,7 @@ public sealed record GinningSettings(
     string JobSeed = "PARTY",
     decimal JobSeedRatePerQtl = 0m,
     string LintRateUnit = "CANDY",   // CANDY or QTL
-    decimal CandyKg = 355 + (62m / 100),
+    decimal CandyKg = 355.62m,
 
     // Agency (CCI) billing defaults
     decimal AgencySysalorRatePerQtl = 0m,

@@ -99,7 +99,7 @@ public partial class JobWorkService : IModuleService
             {
                 b = session.BranchId,
                 fyId,
-                @no,
+                no,
                 date,
                 input.PartyId,
                 SysalorG = calc.SysalorG,

@@ -39,11 +39,11 @@ public partial class JobWorkService
                 throw new BusinessRuleException("The weighment is for another party.");
         }
 
-        var date = _clock.Today;
-        var (fy, fyCode) = await DocHelpers.FyForAsync(cn, tx, s.CompanyId, date);
+        var today = _clock.Today;
+        var (fy, fyCode) = await DocHelpers.FyForAsync(cn, tx, s.CompanyId, today);
         await _numbering.EnsureSeriesAsync(uow, s.BranchId, fy, DeliveryDoc, $"JD/{fyCode}/", 5);
         var no = await _numbering.NextAsync(uow, s.BranchId, fy, DeliveryDoc);
-        var date8 = DbFormat.Date(date);
+        var date = DbFormat.Date(today);
         var now = DbFormat.Utc(_clock.UtcNow);
 
         // qty_g is overwritten with the summed line weight after both loops, once totals are
@@ -51,7 +51,7 @@ public partial class JobWorkService
         var id = await cn.ExecuteScalarAsync<long>(
             @"INSERT INTO jobwork_deliveries (branch_id, fy_id, delivery_no, delivery_date, party_id, weighment_id, vehicle_number, qty_g, bale_count, remarks, created_by, created_at_utc)
 VALUES (@b, @fyId, @no, @date, @PartyId, @WeighmentId, @vehicle, 1, @bales, @remarks, @user, @now) RETURNING id",
-            new { b = s.BranchId, fyId = fy, no, date = date8, r.PartyId, r.WeighmentId,
+            new { b = s.BranchId, fyId = fy, no, date, r.PartyId, r.WeighmentId,
                 vehicle, bales = r.BaleIds.Count, remarks = DocHelpers.Blank(r.Remarks), user = s.UserId, now }, tx);
 
         // ---- the party's bales go back as they are ----
@@ -79,7 +79,7 @@ FROM bales bl JOIN stock_batches b ON b.id = bl.batch_id WHERE bl.id = @baleId A
                 new { id, line = ++line, bale.ItemId, bale.VarietyId, loc.GodownId, baleId, G = loc.Bal }, tx);
             // The whole remaining batch balance goes out as one bag, the same grams that are
             // written on the line.
-            await JobWorkService.OutAsync(cn, tx, s.BranchId, fy, date8, loc.GodownId, bale.ItemId, bale.VarietyId, bale.Batch, loc.Bal,
+            await JobWorkService.OutAsync(cn, tx, s.BranchId, fy, date, loc.GodownId, bale.ItemId, bale.VarietyId, bale.Batch, loc.Bal,
                 1, DeliveryDoc, id, no, s.UserId, now);
             totalG += loc.Bal;
             affLots.Add(bale.Batch);
@@ -94,10 +94,8 @@ FROM bales bl JOIN stock_batches b ON b.id = bl.batch_id WHERE bl.id = @baleId A
             await cn.ExecuteAsync(
                 @"INSERT INTO jobwork_delivery_lines (delivery_id, line_no, item_id, variety_id, godown_id, bags, qty_g) VALUES (@id, @line, @ItemId, @VarietyId, @GodownId, @Bags, @g)",
                 new { id, line = ++line, l.ItemId, l.VarietyId, l.GodownId, l.Bags, g }, tx);
-            // touched is the same list as affLots, so lots drawn by the FIFO issue are also
-            // checked for negative balance at the end.
-            var touched = affLots;
-            touched.AddRange(await JobWorkService.IssuePartyFifoAsync(cn, tx, s.BranchId, fy, date8, l.GodownId,
+            // Lots drawn by the FIFO issue are also checked for negative balance at the end.
+            affLots.AddRange(await JobWorkService.IssuePartyFifoAsync(cn, tx, s.BranchId, fy, date, l.GodownId,
                 l.ItemId, l.VarietyId, r.PartyId, g, l.Bags, DeliveryDoc, id, no,
                 s.UserId, now));
             totalG += g;
@@ -112,7 +110,7 @@ FROM bales bl JOIN stock_batches b ON b.id = bl.batch_id WHERE bl.id = @baleId A
 
         // The delivery is read back on a new connection because the unit of work has already
         // committed.
-        await using var fy2 = await _db.OpenAsync();
-        return await JobWorkService.LoadDeliveryAsync(fy2, null, id);
+        await using var readConn = await _db.OpenAsync();
+        return await JobWorkService.LoadDeliveryAsync(readConn, null, id);
     }
 }

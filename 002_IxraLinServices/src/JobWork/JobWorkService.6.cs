@@ -54,13 +54,13 @@ public partial class JobWorkService
         if (r.Id == 0)
         {
             // New receipts are always dated today.
-            var days = _clock.Today;
-            (fyId, var fyCode) = await DocHelpers.FyForAsync(conn, tx, s.CompanyId, days);
+            var today = _clock.Today;
+            (fyId, var fyCode) = await DocHelpers.FyForAsync(conn, tx, s.CompanyId, today);
             // The series is ensured before drawing so that the first receipt of a financial year
             // still gets a number.
             await _numbering.EnsureSeriesAsync(uow, s.BranchId, fyId, ReceiptDoc, $"JR/{fyCode}/", 5);
             no = await _numbering.NextAsync(uow, s.BranchId, fyId, ReceiptDoc);
-            date = DbFormat.Date(days);
+            date = DbFormat.Date(today);
             // A null season is allowed. If active seasons overlap the date, the one starting
             // latest wins.
             long? seasonId = await conn.ExecuteScalarAsync<long?>(

@@ -185,9 +185,8 @@ public class SysalorPurchaseService
         if (r.Id != 0)
         {
             const string existingSql = BillSelect + " WHERE kp.id = @Id AND kp.branch_id = @b";
-            var d = await conn.QuerySingleOrDefaultAsync<BillDb>(existingSql, new { r.Id, b = s.BranchId }, tx)
+            existing = await conn.QuerySingleOrDefaultAsync<BillDb>(existingSql, new { r.Id, b = s.BranchId }, tx)
                     ?? throw new BusinessRuleException("Bill not found.");
-            existing = d;
             // Any status other than POSTED is refused here, not only CANCELLED.
             if (existing.Status != "POSTED") throw new BusinessRuleException("A cancelled bill cannot be edited.");
             if (existing.RowVersion != r.RowVersion)
@@ -317,7 +316,7 @@ public class SysalorPurchaseService
             batchId = await conn.ExecuteScalarAsync<long>(
                 "INSERT INTO stock_batches (branch_id, batch_no, item_id, variety_id, origin_doc_type, origin_doc_id, owner_kind, season_id, moisture_bp, created_at_utc)\n" +
                 "VALUES (@b, @billNo, @ItemId, @VarietyId, 'PURCHASE', @id, 'OWN', @seasonId, @moisture, @now) RETURNING id",
-                new { b = s.BranchId, billNo, r.ItemId, r.VarietyId, id, seasonId, moisture = (int?)p.moisture, now }, tx);
+                new { b = s.BranchId, billNo, r.ItemId, r.VarietyId, id, seasonId, moisture = p.moisture, now }, tx);
             // The bill and its lot point at each other. The lot needs the bill id as its origin,
             // so the bill is inserted first and linked to its lot afterwards.
             await conn.ExecuteAsync("UPDATE sysalor_purchases SET batch_id = @batchId WHERE id = @id", new { batchId, id }, tx);

@@ -829,15 +829,15 @@ public class ReportService
         var bal = acc.Opening + before;
         // The opening row carries 0 debit and 0 credit, so the column totals cover only the
         // period's entries. Its balance is given as Dr/Cr text.
-        var rows = new List<object?[]> { new object?[] { null, "", "Opening balance", null, 0m, 0m, Cpv(bal) } };
+        var rows = new List<object?[]> { new object?[] { null, "", "Opening balance", null, 0m, 0m, BalanceText(bal) } };
         foreach (var e in entries)
         {
             bal += e.Dr - e.Cr;
-            rows.Add(new object?[] { e.Date, e.No, e.Others, e.Narration, e.Dr / 100m, e.Cr / 100m, Cpv(bal) });
+            rows.Add(new object?[] { e.Date, e.No, e.Others, e.Narration, e.Dr / 100m, e.Cr / 100m, BalanceText(bal) });
         }
         // Every row puts decimals in columns 4 and 5, so the casts hold. The total row repeats the
         // closing balance.
-        var totals = new object?[] { "Total", null, null, null, rows.Sum(x => (decimal)x[4]!), rows.Sum(x => (decimal)x[5]!), Cpv(bal) };
+        var totals = new object?[] { "Total", null, null, null, rows.Sum(x => (decimal)x[4]!), rows.Sum(x => (decimal)x[5]!), BalanceText(bal) };
         return new ReportResult($"{def.Title} — {acc.Name}", Period(r), cols, rows, totals, Array.Empty<string>());
     }
 
@@ -1000,5 +1000,5 @@ public class ReportService
     }
 
     /// A balance as an amount followed by "Dr" or "Cr".
-    internal static string Cpv(long p) => p == 0 ? "0.00" : $"{new Money(Math.Abs(p))} {(p > 0 ? "Dr" : "Cr")}";
+    internal static string BalanceText(long p) => p == 0 ? "0.00" : $"{new Money(Math.Abs(p))} {(p > 0 ? "Dr" : "Cr")}";
 }

@@ -1,6 +1,6 @@
 namespace IxraLin.Services.Sales;
 
-/// <summary>One invoice line for <see cref="SaleService.SaveAsync"/>.
+/// <summary>One invoice line for <see cref="SalesService.SaveAsync"/>.
 ///
 /// <para><see cref="RateBasisG"/> defaults to the quintal basis (100 000 g); a line
 /// priced by the candy passes the candy's weight in grams instead. <c>QtyG</c>

@@ -156,7 +156,7 @@ public class SalesService
         // back to the seller's state and quotes as local.
         var inter = sellerState is not null && buyerState is not null && sellerState != buyerState;
 
-        var info = new List<(long taxable, long ratePaise, int bp, long basisG)>();
+        var info = new List<(long qtyG, long ratePaise, int bp, long basisG)>();
         foreach (var l in lines)
         {
             // An item without a tax, or an id that matches no item, quotes at 0 bp.
@@ -313,11 +313,11 @@ public class SalesService
 
         // The write loop reads calc.Lines[i] and resolved[i] against r.Lines[i], so all three must
         // keep one order.
-        var calc = SalesCalc.Compute(resolved.Select(x => (taxable: x.G, ratePaise: x.Rate, bp: x.Bp, x.BasisG)).ToList(), inter);
+        var calc = SalesCalc.Compute(resolved.Select(x => (qtyG: x.G, ratePaise: x.Rate, bp: x.Bp, x.BasisG)).ToList(), inter);
         // One timestamp serves the header, lines, movements and posting.
         var now = DbFormat.Utc(_clock.UtcNow);
 
-        var item = new {
+        var header = new {
             r.CustomerId, gstin = DocHelpers.Blank(cust.Gstin), pos = buyerState, inter = inter ? 1 : 0,
             gateEntryId, r.WeighmentId, vehicle,
             calc.TaxableP, calc.CgstP, calc.SgstP, calc.IgstP, calc.RoundOffP, calc.TotalP,
@@ -334,8 +334,7 @@ public class SalesService
             // A new invoice is always dated by the clock, not the request, and its financial year
             // and number follow that date. An edit keeps the original number, date and year.
             var today = _clock.Today;
-            var (fyId, fyLabel) = await DocHelpers.FyForAsync(c, tx, s.CompanyId, today);
-            fy = fyId;
+            (fy, var fyLabel) = await DocHelpers.FyForAsync(c, tx, s.CompanyId, today);
             // Numbers run per branch, year and document type, with prefix "SI/" + the year label +
             // "/" and a width of 5.
             await _numbering.EnsureSeriesAsync(uow, s.BranchId, fy, DocType, $"SI/{fyLabel}/", 5);
@@ -344,16 +343,16 @@ public class SalesService
             id = await c.ExecuteScalarAsync<long>(
                 "INSERT INTO sales_invoices (branch_id, fy_id, invoice_no, invoice_date, customer_id, customer_gstin, place_of_supply, inter_state,\n    gate_entry_id, weighment_id, vehicle_number, taxable_p, cgst_p, sgst_p, igst_p, round_off_p, total_p, remarks, created_by, created_at_utc)\nVALUES (@b, @fyId, @no, @date, @CustomerId, @gstin, @pos, @inter, @gateEntryId, @WeighmentId, @vehicle,\n    @TaxableP, @CgstP, @SgstP, @IgstP, @RoundOffP, @TotalP, @remarks, @user, @now) RETURNING id",
                 new { b = s.BranchId, fyId = fy, no, date,
-                    item.CustomerId, item.gstin, item.pos, item.inter, item.gateEntryId,
-                    item.WeighmentId, item.vehicle, item.TaxableP, item.CgstP, item.SgstP, item.IgstP,
-                    item.RoundOffP, item.TotalP, item.remarks, item.user, item.now }, tx);
+                    header.CustomerId, header.gstin, header.pos, header.inter, header.gateEntryId,
+                    header.WeighmentId, header.vehicle, header.TaxableP, header.CgstP, header.SgstP, header.IgstP,
+                    header.RoundOffP, header.TotalP, header.remarks, header.user, header.now }, tx);
             // The INSERT leaves out the e-way columns, so the update that follows writes them
             // inside the same transaction.
             await _audit.WriteAsync(uow, s.UserId, "sales_invoices", id, "INSERT", null, new { no, r, total = calc.TotalP }, null);
             // E-way bill and transport details.
             await c.ExecuteAsync(
                 "UPDATE sales_invoices SET eway_bill_no = @ewayNo, eway_bill_date = @ewayDate, transporter_name = @transporter, transporter_id = @transporterId, lr_no = @lrNo, distance_km = @km WHERE id = @id",
-                new { item.ewayNo, item.ewayDate, item.transporter, item.transporterId, item.lrNo, item.km, id }, tx);
+                new { header.ewayNo, header.ewayDate, header.transporter, header.transporterId, header.lrNo, header.km, id }, tx);
         }
         else
         {
@@ -372,8 +371,8 @@ public class SalesService
             // change.
             await c.ExecuteAsync(
                 "UPDATE sales_invoices SET customer_id = @CustomerId, customer_gstin = @gstin, place_of_supply = @pos, inter_state = @inter, vehicle_number = @vehicle,\n    taxable_p = @TaxableP, cgst_p = @CgstP, sgst_p = @SgstP, igst_p = @IgstP, round_off_p = @RoundOffP, total_p = @TotalP, remarks = @remarks,\n    eway_bill_no = @ewayNo, eway_bill_date = @ewayDate, transporter_name = @transporter, transporter_id = @transporterId, lr_no = @lrNo, distance_km = @km,\n    modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id",
-                new { item.CustomerId, item.gstin, item.pos, item.inter, vehicle,
-                    item.TaxableP, item.CgstP, item.SgstP, item.IgstP, item.RoundOffP, item.TotalP, item.remarks, item.ewayNo, item.ewayDate, item.transporter, item.transporterId, item.lrNo, item.km, item.user, item.now, id }, tx);
+                new { header.CustomerId, header.gstin, header.pos, header.inter, vehicle,
+                    header.TaxableP, header.CgstP, header.SgstP, header.IgstP, header.RoundOffP, header.TotalP, header.remarks, header.ewayNo, header.ewayDate, header.transporter, header.transporterId, header.lrNo, header.km, header.user, header.now, id }, tx);
             await _audit.WriteAsync(uow, s.UserId, "sales_invoices", id, "UPDATE", snapshot, new { r, total = calc.TotalP }, null);
         }
 
