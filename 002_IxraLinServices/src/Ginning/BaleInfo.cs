@@ -1,6 +1,6 @@
 namespace IxraLin.Services.Ginning;
 
-/// <summary>Bir kalının üretim—depo bağlamı (etiket ve fire hesabı için; Faz 9).</summary>
+/// <summary>Bir kalının üretim—depo bağlamı (etiket ve fire hesabı için).</summary>
 public sealed record BaleInfo(
     long BaleId,
     string BaleNo,

@@ -8,7 +8,7 @@ using Microsoft.Data.Sqlite;
 
 namespace IxraLin.Services.JobWork;
 
-// J-work / B2B (spec §7.7): inbound (party sysalor arrives, party-owned stock) and outbound (returned after
+// J-work / B2B: inbound (party sysalor arrives, party-owned stock) and outbound (returned after
 // ginning, unbaled or baled). Sysalor rows post into the universal stock ledger keyed by the
 // party, so stock reports show whose sysalor it is; quantity issues pull lots FIFO at value 0.
 public partial class JobWorkService
@@ -41,8 +41,8 @@ public partial class JobWorkService
         _clock = clock;
     }
 
-    /// <summary>Completed weighments that produce a job work doc for direction <c>inward</c> (spec
-    /// §17.2 step 5) — kind INWARD_JOBWORK / OUTWARD_JOBWORK with no posted document on the slip yet.</summary>
+    /// <summary>Completed weighments that produce a job work doc for direction <c>inward</c>
+    /// — kind INWARD_JOBWORK / OUTWARD_JOBWORK with no posted document on the slip yet.</summary>
     public virtual async Task<IReadOnlyList<PendingJobWeighment>> PendingWeighmentsAsync(SessionInfo s, bool inward)
     {
         await using var conn = await _db.OpenAsync();
@@ -95,7 +95,7 @@ public partial class JobWorkService
             throw new BusinessRuleException($"This sysalor has already been used in {other}. Reverse that entry first.");
     }
 
-    /// <summary>Party stock report (§7.7): per party/item/variety, unbaled (sysalor) and baled (cotton) balances.</summary>
+    /// <summary>Party stock report: per party/item/variety, unbaled (sysalor) and baled (cotton) balances.</summary>
     public virtual async Task<IReadOnlyList<PartyStockRow>> PartyStockAsync(SessionInfo s, long? partyId = null)
     {
         DocHelpers.Require(s, ViewPermission);
@@ -120,7 +120,7 @@ public partial class JobWorkService
             r.GodownId, r.Godown, r.Baled == 1, r.Baled == 1 ? (int)r.Lots : 0, (int)Math.Max(0, r.Bags), new Weight(r.Bal).Kg)).ToList();
     }
 
-    /// <summary>A party's job-work bales in stock (baled outbound selection, §7.7).</summary>
+    /// <summary>A party's job-work bales in stock (baled outbound selection).</summary>
     public virtual async Task<IReadOnlyList<BaleInfo>> PartyBalesAsync(SessionInfo s, long partyId)
         => (await _bales.StockAsync(s)).Where(b => b.OwnerKind == "JOBWORK" && b.OwnerPartyId == partyId).ToList();
 
@@ -167,7 +167,7 @@ public partial class JobWorkService
 
     /// <summary>Issues <paramref name="qtyG"/> of <paramref name="itemId"/> FIFO from <paramref name="partyId"/>'s
     /// own job-work sysalor (unbaled lots only: pressing-origin batches are excluded), confined to
-    /// <paramref name="godownId"/> when supplied (§7.7 selection), writes the
+    /// <paramref name="godownId"/> when supplied, writes the
     /// outward movements, and returns the batch ids taken in order. Bags split proportionally.</summary>
     private static async Task<IReadOnlyList<long>> IssuePartyFifoAsync(SqliteConnection c, SqliteTransaction tx,
         long branchId, long fyId, string date, long? godownId, long itemId, long? varietyId, long partyId,

@@ -10,10 +10,10 @@ using Microsoft.Data.Sqlite;
 namespace IxraLin.Services.Purchase;
 
 /// <summary>
-/// Sysalor purchase bills (G-07). A bill is made against a completed Sysalor weighment — the weighed net
+/// Sysalor purchase bills. A bill is made against a completed Sysalor weighment — the weighed net
 /// comes from the weighment, so there is no double entry. The quality deduction and the other charges
 /// are entered in rupees on the bill, moisture is deducted from the weight, and every figure is
-/// computed by <see cref="SysalorCalc"/>. NO-6: multi-tenant. NO-5: saving is transactional. A posted
+/// computed by <see cref="SysalorCalc"/>. Multi-tenant; saving is transactional. A posted
 /// bill is cancelled, not deleted.
 /// </summary>
 public class SysalorPurchaseService
@@ -96,7 +96,7 @@ public class SysalorPurchaseService
     /// becomes 1500 g.
     /// </summary>
     private static MoistureRule RuleOf(GinningSettings g) => new(
-        g.MoistureMode,                                                  // NO-11
+        g.MoistureMode,
         BasisPoints.FromPercent(g.MoistureLimitPercent).Value,
         Weight.FromKg(g.MoistureKgPerQtl).Grams,
         BasisPoints.FromPercent(g.MoistureRatePercent).Value);
@@ -107,7 +107,7 @@ public class SysalorPurchaseService
         r.Bags,
         Weight.FromKg(r.BagTareKg).Grams,
         r.MoisturePercent is { } m ? BasisPoints.FromPercent(m).Value : null,
-        mode,                                                             // NO-11: a STORED PARAMETER — the admin's rule
+        mode,                                                             // a STORED PARAMETER — the admin's rule
         limitBp,
         kgPerQtlG,
         rateBp,
@@ -121,7 +121,7 @@ public class SysalorPurchaseService
     /// <summary>Computes the bill for whatever has been entered, without saving — the grid's live preview.</summary>
     public virtual async Task<SysalorCalcResult> PreviewAsync(SessionInfo s, SysalorPurchaseInput r, decimal grossKg)
     {
-        // A bill that is being edited is priced with the rule it was computed with (NO-4).
+        // A bill that is being edited is priced with the rule it was computed with.
         SysalorPurchase? existing = r.Id != 0 ? await GetAsync(s, r.Id) : null;
         // An edited bill keeps its stored rule, so the preview matches what the save will compute.
         // Loading it goes through GetAsync, so it needs view permission.
@@ -151,14 +151,14 @@ public class SysalorPurchaseService
         // A commission needs a broker, but a broker may be chosen with zero commission.
         if (r.BrokerCommissionPercent > 0 && r.BrokerId is null) throw new BusinessRuleException("Select the broker for the commission.");
 
-        // The rule on the note now — a NEW bill is computed with it and it never changes afterwards (NO-11).
+        // The rule on the note now — a NEW bill is computed with it and it never changes afterwards.
         var rule = RuleOf(await ginning.GetAsync(s));
 
         await using var uow = await UnitOfWork.BeginAsync(db);
         var conn = uow.Connection;
         var tx = uow.Transaction;
 
-        await DocHelpers.CheckRefAsync(conn, tx, "parties", r.SupplierId, s, "Farmer / trader");   // NO-6
+        await DocHelpers.CheckRefAsync(conn, tx, "parties", r.SupplierId, s, "Farmer / trader");
         await DocHelpers.CheckRefAsync(conn, tx, "parties", r.BrokerId, s, "Broker");
         await DocHelpers.CheckRefAsync(conn, tx, "godowns", r.GodownId, s, "Godown");
         await DocHelpers.CheckRefAsync(conn, tx, "items", r.ItemId, s, "Item");
@@ -197,7 +197,7 @@ public class SysalorPurchaseService
                 throw new BusinessRuleException("The weighment of a saved bill cannot be changed. Cancel the bill and make a new one.");
         }
 
-        // NO-4: a NEW bill is computed with the CURRENT rule, and that rule is snapshotted onto the bill,
+        // A NEW bill is computed with the CURRENT rule, and that rule is snapshotted onto the bill,
         // so the same sack is always billed the same way — even after the admin changes the rule. An
         // edited bill keeps the rule it was computed with.
         var billMode = existing is not null ? existing.MoistureMode : rule.Mode;
@@ -255,7 +255,7 @@ public class SysalorPurchaseService
         if (existing is null)
         {
             var today = clock.Today;
-            (fyId, var fyCode) = await DocHelpers.FyForAsync(conn, tx, s.CompanyId, today);   // NO-3
+            (fyId, var fyCode) = await DocHelpers.FyForAsync(conn, tx, s.CompanyId, today);
             // The series is ensured before the next number is drawn, so the first bill of a new
             // year or branch still gets a number.
             await numbering.EnsureSeriesAsync(uow, s.BranchId, fyId, Series, $"KP/{fyCode}/", 5);
@@ -364,7 +364,7 @@ public class SysalorPurchaseService
                 value = calc.AmountP - calc.QualityDeductionP, id, billNo, user = s.UserId, now,
             }, tx);
 
-        // NO-12: a sack can only be issued as much as there is on it.
+        // A sack can only be issued as much as there is on it.
         await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, [batchId]);
 
         // Posting is given only the bill id, so it reads the row as written above. It runs inside
@@ -397,7 +397,7 @@ public class SysalorPurchaseService
         // quantity. The lot row itself is kept.
         await conn.ExecuteAsync("DELETE FROM stock_movements WHERE doc_type = 'PURCHASE' AND doc_id = @id", new { id }, tx);
         if (row.BatchId is { } batchId)
-            await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, [batchId]);              // NO-12
+            await DocHelpers.EnsureLotsNotNegativeAsync(conn, tx, [batchId]);
         await conn.ExecuteAsync(
             "UPDATE sysalor_purchases SET status = 'CANCELLED', cancel_reason = @reason, modified_by = @user, modified_at_utc = @now, row_version = row_version + 1 WHERE id = @id",
             new { reason, user = s.UserId, now, id }, tx);
