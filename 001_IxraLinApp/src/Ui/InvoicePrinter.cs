@@ -106,9 +106,9 @@ public static class InvoicePrinter
         // The band grid has one cell, so the centred title and the right-aligned note overlay on
         // the same row.
         band.Children.Add(Txt("Original for recipient", 8.5, fg: grey, align: TextAlignment.Right));
-        var band2 = new Border { BorderBrush = dark, BorderThickness = new Thickness(0, 1.5, 0, 1.5), Child = band,
+        var bandBorder = new Border { BorderBrush = dark, BorderThickness = new Thickness(0, 1.5, 0, 1.5), Child = band,
             Padding = new Thickness(0, 4, 0, 4) };
-        page.Children.Add(band2);
+        page.Children.Add(bandBorder);
 
         // ---- Party + meta: two columns ----
         var meta = new Grid { Margin = new Thickness(0, 8, 0, 8) };
@@ -199,7 +199,7 @@ public static class InvoicePrinter
         var words = new StackPanel { Margin = new Thickness(0, 0, 16, 0) };
         words.Children.Add(Txt("Amount in words", 9, fg: grey));
         // The cast to long drops any paise, so the words give whole rupees only.
-        words.Children.Add(Txt("Rupees " + WeighingUi.Words((long)new Money(inv.TotalP).Rupees) + " only", 10,
+        words.Children.Add(Txt("Rupees " + AmountInWords.Words((long)new Money(inv.TotalP).Rupees) + " only", 10,
             FontWeights.SemiBold));
         if (inv.Remarks is not null) words.Children.Add(Txt("Remarks: " + inv.Remarks, 9.5, fg: grey));
         sums.Children.Add(words);

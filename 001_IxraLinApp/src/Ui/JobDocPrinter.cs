@@ -183,10 +183,10 @@ public static class JobDocPrinter
         if (pd.ShowDialog() != true)
             return;
         // Orientation picked in the printer driver — honour it for both axes.
-        var taskW = pd.PrintTicket.PageMediaSize?.Width ?? A5Width;
-        var taskH = pd.PrintTicket.PageMediaSize?.Height ?? A5Height;
+        var pageW = pd.PrintTicket.PageMediaSize?.Width ?? A5Width;
+        var pageH = pd.PrintTicket.PageMediaSize?.Height ?? A5Height;
         if (pd.PrintTicket.PageOrientation == System.Printing.PageOrientation.Landscape)
-            (taskW, taskH) = (taskH, taskW);
+            (pageW, pageH) = (pageH, pageW);
 
         var dark = new SolidColorBrush(Color.FromRgb(17, 17, 17));
         var grey = new SolidColorBrush(Color.FromRgb(85, 85, 85));
@@ -242,22 +242,22 @@ public static class JobDocPrinter
         var table = new Grid { Margin = new Thickness(0, 10, 0, 0) };
         for (int i = 0; i < headers.Length; i++)
             table.ColumnDefinitions.Add(new ColumnDefinition { Width = i == 1 || (i == 0 && headers[0] != "#") ? star : GridLength.Auto });
-        void cell(string[] cells, bool bold, bool line)
+        void AddRow(string[] cells, bool bold, bool thickRule)
         {
             table.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             for (int i = 0; i < cells.Length; i++)
             {
                 // The header row gets a 1-unit rule, and item rows a 0.4-unit rule.
-                var bd = new Border { BorderBrush = grey, BorderThickness = new Thickness(0, 0, 0, line ? 1 : 0.4), Padding = new Thickness(4, 3, 4, 3),
+                var bd = new Border { BorderBrush = grey, BorderThickness = new Thickness(0, 0, 0, thickRule ? 1 : 0.4), Padding = new Thickness(4, 3, 4, 3),
                     Child = Txt(cells[i], 10, bold ? FontWeights.SemiBold : FontWeights.Normal, align: i >= cells.Length - 2 && i > 0 ? TextAlignment.Right : TextAlignment.Left) };
                 Grid.SetRow(bd, table.RowDefinitions.Count - 1);
                 Grid.SetColumn(bd, i);
                 table.Children.Add(bd);
             }
         }
-        cell(headers, true, true);
+        AddRow(headers, true, true);
         foreach (var r in rows)
-            cell(r, false, false);
+            AddRow(r, false, false);
         body.Children.Add(table);
 
         var tot = new Grid { Margin = new Thickness(0, 8, 0, 0) };
@@ -287,20 +287,20 @@ public static class JobDocPrinter
         sig.ColumnDefinitions.Add(new ColumnDefinition());
         sig.ColumnDefinitions.Add(new ColumnDefinition());
         sig.Children.Add(Txt(signLabel, 9.5, foreground: grey));
-        var toward = Txt("For " + company.Name, 9.5, FontWeights.SemiBold, align: TextAlignment.Right);
-        Grid.SetColumn(toward, 1);
-        sig.Children.Add(toward);
+        var forCompany = Txt("For " + company.Name, 9.5, FontWeights.SemiBold, align: TextAlignment.Right);
+        Grid.SetColumn(forCompany, 1);
+        sig.Children.Add(forCompany);
         body.Children.Add(sig);
 
-        var page = new FixedPage { Width = taskW, Height = taskH, Background = Brushes.White };
+        var page = new FixedPage { Width = pageW, Height = pageH, Background = Brushes.White };
         // The scale only ever enlarges, up to 1.35. For example, A5 portrait gives (559.37 − 76) /
         // 503.37 ≈ 0.96, which clamps to 1.0. A4 portrait (793.70 wide) gives ≈ 1.43, which clamps
         // to 1.35.
-        var scale = Math.Clamp((taskW - 76) / 503.3700787401575, 1.0, 1.35);
-        // Width × scale always equals taskW − 76, so the scaled body spans exactly the page width
+        var scale = Math.Clamp((pageW - 76) / 503.3700787401575, 1.0, 1.35);
+        // Width × scale always equals pageW − 76, so the scaled body spans exactly the page width
         // inside the two 38-unit margins. Larger paper therefore gets bigger text, not a wider
         // layout.
-        body.Width = (taskW - 76) / scale;
+        body.Width = (pageW - 76) / scale;
         body.LayoutTransform = new ScaleTransform(scale, scale);
         // These 38-unit left and top margins are the halves of the 76 subtracted above.
         FixedPage.SetLeft(body, 38);
@@ -311,7 +311,7 @@ public static class JobDocPrinter
         var doc = new FixedDocument();
         // The paginator page size must match the FixedPage size, or the driver may crop or shift
         // the page.
-        doc.DocumentPaginator.PageSize = new Size(taskW, taskH);
+        doc.DocumentPaginator.PageSize = new Size(pageW, pageH);
         doc.Pages.Add(content);
         pd.PrintDocument(doc.DocumentPaginator, jobName);
     }

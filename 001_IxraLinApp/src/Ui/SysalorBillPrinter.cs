@@ -159,7 +159,7 @@ public static class SysalorBillPrinter
         var netStack = new StackPanel();
         netStack.Children.Add(Tb($"NET PAYABLE   ₹ {new Money(b.PayableP)}", 15, FontWeights.Bold));
         // The cast to long drops any fraction, so only whole rupees are written in words.
-        netStack.Children.Add(Tb($"(Rupees {WeighingUi.Words((long)new Money(b.PayableP).Rupees)} only)", 9.5, fg: grey));
+        netStack.Children.Add(Tb($"(Rupees {AmountInWords.Words((long)new Money(b.PayableP).Rupees)} only)", 9.5, fg: grey));
         if (b.AdvanceP > 0)
             netStack.Children.Add(Tb($"Advance paid ₹ {new Money(b.AdvanceP)}{(b.AdvanceAccountName is null ? "" : $" ({b.AdvanceAccountName})")}   ·   BALANCE ₹ {new Money(b.BalanceP)}", 11, FontWeights.SemiBold));
         net.Child = netStack;

@@ -163,10 +163,10 @@ public partial class HomePage : UserControl
         HeldList.ItemsSource = d.Held;
         HeldPanel.Visibility = Show(d.Held is { Count: > 0 });
 
-        // ---- CMR ---------------------------------------------------------
-        CmrCard.Visibility = Show(s.Has("AGENCY.VIEW"));
-        CmrList.ItemsSource = d.Agencies;
-        CmrEmpty.Visibility = Show(d.Agencies.Count == 0);
+        // ---- agency ------------------------------------------------------
+        AgencyCard.Visibility = Show(s.Has("AGENCY.VIEW"));
+        AgencyList.ItemsSource = d.Agencies;
+        AgencyEmpty.Visibility = Show(d.Agencies.Count == 0);
 
         // ---- month -------------------------------------------------------
         MonthCard.Visibility = Show(d.Month is not null);

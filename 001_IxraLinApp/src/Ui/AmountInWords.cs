@@ -1,6 +1,6 @@
 namespace IxraLin.App.Ui;
 
-public static class WeighingUi
+public static class AmountInWords
 {
     private static readonly string[] Ones =
     [
