@@ -41,8 +41,7 @@ public partial class AgencyPage : UserControl
     /// Fallback settings, used until GetAsync in InitAsync replaces them. If that load fails, these
     /// stay in force for the defaults, the outturn guarantee and the shortfall button.
     /// </summary>
-    private GinningSettings _defaults = new("WEIGHT", 8, 1, 1, "AUTO", "KS", true, true, 6, true,
-        0, 0, 5, "PARTY", 0, "CANDY", 355.62m, 0, 0, 0, 5, 33, 0, "PARTY", 0);
+    private GinningSettings _defaults = new();
     private List<JobWorkPage.Pick<BaleInfo>> _balePicks = new();
     private List<JobWorkPage.Pick<UnbilledAgencyGinning>> _ginPicks = new();
     private List<JobWorkPage.Pick<UnbilledPressing>> _pressPicks = new();
@@ -676,17 +675,17 @@ public partial class AgencyPage : UserControl
             BError.Text = "Select the ginning batches first.";
             return;
         }
-        var total = _defaults.AgencyOutturnPercent;
+        var guaranteedPercent = _defaults.AgencyOutturnPercent;
         // The shortfall is worked out per batch and floored at zero, so a batch above the
         // guarantee never offsets one below it. Example at 33 %: 10,000 kg sysalor should give 3,300
         // kg lint. With 3,150 kg lint it is 150 kg short, and at ₹16,000/qtl the recovery is 1.5 ×
         // 16,000 = ₹24,000.00.
-        var shortKg = selected.Sum(b => Math.Max(0, b.SysalorKg * total / 100 - b.LintKg));
+        var shortKg = selected.Sum(b => Math.Max(0, b.SysalorKg * guaranteedPercent / 100 - b.LintKg));
         var rate = _defaults.AgencyShortfallRatePerQtl;
         if (shortKg <= 0)
         {
             BDeduction.Text = BDeductionNote.Text = "";
-            BError.Text = $"No shortfall: lint is at or above the guaranteed {total:0.##} %.";
+            BError.Text = $"No shortfall: lint is at or above the guaranteed {guaranteedPercent:0.##} %.";
             return;
         }
         // With no shortfall rate set, the recovery box is left as it is, so an amount typed by
@@ -698,7 +697,7 @@ public partial class AgencyPage : UserControl
         }
         BError.Text = "";
         BDeduction.Text = Math.Round(shortKg / 100 * rate, 2).ToString("0.00", Inv);
-        BDeductionNote.Text = $"Outturn shortfall {shortKg:#,##0.#} kg lint @ ₹{rate:#,##0.##}/qtl (guaranteed {total:0.##} %)";
+        BDeductionNote.Text = $"Outturn shortfall {shortKg:#,##0.#} kg lint @ ₹{rate:#,##0.##}/qtl (guaranteed {guaranteedPercent:0.##} %)";
     }
 
     private AgencyBillInput ReadBill()
@@ -726,7 +725,7 @@ public partial class AgencyPage : UserControl
         if (_filling || SNet == null || _bill != null) return;
         // Each preview call takes a fresh sequence number. A reply is shown only if no later
         // preview has started since, so a slow earlier call cannot overwrite the figures of a
-        // newer one. The same check guards the error path at 627.
+        // newer one. The same check guards the error path below.
         var seq = ++_previewSeq;
         try
         {

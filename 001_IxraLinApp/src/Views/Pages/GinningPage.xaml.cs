@@ -181,7 +181,7 @@ public partial class GinningPage : UserControl
         var godowns = G0.ItemsSource as IEnumerable<LookupItem>;
         // All five outputs start in the first active godown.
         var godown = godowns?.FirstOrDefault()?.Id;
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < Categories.Length; i++)
         {
             Godowns[i].SelectedValue = godown;
             Kgs[i].Text = Bags[i].Text = "";
@@ -219,7 +219,7 @@ public partial class GinningPage : UserControl
                 i.BatchId, i.BatchNo, i.GodownId, i.GodownName, 0, i.ItemName,
                 null, i.VarietyName, b.OwnerKind, null, null, b.OwnerName, null, 0, i.Kg), i.Kg, i.Bags));
 
-        for (var i = 0; i < 5; i++) { Kgs[i].Text = Bags[i].Text = ""; }
+        for (var i = 0; i < Categories.Length; i++) { Kgs[i].Text = Bags[i].Text = ""; }
         foreach (var o in b.Outputs)
         {
             // The output category picks its row by its position in Categories. A category with no
@@ -347,7 +347,7 @@ public partial class GinningPage : UserControl
             : "";
 
         var outputKg = 0m;
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < Categories.Length; i++)
         {
             var kg = KgOf(Kgs[i]);
             outputKg += kg;
@@ -373,7 +373,7 @@ public partial class GinningPage : UserControl
     private GinningInput ReadForm()
     {
         var outputs = new List<GinningOutputLine>();
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < Categories.Length; i++)
         {
             var kg = Dec(Kgs[i], Names[i]);
             // A zero row is skipped, so it needs no godown and its bags are not read.

@@ -164,11 +164,9 @@ public partial class JobWorkPage : UserControl
       if (!decimal.TryParse(t, NumberStyles.Number, Inv, out var v)) throw new BusinessRuleException(label + ": enter a number."); return v; }
     static decimal DecOr0(TextBox box)
         => decimal.TryParse(box.Text.Trim().Replace(",", ""), NumberStyles.Number, Inv, out var v) ? v : 0m;
-    // i18n-exempt: private helper
     static int Int(TextBox box, string label)
     { var t = box.Text.Trim(); if (t.Length == 0) return 0;
       if (!int.TryParse(t, NumberStyles.Integer, Inv, out var v)) throw new BusinessRuleException(label + ": enter a whole number."); return v; }
-    // i18n-exempt: decimal edit box
     static string N(decimal v) => v.ToString("0.###", Inv);
 
     async void NewReceipt()
@@ -604,7 +602,6 @@ public partial class JobWorkPage : UserControl
         catch (Exception ex) { Log.Error(ex, "Job work bill preview"); }
     }
 
-    // i18n-exempt: rupee amounts and a unit are handled by the formatter
     void ShowCalc(JobBillCalcResult? c)
     {
         if (c is null)
@@ -672,7 +669,6 @@ public partial class JobWorkPage : UserControl
     {
         var b = _bill; if (b is null) return;
         var win = new PromptWindow("Cancel job work bill",
-               // i18n-exempt: composing sentence
                "Bill " + b.BillNo + ": its voucher is cancelled, the batches can be billed again"
                    + (b.Calc.SeedP > 0 ? " and the bought seed goes back to the party." : "."),
             "Cancel bill") { Owner = Window.GetWindow(this) };
@@ -767,7 +763,6 @@ public partial class JobWorkPage : UserControl
         public sealed record ReceiptItem(JobReceipt R)
         {
             public string DateText => Fmt.Date(R.ReceiptDate);
-            // i18n-exempt: status text
             public string StatusText => R.Status == "POSTED" ? "" : "Cancelled";
         }
 
@@ -777,7 +772,6 @@ public partial class JobWorkPage : UserControl
             public string DateText => Fmt.Date(D.DeliveryDate);
             // Loose lines are the ones with no bale number, as ShowDelivery splits them.
             public decimal LooseKg => D.Lines.Where(l => l.BaleNo is null).Sum(l => l.Kg);
-            // i18n-exempt: status text
             public string StatusText => D.Status == "POSTED" ? "" : "Cancelled";
         }
 
@@ -785,9 +779,7 @@ public partial class JobWorkPage : UserControl
         public sealed record BillItem(JobBill B)
         {
             public string DateText => Fmt.Date(B.BillDate);
-            // i18n-exempt: phrase glue / status text
             public string NetText => B.Calc.NetP >= 0 ? new Money(B.Calc.NetP).ToString() : $"{new Money(-B.Calc.NetP)} Cr";
-            // i18n-exempt: status text
             public string StatusText => B.Status == "POSTED" ? "" : "Cancelled";
             // The bill keeps paise; the grid's columns are in rupees.
             public string GinningText => new Money(B.Calc.GinningP).ToString();

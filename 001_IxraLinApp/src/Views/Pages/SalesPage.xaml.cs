@@ -14,7 +14,7 @@ using IxraLin.Services.Sales;
 namespace IxraLin.App.Views.Pages;
 
 /// <summary>
-/// Sales Invoice — load a pending dispatch, add priced lines, save, cancel (M5, Spec §7). Own bales
+/// Sales Invoice — load a pending dispatch, add priced lines, save, cancel. Own bales
 /// are picked from their own list and become lines of their own.
 /// </summary>
 public partial class SalesPage : UserControl
@@ -61,8 +61,7 @@ public partial class SalesPage : UserControl
     private readonly BaleService _bales = App.Services.GetRequiredService<BaleService>();
     private readonly GinningSettingsService _ginSettings = App.Services.GetRequiredService<GinningSettingsService>();
     private List<BalePick> _balePicks = [];
-    private GinningSettings _settings = new("WEIGHT", 8m, 1m, 1m, "AUTO", "KS", true, true, 6, true,
-        0m, 0m, 5m, "PARTY", 0m, "CANDY", 355.62m, 0m, 0m, 0m, 5m, 33m, 0m, "PARTY", 0m);   // until init
+    private GinningSettings _settings = new();   // until init
     private readonly MasterService _masters = App.Services.GetRequiredService<MasterService>();
     private readonly Services.Core.SessionInfo _session = App.Services.GetRequiredService<Services.Core.UserSession>().Require();
     private readonly ObservableCollection<LineRow> _lines = [];
@@ -79,7 +78,7 @@ public partial class SalesPage : UserControl
         // E.g. on the 17th this steps back 16 days.
         FromDate.SelectedDate = DateTime.Today.AddDays(-(DateTime.Today.Day - 1));   // from the 1st
         ToDate.SelectedDate = DateTime.Today;
-        // F2 beside the party picker opens the master popup (Spec §6.2.2), then selects the new one.
+        // F2 beside the party picker opens the master popup, then selects the new one.
         MasterQuickAdd.Attach(ECustomer, "parties", async saved =>
         {
             await LoadCustomersAsync();
@@ -108,9 +107,9 @@ public partial class SalesPage : UserControl
             _settings = await _ginSettings.GetAsync(_session);
             UnitCandy.Content = $"Candy ({_settings.CandyKg:0.##} kg)";
             await LoadCustomersAsync();
-            var gowns = (await _masters.LookupAsync("godowns", _session))
+            var godowns = (await _masters.LookupAsync("godowns", _session))
                 .Where(g => g.IsActive).Prepend(new LookupItem(0, "All godowns", true)).ToList();
-            BGodown.ItemsSource = gowns;
+            BGodown.ItemsSource = godowns;
             // Id 0 is the "all" entry; VisibleBales treats 0 (or a missing value) as no filter.
             BGodown.SelectedValue = 0L;
             BGrade.ItemsSource = (await _bales.GradesAsync(_session)).Prepend(new BaleGrade(0, "All grades")).ToList();
@@ -131,7 +130,7 @@ public partial class SalesPage : UserControl
         ECustomer.ItemsSource = (await _masters.LookupAsync("parties", _session)).Where(p => p.IsActive).ToList();
     }
 
-    /// <summary>The two grids — pending dispatches and the invoices of the chosen period (Spec §7.1).</summary>
+    /// <summary>The two grids — pending dispatches and the invoices of the chosen period.</summary>
     private async Task ReloadAsync()
     {
         var pending = (await _svc.ListPendingDispatchesAsync(_session)).Select(d => new PendingItem(d)).ToList();
@@ -351,7 +350,7 @@ public partial class SalesPage : UserControl
             // An empty bags box leaves bags at 0.
             if (bagsText.Length > 0 && !int.TryParse(bagsText, NumberStyles.Integer, Inv, out bags))
                 throw new BusinessRuleException("Bags: enter a whole number.");
-            _lines.Add(new LineRow(stock, bags, kg, rate, null, 100m));
+            _lines.Add(new LineRow(stock, bags, kg, rate));
             EStock.SelectedItem = null;
             EBags.Text = EKg.Text = "";
             // keep the line's rate — the usual next line is another qty of the same price
@@ -372,7 +371,7 @@ public partial class SalesPage : UserControl
             new SalesLineInput(l.Stock.ItemId, l.Stock.VarietyId, l.Stock.GodownId, l.Bags, l.Kg, l.Rate, l.BaleIds, l.BasisKg))
         .ToList();
 
-    // ---- E-way strip (Spec §7.2.2) --------------------------------------------------------------------
+    // ---- E-way strip --------------------------------------------------------------------
 
     /// <summary>Fill the strip from a saved invoice (or leave it empty for a new one).</summary>
     private void ShowEway(EwayInfo? e)
