@@ -1,5 +1,5 @@
 // Stand-in for the WPF-UI package (Wpf.Ui), which the NuGet feed here does not serve. It holds only the
-// types and members that 001_IxraLinApp uses, each a thin WPF control with no look of its own, so the
+// types and members that IxraLin.App uses, each a thin WPF control with no look of its own, so the
 // app's XAML and code compile off Windows. On Windows the app builds against the real package.
 using System.Windows;
 using System.Windows.Controls;
