@@ -1,12 +1,12 @@
 namespace IxraLin.Services.Ginning;
 
-/// <summary>Bir kalının üretim—depo bağlamı (etiket ve fire hesabı için).</summary>
+/// <summary>A bale's pressing and godown context (for the label and the loss figure).</summary>
 public sealed record BaleInfo(
     long BaleId,
     string BaleNo,
     long PressingId,
     string PressNo,
-    string PressDate,          // yyyy-MM-dd — tek tarih kaynağı sarımdır
+    string PressDate,          // yyyy-MM-dd — the pressing is the only source of the date
     string SeasonName,
     string ItemName,
     string VarietyName,
@@ -17,12 +17,12 @@ public sealed record BaleInfo(
     string OwnerName,
     long? GodownId,
     string GodownName,
-    decimal PressedKg,          // üretilen (presten çıkan) kg — HİÇBİR zaman azalmaz
-    decimal Kg,                 // güncel stok kg — satılınca 0'a iner
+    decimal PressedKg,          // kg produced (out of the press) — NEVER goes down
+    decimal Kg,                 // current stock kg — drops to 0 when sold
     BaleQuality Quality,
-    long ItemId = 0,            // etikette ürün kodu; 0=bilinmiyor
-    long? VarietyId = null,     // barkodda çeşit kodu
-    long? AgencyId = null       // acenta partisi varsa
+    long ItemId = 0,            // item code on the label; 0 = unknown
+    long? VarietyId = null,     // variety code in the barcode
+    long? AgencyId = null       // set when the bale is an agency lot's
 )
 {
     /// <summary>
@@ -36,7 +36,7 @@ public sealed record BaleInfo(
     /// </summary>
     public string OwnerText => StockOwners.Label(OwnerKind, OwnerName);
 
-    /// <summary>Etiketlerde gösterilen kg — stok çıkmış kalıpta üretim kg'ı (istenen davranış),
-    /// yoksa güncel stok.</summary>
+    /// <summary>The kg shown on labels — the pressed kg once the bale has left stock (as intended),
+    /// else the current stock.</summary>
     public decimal LabelKg => InStock ? Kg : PressedKg;
 }

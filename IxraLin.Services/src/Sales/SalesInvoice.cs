@@ -1,6 +1,6 @@
 namespace IxraLin.Services.Sales;
 
-/// <summary>Документ реализации.</summary>
+/// <summary>A sales invoice.</summary>
 public sealed record SalesInvoice(long Id, string InvoiceNo, string InvoiceDate, string Status,
     long CustomerId, string CustomerName, string CustomerAddress, string CustomerGstin,
     string PlaceOfSupply, bool InterState, long? WeighmentId, string SlipNo, string VehicleNumber,
